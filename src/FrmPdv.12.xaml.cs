@@ -1,0 +1,62 @@
+using MySqlConnector;
+using Pdv_2._0.Services;
+using QRCoder;
+using System;
+using System.CodeDom.Compiler;
+using System.ComponentModel.Design;
+using System.Data;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO.Ports;
+using System.Management;
+using System.Media;
+using System.Net.Http;
+using System.Reflection.Emit;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Threading;
+using static Pdv_2._0.FrmCaixa;
+using ColorThumb = System.Windows.Media.Color;
+using CommandConfig = Pdv_2._0.Services.ConfiguracaoSistemaService.CommandConfig;
+using CompositionTarget = System.Windows.Media.CompositionTarget;
+using Imagem = System.Drawing.Image;
+using MessageBox = System.Windows.MessageBox;
+using PontoCour = System.Windows.Point;
+
+namespace Pdv_2._0
+{
+    public partial class FrmPdv : Window
+    {
+        /// <summary>
+        /// Wait of 2 seconds between attempts to reconnect to the scale.
+        /// </summary>
+        private static readonly TimeSpan intervaloReconexaoBalanca = TimeSpan.FromSeconds(2);
+        /// <summary>
+        /// The scale is treated as silent after 5 seconds without a response.
+        /// </summary>
+        private static readonly TimeSpan limiteSemRespostaBalanca = TimeSpan.FromSeconds(5);
+        /// <summary>
+        /// Immutable snapshot of one delivery waiting to be sent by WhatsApp: customer, address,
+        /// phone, fee, payment, total and the item rows.
+        /// </summary>
+        private sealed class EntregaWhatsAppPendente
+        {
+            public long EntregaId { get; init; }
+            public string Cliente { get; init; } = string.Empty;
+            public string Endereco { get; init; } = string.Empty;
+            public string Telefone { get; init; } = string.Empty;
+            public decimal Taxa { get; init; }
+            public string Pagamento { get; init; } = string.Empty;
+            public decimal Total { get; init; }
+            /// <summary>
+            /// Defaults to an empty table, so Itens is non-null unless an initializer sets it to
+            /// null.
+            /// </summary>
+            public DataTable Itens { get; init; } = new();
+        }
+    }
+}
