@@ -8,8 +8,6 @@ using Pdv_2._0.Services;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Pdv_2._0.Relatorios;
-using Pdv_2._0.Utils;
 
 namespace Pdv_2._0
 {

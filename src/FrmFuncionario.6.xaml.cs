@@ -1,6 +1,5 @@
 using DFe.Classes.Flags;
 using MySqlConnector;
-using Pdv_2._0.Classes;
 using Pdv_2._0.Services;
 using System;
 using System.Data;

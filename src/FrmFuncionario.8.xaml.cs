@@ -1,6 +1,5 @@
 using DFe.Utils;
 using MySqlConnector;
-using Pdv_2._0.Data;
 using Pdv_2._0.Services;
 using System;
 using System.Collections.Generic;

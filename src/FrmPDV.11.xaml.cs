@@ -1,6 +1,4 @@
-using Pdv_2._0.NFe;
 using Pdv_2._0.Services;
-using Pdv_2._0.Services.Printing;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -16,7 +16,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using MySqlConnector;
-using Pdv_2._0.Forms;
 using Pdv_2._0.Services;
 
 namespace Pdv_2._0

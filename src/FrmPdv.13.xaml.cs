@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using MySqlConnector;
-using Pdv_2._0.Data;
 using QRCoder;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;

@@ -32,7 +32,6 @@ using DFe.Classes.Flags;
 using DFe.Utils;
 using MySqlConnector;
 using Newtonsoft.Json;
-using Pdv_2._0.Models;
 using Pdv_2._0.Services;
 using Unimake.Business.DFe.Servicos;
 using Unimake.Business.DFe.Servicos.Interop;

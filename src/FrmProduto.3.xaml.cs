@@ -11,10 +11,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using MySqlConnector;
-using Pdv_2._0.Models;
-using Pdv_2._0.Serializers;
 using Pdv_2._0.Services;
-using Pdv_2._0.Views;
 
 namespace Pdv_2._0
 {

@@ -1,7 +1,4 @@
 using MySqlConnector;
-using Pdv_2._0.Commands;
-using Pdv_2._0.Helpers;
-using Pdv_2._0.Models;
 using Pdv_2._0.Services;
 using System.Data;
 using System.IO;

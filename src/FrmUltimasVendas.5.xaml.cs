@@ -7,7 +7,6 @@ using System.Data;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
-using static Pdv_2._0.WindowsHelper;
 using QuestPDF.Fluent;
 using Pdv_2._0.Services;
 using QuestPDF.Infrastructure;

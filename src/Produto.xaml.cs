@@ -8,10 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using Pdv_2._0.Models.Fiscal;
 using Pdv_2._0.Services;
-using Pdv_2._0.Services.Fiscal;
-using Pdv_2._0.Services.Fiscal.Xml;
 
 namespace Pdv_2._0
 {

@@ -1,5 +1,4 @@
 using MySqlConnector;
-using Pdv_2._0.Helpers;
 using Pdv_2._0.Services;
 using System;
 using System.Collections.Generic;

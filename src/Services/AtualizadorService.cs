@@ -5,8 +5,6 @@ using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
-using Pdv_2._0.Helpers;
-using Pdv_2._0.Managers;
 
 namespace Pdv_2._0.Services;
 

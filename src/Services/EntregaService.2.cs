@@ -1,5 +1,4 @@
 using MySqlConnector;
-using Pdv_2._0.Sales;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,5 +1,4 @@
 using MySqlConnector;
-using Pdv_2._0.Models;
 
 namespace Pdv_2._0.Services;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Text.RegularExpressions;
-using Pdv_2._0.Views;
 
 namespace Pdv_2._0.Services
 {

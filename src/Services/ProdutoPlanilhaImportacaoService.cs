@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO.Compression;
 using MySqlConnector;
-using Pdv_2._0.Windows;
 
 namespace Pdv_2._0.Services;
 
