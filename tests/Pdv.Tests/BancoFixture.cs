@@ -13,7 +13,7 @@ namespace Pdv.Tests;
 /// </summary>
 public sealed class BancoFixture
 {
-    public const string Root = "server=localhost;port=3306;user id=root;password=root;Character Set=utf8mb4;";
+    public static readonly string Root = $"server={Conexao.ObterServidor()};port=3306;user id=root;password=root;Character Set=utf8mb4;";
 
     public BancoFixture()
     {
