@@ -201,12 +201,12 @@ FOR UPDATE", con.con, transacao))
                                 transacao,
                                 Convert.ToInt32(dr["id_produto"]),
                                 quantidadeDevolver,
-                                entrada: true,
-                                tipoOperacao: "ENTRADA_CANCELAMENTO",
-                                tipoOrigem: "CANCELAMENTO_VENDA",
-                                idVendaOrigem: idVenda,
-                                idItemVendaOrigem: Convert.ToInt64(dr["id"]),
-                                motivo: $"Cancelamento da venda #{idVenda}");
+                                permitirEstoqueNegativo: true,
+                                tipo: "ENTRADA_CANCELAMENTO",
+                                origem: "CANCELAMENTO_VENDA",
+                                idVenda: idVenda,
+                                idItemVenda: Convert.ToInt64(dr["id"]),
+                                observacao: $"Cancelamento da venda #{idVenda}");
                         }
                     }
                 }
@@ -359,9 +359,9 @@ WHERE id_venda = @id", con.con, transacao))
                                 AND id_conta_receber IS NULL
                                 AND (
                                     descricao = @idVenda 
-                                    OR descricao LIKE CONCAT('%Venda #', @idVenda, '%') 
+                                    OR descricao REGEXP CONCAT('Venda #', @idVenda, '([^0-9]|$)') 
                                     OR descricao LIKE CONCAT('%Venda ', @idVenda) 
-                                    OR (@idConta <> '0' AND (descricao = @idConta OR descricao LIKE CONCAT('%Conta #', @idConta, '%')))
+                                    OR (@idConta <> '0' AND (descricao = @idConta OR descricao REGEXP CONCAT('Conta #', @idConta, '([^0-9]|$)')))
                                 )
                             )
                           ) 
@@ -634,10 +634,11 @@ WHERE id_venda = @idVenda
             decimal quantidade = SolicitarQuantidadeGarantia(nomeProduto, quantidadeDisponivel, unidadeProduto);
             if (quantidade <= 0m) return;
 
-            // The value is based on the quantity still available, not on the original quantity.
-            // Example: subtotal 30.00, 3 available, 2 returned gives 30 / 3 × 2 = 20.00.
-            decimal valorProporcional = quantidadeDisponivel > 0
-                ? Math.Round(subtotalItem / quantidadeDisponivel * quantidade, 2)
+            // The value is based on the quantity sold, as RegistrarTrocaGarantia records it.
+            // Example: subtotal 30.00, 3 sold, 2 returned gives 30 / 3 × 2 = 20.00.
+            decimal quantidadeVendida = ObterDecimalLinha(itemSelecionado, "quantidade_valor", "quantidade");
+            decimal valorProporcional = quantidadeVendida > 0
+                ? Math.Round(subtotalItem / quantidadeVendida * quantidade, 2)
                 : subtotalItem;
 
             bool devolucaoAbrangeVendaInteira = DevolucaoAbrangeVendaInteira(itemSelecionado, quantidade);

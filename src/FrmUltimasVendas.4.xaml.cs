@@ -270,17 +270,18 @@ namespace Pdv_2._0
 
                 acerto = new AcertoFinanceiroTroca
                 {
-                    Tipo = tipo == "PIX" || tipo == "DINHEIRO" || tipo == "ESTORNO_ORIGINAL" ? TipoAcertoTroca.EstornarOriginal : Enum.Parse<TipoAcertoTroca>(tipo),
+                    Tipo = Enum.Parse<TipoAcertoTroca>(tipo),
                     ValorOrigem = valorReferencia,
                     ValorNovo = tipo == "SEM_CAIXA" || tipo == "PIX" || tipo == "DINHEIRO" || tipo == "ESTORNO_ORIGINAL" ? valorNovo : valorReferencia,
                     ComprovanteSaida = comprovante,
                     MotivoOcorrencia = txtMotivo.Text.Trim(),
                     IdCliente = idCliente,
-                    NomeCliente = nomeCliente
+                    NomeCliente = nomeCliente,
+                    ParcelasOriginais = rateioEstorno
                 };
                 if (tipo == "ESTORNO_ORIGINAL")
                 {
-                    acerto.RateioEstorno = EstornoPagamentoService.Ratear(saldosEstorno, acerto.ValorOrigem + (acerto.EhCredito ? acerto.ValorDiferencia : acerto.ValorDiferencia)).ToList();
+                    acerto.RateioEstorno = EstornoPagamentoService.Ratear(saldosEstorno, acerto.ValorOrigem - (acerto.EhCredito ? acerto.ValorDiferencia : 0m)).ToList();
                 }
                 // The flag is set before closing, so the return value can tell confirmation apart
                 // from closing the window.

@@ -209,14 +209,14 @@ namespace Pdv_2._0
                     if (acerto.TemMovimento)
                     {
                         // A reversal to the original payment is split across the sale's remaining
-                        // payment balances by the reference value, so the cash drawer balance is
-                        // never touched.
+                        // payment balances by the value chosen in the dialog, so the cash drawer
+                        // balance is never touched.
                         if (acerto.UsarEstornoOriginal)
                         {
                             // Estorno na forma original por parcela; nunca usa gaveta.
                             var saldos = Pdv_2._0.Services.EstornoPagamentoService.ObterSaldos(
                                 con.con, idVenda, trans, true);
-                            var ratear = Pdv_2._0.Services.EstornoPagamentoService.Ratear(saldos, valorReferencia);
+                            var ratear = Pdv_2._0.Services.EstornoPagamentoService.Ratear(saldos, acerto.Valor);
                             // The reversal still has to be tied to the operator's open register.
                             // If none is open, the exception rolls back the item, stock and
                             // history changes.

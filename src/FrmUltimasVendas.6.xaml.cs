@@ -194,15 +194,25 @@ namespace Pdv_2._0
         /// </summary>
         private sealed class AcertoFinanceiroTroca
         {
-            public decimal Valor { get; set; }
-            public bool UsarEstornoOriginal { get; set; }
-            public bool DevolverViaPix { get; set; }
-            public string TipoMovimento { get; set; } = string.Empty;
-            public string Motivo { get; set; } = string.Empty;
-            public string Descricao { get; set; } = string.Empty;
+            // The option chosen in the settlement dialog; the flags below follow from it.
+            public TipoAcertoTroca Tipo { get; set; }
+            public decimal ValorOrigem { get; set; }
+            public decimal ValorNovo { get; set; }
+            public string ComprovanteSaida { get; set; } = string.Empty;
+            public List<ParcelaEstorno> RateioEstorno { get; set; } = new();
+            // ValorOrigem less the value typed in the dialog (zero when nothing was typed).
+            public decimal ValorDiferencia => ValorOrigem - ValorNovo;
+            public bool EhCredito => ValorDiferencia > 0;
+            public decimal Valor => Tipo == TipoAcertoTroca.ESTORNO_ORIGINAL ? RateioEstorno.Sum(p => p.Valor)
+                : Tipo == TipoAcertoTroca.PIX || Tipo == TipoAcertoTroca.DINHEIRO ? Math.Max(0m, ValorDiferencia) : 0m;
+            public bool UsarEstornoOriginal => Tipo == TipoAcertoTroca.ESTORNO_ORIGINAL;
+            public bool DevolverViaPix => Tipo == TipoAcertoTroca.PIX;
+            public string TipoMovimento => Tipo == TipoAcertoTroca.DINHEIRO ? "Sangria" : Tipo == TipoAcertoTroca.PIX ? "Estorno Pix" : string.Empty;
+            public string Motivo => Tipo == TipoAcertoTroca.DINHEIRO ? "DEVOLUCAO CLIENTE" : "ESTORNO DEVOLUCAO";
+            public string Descricao { get; set; } = "Troca/garantia";
             public string MotivoOcorrencia { get; set; } = string.Empty;
-            public bool GerarCreditoTroca { get; set; }
-            public bool GuardarCreditoCliente { get; set; }
+            public bool GerarCreditoTroca => Tipo == TipoAcertoTroca.CREDITO_AGORA;
+            public bool GuardarCreditoCliente => Tipo == TipoAcertoTroca.CREDITO_CLIENTE;
             public int IdCliente { get; set; }
             public string NomeCliente { get; set; } = string.Empty;
             /// <summary>
@@ -210,7 +220,7 @@ namespace Pdv_2._0
             /// check.
             /// </summary>
             public IReadOnlyList<ParcelaEstorno> ParcelasOriginais { get; set; } = Array.Empty<ParcelaEstorno>();
-            public string ComprovanteEstorno { get; set; } = string.Empty;
+            public string ComprovanteEstorno => ComprovanteSaida;
             /// <summary>
             /// There is a movement whenever the original payment is reversed or the money is
             /// returned via Pix, even at zero value. Otherwise both a positive Valor and a
@@ -218,6 +228,19 @@ namespace Pdv_2._0
             /// yields false.
             /// </summary>
             public bool TemMovimento => UsarEstornoOriginal || DevolverViaPix || (Valor > 0 && !string.IsNullOrWhiteSpace(TipoMovimento));
+        }
+
+        /// <summary>
+        /// The settlement options of the exchange dialog, named as the tags of its choices.
+        /// </summary>
+        private enum TipoAcertoTroca
+        {
+            CREDITO_AGORA,
+            CREDITO_CLIENTE,
+            SEM_CAIXA,
+            ESTORNO_ORIGINAL,
+            PIX,
+            DINHEIRO
         }
 
         /// <summary>

@@ -51,6 +51,32 @@ namespace Pdv_2._0
             return ShowCore(messageBoxText, caption, button, icon);
         }
 
+        /// <summary>
+        /// Same as the four-argument form, with the button of defaultResult as the one focused
+        /// and answered by Enter.
+        /// </summary>
+        public static MessageBoxResult Show(
+            string messageBoxText,
+            string caption,
+            MessageBoxButton button,
+            MessageBoxImage icon,
+            MessageBoxResult defaultResult)
+        {
+            var app = Application.Current;
+
+            if (app?.Dispatcher == null)
+            {
+                return System.Windows.MessageBox.Show(messageBoxText, caption, button, icon, defaultResult);
+            }
+
+            if (!app.Dispatcher.CheckAccess())
+            {
+                return app.Dispatcher.Invoke(() => ShowCore(messageBoxText, caption, button, icon, padrao: defaultResult));
+            }
+
+            return ShowCore(messageBoxText, caption, button, icon, padrao: defaultResult);
+        }
+
         public static MessageBoxResult Show(
             Window owner,
             string messageBoxText,
@@ -122,7 +148,8 @@ namespace Pdv_2._0
             MessageBoxImage icon,
             Window owner = null,
             bool manterAcimaDoOwner = false,
-            string textoCancelar = null)
+            string textoCancelar = null,
+            MessageBoxResult padrao = MessageBoxResult.None)
         {
             // With no owner given, the active visible window is used, then the main window, so the
             // dialog still has a parent to centre over and stay in front of.
@@ -131,7 +158,7 @@ namespace Pdv_2._0
                 owner = ObterJanelaAtiva();
             }
 
-            var janela = new MensagemBoxWindow(message, caption, buttons, icon, textoCancelar);
+            var janela = new MensagemBoxWindow(message, caption, buttons, icon, textoCancelar, padrao);
             janela.Owner = owner;
             // Centres over the owner when one exists and on the screen otherwise.
             janela.WindowStartupLocation = owner == null
@@ -191,6 +218,7 @@ namespace Pdv_2._0
         private sealed class MensagemBoxWindow : Window
         {
             private readonly MessageBoxButton buttons;
+            private readonly MessageBoxResult padrao;
             private readonly Paleta paleta;
             private readonly List<Button> botoesExibidos = new();
 
@@ -201,9 +229,11 @@ namespace Pdv_2._0
                 string caption,
                 MessageBoxButton buttons,
                 MessageBoxImage icon,
-                string textoCancelar)
+                string textoCancelar,
+                MessageBoxResult padrao = MessageBoxResult.None)
             {
                 this.buttons = buttons;
+                this.padrao = padrao;
                 var premium = TemaPremiumAtivo();
                 paleta = premium
                     ? new Paleta("#F3F4F6", "#FFFFFF", "#D1D5DB", "#111827", "#374151", "#0F87A4", "#10B981")
@@ -293,7 +323,14 @@ namespace Pdv_2._0
                     Margin = new Thickness(16, 0, 16, 16)
                 };
 
-                foreach (var botao in Botoes(buttons))
+                var botoes = Botoes(buttons);
+                // A default answer given by the caller takes the primary place when the set has it.
+                if (botoes.Any(b => b.Resultado == padrao))
+                {
+                    botoes = botoes.Select(b => (b.Texto, b.Resultado, b.Resultado == padrao)).ToArray();
+                }
+
+                foreach (var botao in botoes)
                 {
                     var texto = botao.Resultado == MessageBoxResult.Cancel && textoCancelar != null
                         ? textoCancelar
@@ -465,7 +502,9 @@ namespace Pdv_2._0
                 {
                     // With no button focused, Enter falls back to the primary answer of the set:
                     // Yes for YesNo and YesNoCancel, OK otherwise.
-                    Resultado = ResultadoPadrao(buttons);
+                    Resultado = padrao != MessageBoxResult.None && botoesExibidos.Any(b => Equals(b.Tag, padrao))
+                        ? padrao
+                        : ResultadoPadrao(buttons);
                 }
 
                 Close();

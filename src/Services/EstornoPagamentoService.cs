@@ -85,8 +85,8 @@ GROUP BY UPPER(IFNULL(forma_pagamento, ''))", conexao, transacao))
                 // balance.
                 if (forma.Contains(Dinheiro)) dinheiro += total;
                 else if (forma.Contains(Pix)) pix += total;
-                else if (forma.Contains("CRED")) credito += total;
-                else if (forma.Contains("DEB")) debito += total;
+                else if (forma.Contains("CRED") || forma.Contains("CRÉD")) credito += total;
+                else if (forma.Contains("DEB") || forma.Contains("DÉB")) debito += total;
                 else if (forma.Contains("CART")) cartaoGenerico += total;
             }
         }
@@ -358,15 +358,15 @@ GROUP BY UPPER(COALESCE(NULLIF(forma_pagamento_original, ''), forma_pagamento, '
     }
 
     /// <summary>
-    /// "CRED" is tested before "DEB". Any other text, including an empty one, counts as a generic
+    /// "CRED"/"CRÉD" is tested before "DEB"/"DÉB". Any other text, including an empty one, counts as a generic
     /// card. Negative values count as zero.
     /// </summary>
     private static void SomarCartao(decimal valor, string? tipo, ref decimal credito, ref decimal debito, ref decimal generico)
     {
         valor = Math.Max(0m, valor);
         string t = (tipo ?? string.Empty).Trim().ToUpperInvariant();
-        if (t.Contains("CRED")) credito += valor;
-        else if (t.Contains("DEB")) debito += valor;
+        if (t.Contains("CRED") || t.Contains("CRÉD")) credito += valor;
+        else if (t.Contains("DEB") || t.Contains("DÉB")) debito += valor;
         else generico += valor;
     }
 }
