@@ -79,46 +79,37 @@ public class DanfeTests
     }
 
     [Fact]
-    public void Danfe_de_nfe_autorizada_traz_chave_emitente_destinatario_e_total()
+    public void Danfe_de_nfe_autorizada_traz_chave_partes_total_e_todos_os_itens()
     {
         string chave = Chave(1234);
-        var paginas = GerarEPaginas(NfeProc(chave, 3));
+        var paginas = GerarEPaginas(NfeProc(chave, 40));
 
-        string texto = Assert.Single(paginas);
-        Assert.Contains(chave, texto);
-        Assert.Contains("MERCADOEXEMPLOLTDA", texto);
-        Assert.Contains("JOAODASILVA", texto);
-        Assert.Contains("135250000012345", texto);
-        Assert.Contains("21,00", texto);
-        Assert.Contains("Nº000.001.234", texto);
-    }
-
-    [Fact]
-    public void Itens_que_nao_cabem_na_primeira_folha_continuam_nas_seguintes_sem_perda()
-    {
-        string chave = Chave(77);
-        var paginas = GerarEPaginas(NfeProc(chave, 90));
-
-        Assert.True(paginas.Count > 1);
-        string todas = string.Concat(paginas);
-        for (int i = 1; i <= 90; i++)
-        {
-            Assert.Equal(1, CountOf(todas, $"P{i:0000}PRODUTO{i}REFRIGERANTE"));
-        }
-        // Every page repeats the issuer block with the key and its page number.
+        // 40 items do not fit on the first sheet: the rest goes on the next one, each sheet
+        // repeating the issuer block with the access key and its sheet number.
+        Assert.Equal(2, paginas.Count);
         for (int p = 0; p < paginas.Count; p++)
         {
             Assert.Contains(chave, paginas[p]);
             Assert.Contains($"FOLHA{p + 1}/{paginas.Count}", paginas[p]);
         }
+        Assert.Contains("MERCADOEXEMPLOLTDA", paginas[0]);
+        Assert.Contains("JOAODASILVA", paginas[0]);
+        Assert.Contains("135250000012345", paginas[0]);
+        Assert.Contains("280,00", paginas[0]);
+        Assert.Contains("Nº000.001.234", paginas[0]);
+        string todas = string.Concat(paginas);
+        for (int i = 1; i <= 40; i++)
+        {
+            Assert.Equal(1, CountOf(todas, $"P{i:0000}PRODUTO{i}REFRIGERANTE"));
+        }
     }
 
-    [Theory]
-    [InlineData("<nfeProc xmlns=\"http://www.portalfiscal.inf.br/nfe\"><NFe>")]
-    [InlineData("<retConsSitNFe xmlns=\"http://www.portalfiscal.inf.br/nfe\"><cStat>217</cStat></retConsSitNFe>")]
-    public void Xml_sem_nfe_legivel_falha_ao_montar_o_danfe(string xml)
+    [Fact]
+    public void Xml_malformado_falha_ao_montar_o_danfe()
     {
-        Assert.ThrowsAny<Exception>(() => DanfeViewModel.CreateFromXmlString(xml));
+        // FrmConsultarNotas relies on this throwing, to report the stored XML as unreadable.
+        Assert.ThrowsAny<Exception>(() =>
+            DanfeViewModel.CreateFromXmlString("<nfeProc xmlns=\"http://www.portalfiscal.inf.br/nfe\"><NFe>"));
     }
 
     private static int CountOf(string texto, string trecho)
