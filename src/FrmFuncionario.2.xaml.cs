@@ -180,6 +180,7 @@ namespace Pdv_2._0
                 // database, so the listings below can rely on the tables and columns they create.
                 // A failure is only shown to the user, and loading continues.
                 DatabaseMigrationService.GarantirEstruturaFolhaInssOpcional(con.con); DatabaseMigrationService.GarantirEstruturaBase(con.con);
+                DatabaseMigrationService.GarantirColuna(con.con, "funcionarios", "qualificacao_esocial", "VARCHAR(30) NULL");
             }
             catch (Exception ex)
             {

@@ -130,6 +130,7 @@ namespace Pdv_2._0
                 Services.CampoDataService.Definir(txtAsoValidade, DataValor(row, "aso_validade"));
                 SelecionarComboPorTexto(cbEstadoCivil, Texto(row, "estado_civil"));
                 SelecionarComboPorTexto(cbTipoContrato, Texto(row, "tipo_contrato"));
+                SelecionarComboPorTexto(cbQualificacaoEsocial, string.IsNullOrWhiteSpace(Texto(row, "qualificacao_esocial")) ? "PENDENTE" : Texto(row, "qualificacao_esocial"));
                 cbCargo.Text = Texto(row, "cargo");
                 lblFuncionarioSelecionado.Text = string.IsNullOrWhiteSpace(txtNome.Text)
                     ? "Nenhum funcionario selecionado"

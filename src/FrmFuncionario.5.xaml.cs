@@ -407,8 +407,9 @@ WHERE id_pagamento_baixa = @id_pagamento
                         cmd.ExecuteNonQuery();
 
                         ReabrirCompetencia(con.con, transacao, competencia, motivoEstorno);
-                        // Payroll charges are recalculated only when the entry names a pay period.
-                        if (!string.IsNullOrWhiteSpace(competencia))
+                        // Payroll charges are kept per month, so they are recalculated only for
+                        // a monthly (MM/yyyy) period.
+                        if (competencia.Length == 7 && competencia[2] == '/')
                             EncargosFolhaService.AtualizarCompetencia(con.con, transacao, competencia);
                     }
 

@@ -1,4 +1,3 @@
-using DFe.Utils;
 using MySqlConnector;
 using Pdv_2._0.Services;
 using System;

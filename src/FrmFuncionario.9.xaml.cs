@@ -304,6 +304,7 @@ WHERE f.id_funcionario = @id";
             cmd.Parameters.AddWithValue("@horario_saida", FormatarHorario(txtHorarioSaida.Text));
             cmd.Parameters.AddWithValue("@dias_semana", DiasSemanaSelecionado());
             cmd.Parameters.AddWithValue("@tipo_contrato", TextoCombo(cbTipoContrato, ""));
+            cmd.Parameters.AddWithValue("@qualificacao_esocial", TextoCombo(cbQualificacaoEsocial, "PENDENTE"));
             cmd.Parameters.AddWithValue("@sindicato", Maiusculo(txtSindicato.Text));
             // Unparseable salary text is saved as 0 and is not rejected.
             cmd.Parameters.AddWithValue("@salario_base", TryParseValor(txtSalarioBase.Text, out var salario) ? salario : 0);

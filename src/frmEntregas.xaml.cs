@@ -103,9 +103,9 @@ namespace Pdv_2._0
 
             carregando = true;
             // The Id is captured before ItemsSource is replaced, because the new list holds new
-            // objects and the old selection would be lost. If that delivery has left the filtered
-            // list, the first row is selected instead.
-            var idSelecionado = EntregaSelecionada?.Id;
+            // objects and the old selection would be lost. A delivery asked for by id comes first.
+            // If that delivery has left the filtered list, the first row is selected instead.
+            var idSelecionado = entregaSolicitadaId ?? EntregaSelecionada?.Id;
             try
             {
                 var statusFiltro = cbFiltroStatus.SelectedValue?.ToString() ?? string.Empty;
@@ -134,6 +134,8 @@ namespace Pdv_2._0
                 {
                     gridEntregas.SelectedItem = entregaPedida;
                     ExibirDetalhes(entregaPedida);
+                    if (entregaPedida.Id == entregaSolicitadaId)
+                        entregaSolicitadaId = null;
                 }
                 else if (lista.Count > 0)
                 {
@@ -813,10 +815,10 @@ namespace Pdv_2._0
             if (entrega == null) return;
 
             // Only digits are kept. A 10 or 11 digit number, meaning area code plus number, gets
-            // the 55 prefix. For example, "(11) 98765-4321" becomes 5511987654321. Numbers of any
-            // other length are passed on as they are.
+            // the 55 prefix, area code 55 included. For example, "(11) 98765-4321" becomes
+            // 5511987654321. Numbers of any other length are passed on as they are.
             var telefone = Regex.Replace(entrega.Telefone ?? string.Empty, "[^0-9]", string.Empty);
-            if ((telefone.Length == 10 || telefone.Length == 11) && !telefone.StartsWith("55"))
+            if (telefone.Length == 10 || telefone.Length == 11)
                 telefone = "55" + telefone;
 
             var mensagem = entrega.Status switch

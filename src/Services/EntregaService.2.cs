@@ -127,7 +127,7 @@ VALUES
      @status, @usuario_id, @usuario)", conexao.con, transacao);
 
                     cmd.Parameters.AddWithValue("@id_venda", entrega.IdVenda.HasValue ? entrega.IdVenda.Value : DBNull.Value);
-                    cmd.Parameters.AddWithValue("@id_caixa_origem", entrega.IdCaixaOrigem.HasValue ? entrega.IdCaixaOrigem.Value : DBNull.Value);
+                    cmd.Parameters.AddWithValue("@id_caixa_origem", entrega.IdCaixaOrigem > 0 ? entrega.IdCaixaOrigem.Value : DBNull.Value);
                     cmd.Parameters.AddWithValue("@id_cliente", entrega.IdCliente.HasValue ? entrega.IdCliente.Value : DBNull.Value);
                     cmd.Parameters.AddWithValue("@cliente", CodificacaoDadosService.CorrigirMojibakeSeSeguro(entrega.Cliente).Trim());
                     cmd.Parameters.AddWithValue("@telefone", ValorOuNulo(entrega.Telefone));
@@ -666,10 +666,24 @@ LIMIT 1 FOR UPDATE", conexao.con, transacao))
                         throw new InvalidOperationException($"A venda #{vendaId} já possui uma entrega vinculada.");
                 }
 
+                // The history row keeps the delivery's current status, which may already be past
+                // AGUARDANDO_SEPARACAO when the sale is saved.
+                string statusAtual;
+                using (var cmdStatus = new MySqlCommand("SELECT status FROM entregas WHERE id = @entrega FOR UPDATE", conexao.con, transacao))
+                {
+                    cmdStatus.Parameters.AddWithValue("@entrega", entregaId);
+                    statusAtual = cmdStatus.ExecuteScalar()?.ToString() ?? AguardandoSeparacao;
+                }
+
+                // Total and items come from the saved sale (its acrescimo holds the fee), so changes
+                // made to the cart after the delivery was registered are charged on delivery.
+                string itens = CriarResumoItensVenda(conexao.con, transacao, vendaId, true);
                 using (var cmd = new MySqlCommand(@"
 UPDATE entregas
 SET id_venda = @venda,
     id_caixa_origem = COALESCE(id_caixa_origem, (SELECT id_caixa FROM vendas WHERE id = @venda)),
+    total = COALESCE((SELECT IFNULL(v.valor_total, 0) - IFNULL(v.desconto, 0) + IFNULL(v.acrescimo, 0) FROM vendas v WHERE v.id = @venda), total),
+    itens_resumo = @itens,
     pagamento = CASE
         WHEN cobrar_na_entrega = 0 AND @pagamento_caixa IS NOT NULL THEN @pagamento_caixa
         ELSE pagamento
@@ -679,11 +693,12 @@ WHERE id = @entrega AND (id_venda IS NULL OR id_venda = @venda)", conexao.con, t
                     cmd.Parameters.AddWithValue("@venda", vendaId);
                     cmd.Parameters.AddWithValue("@entrega", entregaId);
                     cmd.Parameters.AddWithValue("@pagamento_caixa", ValorOuNulo(pagamentoRealCaixa));
+                    cmd.Parameters.AddWithValue("@itens", itens);
                     if (cmd.ExecuteNonQuery() != 1)
                         throw new InvalidOperationException("Não foi possível vincular a entrega à venda finalizada.");
                 }
 
-                InserirHistorico(conexao.con, transacao, entregaId, null, AguardandoSeparacao, $"Entrega vinculada à venda #{vendaId}.");
+                InserirHistorico(conexao.con, transacao, entregaId, statusAtual, statusAtual, $"Entrega vinculada à venda #{vendaId}.");
                 transacao.Commit();
             }
             finally
@@ -1160,10 +1175,10 @@ FOR UPDATE", conexao, transacao))
                 decimal quantidade = Math.Round(Convert.ToDecimal(item["quantidade_devolver"]), 3);
                 if (quantidade <= 0) continue;
                 EstoqueMovimentoService.Movimentar(
-                    conexao, transacao, Convert.ToInt32(item["id_produto"]), quantidade, entrada: true,
+                    conexao, transacao, Convert.ToInt32(item["id_produto"]), quantidade, permitirEstoqueNegativo: true,
                     tipo: "ENTRADA_CANCELAMENTO", origem: "CANCELAMENTO_ENTREGA",
                     idVenda: vendaId, idItemVenda: Convert.ToInt64(item["id"]),
-                    descricao: $"Cancelamento definitivo da entrega #{entregaId} / venda #{vendaId}: {motivo.Trim()}");
+                    observacao: $"Cancelamento definitivo da entrega #{entregaId} / venda #{vendaId}: {motivo.Trim()}");
             }
 
             // Each credit is zeroed and marked cancelled. A movement row is written only when
