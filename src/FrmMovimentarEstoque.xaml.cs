@@ -186,7 +186,7 @@ namespace Pdv_2._0
             {
                 MensagemBox.Show("Informe uma quantidade maior que zero.",
                         "Movimentar Estoque",
-                        icone: MessageBoxImage.Warning);
+                        MessageBoxButton.OK, MessageBoxImage.Warning);
 
                 txtQuantidade.Focus();
                 return;
@@ -198,7 +198,7 @@ namespace Pdv_2._0
             {
                 MensagemBox.Show("A quantidade não pode ser negativa.",
                         "Movimentar Estoque",
-                        icone: MessageBoxImage.Warning);
+                        MessageBoxButton.OK, MessageBoxImage.Warning);
 
                 txtQuantidade.Focus();
                 return;
@@ -208,7 +208,7 @@ namespace Pdv_2._0
             {
                 MensagemBox.Show("Informe o motivo da movimentação.",
                         "Movimentar Estoque",
-                        icone: MessageBoxImage.Warning);
+                        MessageBoxButton.OK, MessageBoxImage.Warning);
 
                 cbMotivo.Focus();
                 return;
@@ -227,7 +227,7 @@ namespace Pdv_2._0
                 {
                     if (lote.Length == 0 || validade is null)
                     {
-                        MensagemBox.Show("Preencha o lote e uma data de validade válida.", "Movimentar Estoque", icone: MessageBoxImage.Warning);
+                        MensagemBox.Show("Preencha o lote e uma data de validade válida.", "Movimentar Estoque", MessageBoxButton.OK, MessageBoxImage.Warning);
                         return;
                     }
                     loteEntrada = new EntradaCompraLote(null, "", "", quantidadeDigitada, null, lote, validade);
@@ -250,7 +250,7 @@ namespace Pdv_2._0
                 {
                     ErroTecnicoService.Registrar("FrmMovimentarEstoque.SelecionarLoteVencido", exLote);
                     MensagemBox.Show("Não foi possível consultar os lotes do produto.",
-                        "Produto vencido", icone: MessageBoxImage.Warning);
+                        "Produto vencido", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
             }
@@ -349,15 +349,15 @@ namespace Pdv_2._0
                             transacao,
                             idProduto,
                             variacao,
-                            permitirSaldoNegativo: false,
-                            origemMovimento:
+                            permitirEstoqueNegativo: false,
+                            tipo:
                                 operacao == "ENTRADA" ? "ENTRADA_MANUAL" : "SAIDA_MANUAL",
-                            referenciaTipo:
+                            origem:
                                 "MOVIMENTACAO_ESTOQUE",
                             observacao:
                                 motivoCompleto,
-                            loteEntrada: loteEntrada,
-                            baixasLote: baixaLote == null ? null : new[] { baixaLote });
+                            compra: loteEntrada,
+                            lotesVenda: baixaLote == null ? null : new[] { baixaLote });
                     }
 
                     transacao.Commit();
@@ -399,7 +399,7 @@ namespace Pdv_2._0
 
                     MensagemBox.Show(mensagemSucesso,
                             "Estoque Atualizado",
-                            icone: MessageBoxImage.Information);
+                            MessageBoxButton.OK, MessageBoxImage.Information);
 
                     Close();
                 }
@@ -416,7 +416,7 @@ namespace Pdv_2._0
                 MensagemBox.Show(
                         "Não foi possível movimentar o estoque.\n\n" + ex.Message,
                         "Movimentar Estoque",
-                        icone: MessageBoxImage.Error);
+                        MessageBoxButton.OK, MessageBoxImage.Error);
 
                 // The balance is reloaded after a failure, since the stored stock may differ from
                 // what was shown.
@@ -494,7 +494,7 @@ ORDER BY validade, id
             }
             if (lotes.Count == 0)
             {
-                MensagemBox.Show("Nenhum lote vencido tem saldo suficiente para essa saída. Confira a validade na embalagem e, se necessário, faça uma saída por lote.", "Produto vencido", icone: MessageBoxImage.Warning);
+                MensagemBox.Show("Nenhum lote vencido tem saldo suficiente para essa saída. Confira a validade na embalagem e, se necessário, faça uma saída por lote.", "Produto vencido", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return false;
             }
             var combo = new System.Windows.Controls.ComboBox { Margin = new Thickness(0, 8, 0, 12), MinHeight = 34 };

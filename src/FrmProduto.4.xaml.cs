@@ -171,6 +171,12 @@ namespace Pdv_2._0
                     return;
                 }
 
+                if (tecla == Key.F6 && AcionarBotaoAtalho(btnVarinha))
+                {
+                    e.Handled = true;
+                    return;
+                }
+
                 if (tecla == Key.F7 && AcionarBotaoAtalho(EstoqueBaixo))
                 {
                     e.Handled = true;

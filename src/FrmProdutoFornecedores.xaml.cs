@@ -209,7 +209,7 @@ DELETE FROM produto_fornecedores WHERE produto_id=@p AND fornecedor_id=@f;", con
             // The stock entry, the supplier link with its cost, and the product cost update all
             // share one transaction, so a failure leaves the stock unchanged.
             EstoqueMovimentoService.Movimentar(conexao.con, tx, produtoId, quantidade, false,
-                "ENTRADA_COMPRA_MANUAL", "COMPRA_MANUAL", obs: $"Compra {entrada.Nota}; fornecedor #{fornecedorId}", entrada: entrada);
+                "ENTRADA_COMPRA_MANUAL", "COMPRA_MANUAL", observacao: $"Compra {entrada.Nota}; fornecedor #{fornecedorId}", compra: entrada);
             ProdutoFornecedorService.Vincular(conexao.con, tx, produtoId, fornecedorId, entrada.CodigoFornecedor, custo);
 
             // The last purchase cost always overwrites preco_custo. The supplier becomes the main

@@ -2595,11 +2595,11 @@ namespace Pdv_2._0
                 idProduto,
                 plano.Variacao,
                 permitirEstoqueNegativo: false,
-                tipoMovimento: plano.UsaSaldoConferidoManualmente ? "AJUSTE_ENTRADA_XML" : "ENTRADA_COMPRA_XML",
+                tipo: plano.UsaSaldoConferidoManualmente ? "AJUSTE_ENTRADA_XML" : "ENTRADA_COMPRA_XML",
                 origem: "IMPORTACAO_XML_NFE",
                 observacao: MontarObservacaoMovimentoXml(plano.UsaSaldoConferidoManualmente),
                 estoqueEsperado: plano.EstoqueEsperado,
-                entradaCompra: CriarEntradaCompra(item, idFornecedor));
+                compra: CriarEntradaCompra(item, idFornecedor));
 
             // The grid shows the balances the movement really applied, which may differ from the
             // preview if stock changed in the meantime.
@@ -2644,10 +2644,10 @@ namespace Pdv_2._0
                 idNovo,
                 item.EstoqueApos,
                 permitirEstoqueNegativo: false,
-                tipoMovimento: saldoConferidoManualmente ? "AJUSTE_ENTRADA_XML" : "ENTRADA_COMPRA_XML",
+                tipo: saldoConferidoManualmente ? "AJUSTE_ENTRADA_XML" : "ENTRADA_COMPRA_XML",
                 origem: "IMPORTACAO_XML_NFE",
                 observacao: MontarObservacaoMovimentoXml(saldoConferidoManualmente),
-                entradaCompra: CriarEntradaCompra(item, idFornecedor));
+                compra: CriarEntradaCompra(item, idFornecedor));
 
             item.IdLocalVinculado = idNovo;
             item.EstoqueAtual = movimento.EstoqueAnterior;
