@@ -376,7 +376,7 @@ namespace Pdv_2._0.Services
         /// "12,50" also reads as 12.5.
         /// </summary>
         private static bool TentarDecimal(string texto, out decimal valor)
-            => decimal.TryParse(texto, NumberStyles.Any, CultureInfo.InvariantCulture, out valor)
+            => decimal.TryParse(texto, NumberStyles.Float, CultureInfo.InvariantCulture, out valor)
                || decimal.TryParse(texto, NumberStyles.Any, CultureInfo.GetCultureInfo("pt-BR"), out valor);
 
         private static bool TentarInteiro(string texto, out int valor)
