@@ -283,8 +283,8 @@ namespace Pdv_2._0
                         using (var r = cmd.ExecuteReader()) { if (!r.Read()) throw new InvalidOperationException("Lançamento indisponível para estorno."); conta = Convert.ToInt32(r[0]); tipo = r[1].ToString(); r[2].ToString(); valor = Convert.ToDecimal(r[3]); descricao = r[4].ToString(); forma = r[5].ToString(); }
                         // The compensating entry has the opposite type and the same amount, so the
                         // account balance returns to its value before the original entry. It
-                        // points back to the original through estornoDe.
-                        ContaFinanceiraService.Registrar(con.con, transacao, conta, tipo == "ENTRADA" ? "SAIDA" : "ENTRADA", "ESTORNO", valor, "ESTORNO: " + descricao, forma, "Lançamento original #" + id, "", estornoDe: id);
+                        // points back to the original through movimentoOrigemId.
+                        ContaFinanceiraService.Registrar(con.con, transacao, conta, tipo == "ENTRADA" ? "SAIDA" : "ENTRADA", "ESTORNO", valor, "ESTORNO: " + descricao, forma, "Lançamento original #" + id, "", movimentoOrigemId: id);
                         // The original is marked ESTORNADO only after the compensating entry has
                         // been written, in the same transaction, so neither change persists alone.
                         using (var atualizar = new MySqlCommand("UPDATE movimentacoes_financeiras SET status='ESTORNADO' WHERE id=@id", con.con, transacao)) { atualizar.Parameters.AddWithValue("@id", id); atualizar.ExecuteNonQuery(); }

@@ -11,7 +11,6 @@ namespace Pdv_2._0
 {
     public partial class FrmContasReceber : Window, ITemaLocalAplicavel
     {
-        private readonly Conexao con;
 
         private void BtnAbater_Click(object sender, RoutedEventArgs e)
         {

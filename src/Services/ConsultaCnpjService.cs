@@ -1,3 +1,4 @@
+using System.Net.Http;
 using Newtonsoft.Json.Linq;
 
 namespace Pdv_2._0.Services;

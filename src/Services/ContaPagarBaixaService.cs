@@ -574,9 +574,9 @@ FOR UPDATE",
         // Estorno: ENTRADA na conta (devolve o saldo)
         ContaFinanceiraService.Registrar(
             conexao, transacao,
-            contaFinanceiraId: contaFinId,
+            contaId: contaFinId,
             tipo: "ENTRADA",
-            origem: "ESTORNO",
+            natureza: "ESTORNO",
             valor: valor,
             descricao: $"ESTORNO: {descricao}",
             forma: forma,
