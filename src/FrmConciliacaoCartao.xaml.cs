@@ -366,11 +366,6 @@ WHERE DATE(m.data_hora) BETWEEN @ini AND @fim
   AND m.origem = 'CREDITO_CLIENTE_CANCELAMENTO'
   AND (UPPER(IFNULL(m.forma_pagamento, '')) LIKE 'CART%' OR UPPER(IFNULL(m.forma_pagamento, '')) = 'PIX')";
 
-                if (!string.IsNullOrWhiteSpace(txtBusca.Text))
-                {
-                    sql += " AND (CAST(m.id AS CHAR) LIKE @busca OR CAST(m.id_caixa AS CHAR) LIKE @busca OR m.motivo LIKE @busca)";
-                }
-
                 // Wrapping the union in a derived table lets the filters below use the output
                 // aliases (tipo_cartao, caixa, observacao), and each filter then covers every
                 // branch, not just the last SELECT.

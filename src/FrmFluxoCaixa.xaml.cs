@@ -325,6 +325,8 @@ namespace Pdv_2._0
             try
             {
                 con.AbrirConexao();
+                // The expense branch joins contas_financeiras, which only this service creates.
+                ContaFinanceiraService.GarantirEstrutura(con.con);
 
                 // The union's columns take their names from the first SELECT (Data, TipoMovimento,
                 // Forma, Categoria, Descricao, Valor); every later branch must keep the same six
