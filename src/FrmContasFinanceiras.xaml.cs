@@ -138,15 +138,15 @@ namespace Pdv_2._0
                     var dt = new DataTable();
                     using (var da = new MySqlDataAdapter(cmd)) { da.Fill(dt); gridMovimentos.ItemsSource = dt.DefaultView; pnlExtratoVazio.Visibility = dt.Rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed; }
 
-                    // The opening balance is saldo_inicial plus signed EFETIVADO movements dated
-                    // before the start, so it matches the closing balance of the preceding period.
-                    // The list above shows every status, but these totals count only EFETIVADO
-                    // rows. The LEFT JOIN with GROUP BY still yields one row for an account with
+                    // The opening balance is saldo_inicial plus signed movements dated before the
+                    // start, so it matches the closing balance of the preceding period. A reversed
+                    // (ESTORNADO) entry still counts, as its compensating entry cancels it. The
+                    // LEFT JOIN with GROUP BY still yields one row for an account with
                     // no movements, and IFNULL turns the empty sums into 0.
                     using (var res = new MySqlCommand(@"SELECT
-                c.saldo_inicial + IFNULL(SUM(CASE WHEN m.status='EFETIVADO' AND m.data_movimento < @inicio AND m.tipo='ENTRADA' THEN m.valor WHEN m.status='EFETIVADO' AND m.data_movimento < @inicio AND m.tipo='SAIDA' THEN -m.valor ELSE 0 END),0) saldo_anterior,
-                IFNULL(SUM(CASE WHEN m.status='EFETIVADO' AND m.data_movimento>=@inicio AND m.data_movimento<DATE_ADD(@fim,INTERVAL 1 DAY) AND m.tipo='ENTRADA' THEN m.valor ELSE 0 END),0) entradas,
-                IFNULL(SUM(CASE WHEN m.status='EFETIVADO' AND m.data_movimento>=@inicio AND m.data_movimento<DATE_ADD(@fim,INTERVAL 1 DAY) AND m.tipo='SAIDA' THEN m.valor ELSE 0 END),0) saidas
+                c.saldo_inicial + IFNULL(SUM(CASE WHEN m.status IN ('EFETIVADO','ESTORNADO') AND m.data_movimento < @inicio AND m.tipo='ENTRADA' THEN m.valor WHEN m.status IN ('EFETIVADO','ESTORNADO') AND m.data_movimento < @inicio AND m.tipo='SAIDA' THEN -m.valor ELSE 0 END),0) saldo_anterior,
+                IFNULL(SUM(CASE WHEN m.status IN ('EFETIVADO','ESTORNADO') AND m.data_movimento>=@inicio AND m.data_movimento<DATE_ADD(@fim,INTERVAL 1 DAY) AND m.tipo='ENTRADA' THEN m.valor ELSE 0 END),0) entradas,
+                IFNULL(SUM(CASE WHEN m.status IN ('EFETIVADO','ESTORNADO') AND m.data_movimento>=@inicio AND m.data_movimento<DATE_ADD(@fim,INTERVAL 1 DAY) AND m.tipo='SAIDA' THEN m.valor ELSE 0 END),0) saidas
                 FROM contas_financeiras c LEFT JOIN movimentacoes_financeiras m ON m.conta_financeira_id=c.id WHERE c.id=@id GROUP BY c.id,c.saldo_inicial", con.con))
                     {
                         res.Parameters.AddWithValue("@id", conta.Id);
@@ -235,7 +235,7 @@ namespace Pdv_2._0
                 }
                 // This is the full current balance with no date filter, taken inside the same
                 // transaction and after the lock.
-                using (var saldo = new MySqlCommand("SELECT c.saldo_inicial + IFNULL(SUM(CASE WHEN m.status='EFETIVADO' AND m.tipo='ENTRADA' THEN m.valor WHEN m.status='EFETIVADO' AND m.tipo='SAIDA' THEN -m.valor ELSE 0 END),0) FROM contas_financeiras c LEFT JOIN movimentacoes_financeiras m ON m.conta_financeira_id=c.id WHERE c.id=@id GROUP BY c.id,c.saldo_inicial", con.con, transacao))
+                using (var saldo = new MySqlCommand("SELECT c.saldo_inicial + IFNULL(SUM(CASE WHEN m.status IN ('EFETIVADO','ESTORNADO') AND m.tipo='ENTRADA' THEN m.valor WHEN m.status IN ('EFETIVADO','ESTORNADO') AND m.tipo='SAIDA' THEN -m.valor ELSE 0 END),0) FROM contas_financeiras c LEFT JOIN movimentacoes_financeiras m ON m.conta_financeira_id=c.id WHERE c.id=@id GROUP BY c.id,c.saldo_inicial", con.con, transacao))
                 {
                     saldo.Parameters.AddWithValue("@id", origem.Id);
                     // When no row comes back, ExecuteScalar returns null, and that is treated as a

@@ -95,12 +95,12 @@ public static class ContaFinanceiraService
     {
         GarantirEstrutura(conexao);
         var lista = new List<ContaItem>();
-        // Balance is the opening balance plus effective ENTRADA minus effective SAIDA; other
-        // statuses or types add zero. E.g. 100 opening, 50 in, 30 out gives 120. LEFT JOIN keeps
-        // accounts without movements at their opening balance.
+        // Balance is the opening balance plus ENTRADA minus SAIDA. A reversed (ESTORNADO) entry
+        // still counts, because its compensating entry cancels it. E.g. 100 opening, 50 in, 30
+        // out gives 120. LEFT JOIN keeps accounts without movements at their opening balance.
         using var comando = new MySqlCommand(
             @"SELECT c.id,c.nome,c.tipo,IFNULL(c.banco,'') banco,IFNULL(c.chave_pix,'') chave_pix,
-            c.saldo_inicial + IFNULL(SUM(CASE WHEN m.status='EFETIVADO' AND m.tipo='ENTRADA' THEN m.valor WHEN m.status='EFETIVADO' AND m.tipo='SAIDA' THEN -m.valor ELSE 0 END),0) saldo
+            c.saldo_inicial + IFNULL(SUM(CASE WHEN m.status IN ('EFETIVADO','ESTORNADO') AND m.tipo='ENTRADA' THEN m.valor WHEN m.status IN ('EFETIVADO','ESTORNADO') AND m.tipo='SAIDA' THEN -m.valor ELSE 0 END),0) saldo
             FROM contas_financeiras c LEFT JOIN movimentacoes_financeiras m ON m.conta_financeira_id=c.id
             WHERE c.ativa=1 GROUP BY c.id,c.nome,c.tipo,c.banco,c.chave_pix,c.saldo_inicial ORDER BY c.nome", conexao);
         using var leitor = comando.ExecuteReader();
