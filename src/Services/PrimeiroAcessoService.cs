@@ -440,7 +440,7 @@ public static class PrimeiroAcessoService
         // Accepts either a CPF or a CNPJ, unlike PreencherDadosEmpresaOnline, which needs 14
         // digits.
         if (!DocumentoService.ValidarCpfOuCnpj(cnpj) ||
-            DocumentoService.Identificar(cnpj) == Business.Enums.TipoDocumentoFiscal.INDEFINIDO)
+            DocumentoService.Identificar(cnpj) == TipoDocumento.Invalido)
             throw new InvalidOperationException("O CPF ou CNPJ informado e invalido.");
 
         if (string.IsNullOrWhiteSpace(nomeLoja))
