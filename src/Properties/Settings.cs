@@ -2,7 +2,7 @@ using System.Configuration;
 
 namespace Pdv_2._0.Properties
 {
-    /// <summary>Per-user settings of this computer (printer, receipt width, payment key, NFC-e mode, PDV theme).</summary>
+    /// <summary>Per-user settings of this computer (printer, receipt width, payment key, NFC-e mode, PDV theme, licence panel address).</summary>
     internal sealed class Settings : ApplicationSettingsBase
     {
         public static Settings Default { get; } = (Settings)Synchronized(new Settings());
@@ -47,6 +47,14 @@ namespace Pdv_2._0.Properties
         {
             get => (string)this[nameof(ModoEmissaoNfce)];
             set => this[nameof(ModoEmissaoNfce)] = value;
+        }
+
+        /// <summary>Address of the licence panel (LicencaManager). It points at the licence-server stand-in on this machine (stubs/LicencaServidor).</summary>
+        [UserScopedSetting, DefaultSettingValue("http://127.0.0.1:47811/consulta/api/manager/")]
+        public string ServidorLicenca
+        {
+            get => (string)this[nameof(ServidorLicenca)];
+            set => this[nameof(ServidorLicenca)] = value;
         }
 
         [UserScopedSetting, DefaultSettingValue("")]
