@@ -47,7 +47,7 @@ public partial class FrmAuditoria : Window
 
             if (!dataInicial.HasValue || !dataFinal.HasValue)
             {
-                MensagemBox.Show("Informe uma data inicial e final válida.", "Auditoria", icone: MessageBoxImage.Warning);
+                MensagemBox.Show("Informe uma data inicial e final válida.", "Auditoria", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -55,7 +55,7 @@ public partial class FrmAuditoria : Window
             // focus goes back to the start field.
             if (dataInicial.Value > dataFinal.Value)
             {
-                MensagemBox.Show("A data inicial não pode ser maior que a data final.", "Auditoria", icone: MessageBoxImage.Warning);
+                MensagemBox.Show("A data inicial não pode ser maior que a data final.", "Auditoria", MessageBoxButton.OK, MessageBoxImage.Warning);
                 dpInicial.Focus();
                 return;
             }
@@ -239,7 +239,7 @@ ORDER BY rastreamento.data_hora DESC", con.con);
         }
         catch (Exception ex)
         {
-            MensagemBox.Show("Erro ao rastrear o fluxo financeiro: " + ex.Message, "Auditoria", icone: MessageBoxImage.Warning);
+            MensagemBox.Show("Erro ao rastrear o fluxo financeiro: " + ex.Message, "Auditoria", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
         finally { con.FecharConexao(); }
     }
@@ -285,7 +285,7 @@ ORDER BY em.data_movimento DESC", con.con);
         }
         catch (Exception ex)
         {
-            MensagemBox.Show("Erro ao carregar o histórico de produtos: " + ex.Message, "Auditoria", icone: MessageBoxImage.Warning);
+            MensagemBox.Show("Erro ao carregar o histórico de produtos: " + ex.Message, "Auditoria", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
         finally { con.FecharConexao(); }
     }

@@ -1272,8 +1272,8 @@ namespace Pdv_2._0
                     string db = builderRestore.Database;
 
                     string exeRestore = DescobrirCaminhoMotor(false);
-                    string user = "root";
-                    string pass = "CHANGE_ME_ROOT_PASSWORD";
+                    string user = Conexao.UsuarioRoot;
+                    string pass = Conexao.SenhaRoot;
 
                     var startInfoRestore = new System.Diagnostics.ProcessStartInfo
                     {
@@ -1348,9 +1348,9 @@ namespace Pdv_2._0
         private void GarantirUsuarioAplicacaoAposRestauracao(string server, uint port)
         {
             string exeRestore = DescobrirCaminhoMotor(false);
-            const string sqlPerfilAplicacao = """
-CREATE USER IF NOT EXISTS 'pdv_app'@'%' IDENTIFIED BY 'CHANGE_ME_APP_PASSWORD';
-CREATE USER IF NOT EXISTS 'pdv_app'@'localhost' IDENTIFIED BY 'CHANGE_ME_APP_PASSWORD';
+            const string sqlPerfilAplicacao = $"""
+CREATE USER IF NOT EXISTS 'pdv_app'@'%' IDENTIFIED BY '{Conexao.SenhaAplicacao}';
+CREATE USER IF NOT EXISTS 'pdv_app'@'localhost' IDENTIFIED BY '{Conexao.SenhaAplicacao}';
 GRANT SELECT, INSERT, UPDATE, DELETE, CREATE, ALTER, INDEX, REFERENCES, EXECUTE, TRIGGER, LOCK TABLES, SHOW VIEW ON pdv.* TO 'pdv_app'@'%';
 GRANT SELECT, INSERT, UPDATE, DELETE, CREATE, ALTER, INDEX, REFERENCES, EXECUTE, TRIGGER, LOCK TABLES, SHOW VIEW ON pdv.* TO 'pdv_app'@'localhost';
 FLUSH PRIVILEGES;
@@ -1369,12 +1369,12 @@ FLUSH PRIVILEGES;
             startInfoPerfil.ArgumentList.Add("-P");
             startInfoPerfil.ArgumentList.Add(port.ToString());
             startInfoPerfil.ArgumentList.Add("-u");
-            startInfoPerfil.ArgumentList.Add("root");
+            startInfoPerfil.ArgumentList.Add(Conexao.UsuarioRoot);
             startInfoPerfil.ArgumentList.Add("-e");
             // Line breaks are turned into spaces, so the statements reach -e as a single argument.
             // The semicolons still separate them.
             startInfoPerfil.ArgumentList.Add(sqlPerfilAplicacao.Replace("\r", " ").Replace("\n", " "));
-            startInfoPerfil.EnvironmentVariables["MYSQL_PWD"] = "CHANGE_ME_ROOT_PASSWORD";
+            startInfoPerfil.EnvironmentVariables["MYSQL_PWD"] = Conexao.SenhaRoot;
 
             // Standard input is not redirected here. The client gets its statements from -e only.
             using var processPerfil = System.Diagnostics.Process.Start(startInfoPerfil)!;

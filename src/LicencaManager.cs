@@ -23,7 +23,7 @@ namespace Pdv_2._0
     /// </summary>
     public static class LicencaManager
     {
-        public const string VersaoAtual = "2.0.0";
+        public const string VersaoAtual = "2.3.25";
 
         /// <summary>
         /// The licence server's public key (SubjectPublicKeyInfo, base64) that verifies its signed

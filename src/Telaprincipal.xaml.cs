@@ -1587,24 +1587,16 @@ namespace Pdv_2._0
             AbrirUltimaVendaSelecionada();
         }
 
-        /// <summary>
-        /// This sets RowFilter directly without updating filtroContasPainel, so
-        /// AplicarFiltroContasPainel's state and button colours do not follow.
-        /// </summary>
         private void BtnFiltrarContasAtrasadas_Click(object sender, RoutedEventArgs e)
         {
-            if (gridContasPagar?.ItemsSource is DataView dv)
-            {
-                dv.RowFilter = "situacao_prazo = 'ATRASADA'";
-            }
+            filtroContasPainel = "ATRASADA";
+            AplicarFiltroContasPainel();
         }
 
         private void BtnLimparFiltroContas_Click(object sender, RoutedEventArgs e)
         {
-            if (gridContasPagar?.ItemsSource is DataView dv)
-            {
-                dv.RowFilter = string.Empty;
-            }
+            filtroContasPainel = "TODAS";
+            AplicarFiltroContasPainel();
         }
 
         private void BtnFiltrarContasHoje_Click(object sender, RoutedEventArgs e)
@@ -1730,10 +1722,11 @@ namespace Pdv_2._0
 
         private bool AbrirUltimaVendaSelecionada()
         {
-            if (!(gridUltimasVendas.SelectedItem is DataRowView))
+            if (!(gridUltimasVendas.SelectedItem is DataRowView linhaVenda))
                 return false;
 
-            FrmUltimasVendas janelaVendas = new FrmUltimasVendas();
+            // The dashboard lists today's sales, so the selected one opens on today's date.
+            FrmUltimasVendas janelaVendas = new FrmUltimasVendas(Convert.ToInt32(linhaVenda["id"]), DateTime.Today);
             janelaVendas.Owner = this;
             janelaVendas.WindowStartupLocation = WindowStartupLocation.CenterOwner;
             janelaVendas.ShowDialog();
@@ -2117,7 +2110,7 @@ namespace Pdv_2._0
             if (!BackupService.DeveExecutarBackupAutomaticoNesteComputador())
                 return true;
 
-            string pastaDestino = "C:\\Backup_PDV";
+            string pastaDestino = BackupService.PastaPadrao;
 
             BackupResultado resultado = BackupService.GerarBackup(pastaDestino, "automatico");
 

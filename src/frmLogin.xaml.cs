@@ -356,8 +356,12 @@ namespace Pdv_2._0 {
                               txtUsuario.Focus();
                            } else {
                               LogService.Registrar(Sessao.NomeUsuario, "LOGIN", "O usuario " + Sessao.NomeUsuario + " acessou o sistema PDV na maquina: " + Sessao.NomeMaquina);
-                              AbrirTelaInicialPorNivel();
-                              Close();
+                              if (AbrirTelaInicialPorNivel()) {
+                                 Close();
+                              } else {
+                                 txtSenha.Password = "";
+                                 txtUsuario.Focus();
+                              }
                            }
                         }
                      }
@@ -806,24 +810,25 @@ namespace Pdv_2._0 {
       /// <summary>
       /// Users with PDV access but no main-panel access open the checkout in restricted mode. With
       /// neither permission, the session just registered is logged out and cleared, and the login
-      /// form still closes.
+      /// form stays open (false).
       /// </summary>
-      private void AbrirTelaInicialPorNivel() {
+      private bool AbrirTelaInicialPorNivel() {
          if (!Sessao.TemPermissao("acessar_painel_principal") && Sessao.TemPermissao("acessar_pdv")) {
             var caixaPdv = new FrmPdv { ModoCaixaRestrito = true };
             App.PrepararJanelaAntesDeMostrar(caixaPdv);
             caixaPdv.Show();
-            return;
+            return true;
          }
          if (!Sessao.TemPermissao("acessar_painel_principal")) {
             MensagemBox.Show("Este usuário não possui permissão para acessar o painel principal nem o PDV.", "Acesso bloqueado", MessageBoxButton.OK, MessageBoxImage.Exclamation);
             AtualizarStatusLogin(Sessao.IdUsuario, 0, true);
             Sessao.LimparSessao();
-            return;
+            return false;
          }
          TelaPrincipal janelaPrincipal = new TelaPrincipal();
          App.PrepararJanelaAntesDeMostrar(janelaPrincipal);
          janelaPrincipal.Show();
+         return true;
       }
       /// <summary>
       /// The column name is compared without regard to case, so a table with "ATIVO" still counts.

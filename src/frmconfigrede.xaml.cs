@@ -43,13 +43,13 @@ namespace Pdv_2._0
                 this.Cursor = Cursors.Wait;
 
                 // 1. Criar o usuário restrito do app (GRANT em vez de "ALL PRIVILEGES")
-                using (MySqlConnection serverCon = new MySqlConnection("server=localhost;port=3306;user id=root;password=root;database=pdv;Character Set=utf8mb4;"))
+                using (MySqlConnection serverCon = new MySqlConnection($"server=localhost;port=3306;user id={Conexao.UsuarioRoot};password={Conexao.SenhaRoot};Character Set=utf8mb4;"))
                 {
                     serverCon.Open();
                     string[] scriptUsuario = new string[]
                     {
-                        "CREATE USER IF NOT EXISTS 'pdv_app'@'%' IDENTIFIED BY 'CHANGE_ME_APP_PASSWORD'",
-                        "CREATE USER IF NOT EXISTS 'pdv_app'@'localhost' IDENTIFIED BY 'CHANGE_ME_APP_PASSWORD'",
+                        $"CREATE USER IF NOT EXISTS 'pdv_app'@'%' IDENTIFIED BY '{Conexao.SenhaAplicacao}'",
+                        $"CREATE USER IF NOT EXISTS 'pdv_app'@'localhost' IDENTIFIED BY '{Conexao.SenhaAplicacao}'",
                         "GRANT SELECT, INSERT, UPDATE, DELETE, CREATE, ALTER, INDEX, REFERENCES, EXECUTE, TRIGGER, LOCK TABLES, SHOW VIEW ON pdv.* TO 'pdv_app'@'%'",
                         "GRANT SELECT, INSERT, UPDATE, DELETE, CREATE, ALTER, INDEX, REFERENCES, EXECUTE, TRIGGER, LOCK TABLES, SHOW VIEW ON pdv.* TO 'pdv_app'@'localhost'",
                         "FLUSH PRIVILEGES"
@@ -167,8 +167,8 @@ namespace Pdv_2._0
         /// <summary>Usuário restrito pdv_app, com fallback root/root.</summary>
         private static string CriarStringTeste(string ip, bool usarRoot)
         {
-            string user = usarRoot ? "root" : "pdv_app";
-            string password = usarRoot ? "root" : "CHANGE_ME_APP_PASSWORD";
+            string user = usarRoot ? Conexao.UsuarioRoot : "pdv_app";
+            string password = usarRoot ? Conexao.SenhaRoot : Conexao.SenhaAplicacao;
             return $"server={ip};port=3306;user id={user};password={password};database=pdv;Character Set=utf8mb4;Persist Security Info=False;Connection Timeout=5;Default Command Timeout=30;";
         }
 

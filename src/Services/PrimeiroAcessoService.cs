@@ -722,7 +722,7 @@ public static class PrimeiroAcessoService
     {
         string servidor = ObterServidorConfigurado();
         string banco = incluirBanco ? $"database={NomeBanco};" : string.Empty;
-        return $"server={servidor};port=3306;user id=root;password=root;{banco}" +
+        return $"server={servidor};port=3306;user id={Conexao.UsuarioRoot};password={Conexao.SenhaRoot};{banco}" +
                $"Character Set=utf8mb4;Persist Security Info=False;Connection Timeout=5;Default Command Timeout=30;";
     }
 

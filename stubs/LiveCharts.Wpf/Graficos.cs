@@ -67,6 +67,17 @@ public class CartesianChart : Canvas
         ClipToBounds = true;
         SizeChanged += (_, _) => Desenhar();
         Loaded += (_, _) => Desenhar();
+        // The axes sit outside the visual tree; they share the chart's DataContext so that their
+        // bindings (LabelFormatter) resolve as they would inside it.
+        DataContextChanged += (_, _) => PassarDataContextAosEixos();
+        AxisX.CollectionChanged += (_, _) => PassarDataContextAosEixos();
+        AxisY.CollectionChanged += (_, _) => PassarDataContextAosEixos();
+    }
+
+    private void PassarDataContextAosEixos()
+    {
+        foreach (var eixo in AxisX.Concat(AxisY))
+            eixo.DataContext = DataContext;
     }
 
     public SeriesCollection? Series
@@ -75,8 +86,8 @@ public class CartesianChart : Canvas
         set { series = value; Desenhar(); }
     }
 
-    public AxesCollection AxisX { get; set; } = new AxesCollection();
-    public AxesCollection AxisY { get; set; } = new AxesCollection();
+    public AxesCollection AxisX { get; } = new AxesCollection();
+    public AxesCollection AxisY { get; } = new AxesCollection();
 
     /// <summary>Redraws the chart (both arguments are accepted for the callers' form).</summary>
     public void Update(bool restartView = false, bool force = false) => Desenhar();
