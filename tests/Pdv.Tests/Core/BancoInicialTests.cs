@@ -1,0 +1,50 @@
+using MySqlConnector;
+using Pdv_2._0;
+using Pdv_2._0.Services;
+using Xunit;
+
+namespace Pdv.Tests.Core;
+
+/// <summary>The bootstrap on an empty server (done by BancoFixture) and its repeat.</summary>
+[Collection("banco")]
+public class BancoInicialTests
+{
+    private static readonly string[] TabelasBase =
+    {
+        "usuarios", "config_fiscal", "configuracoes", "caixa", "vendas", "itens_venda", "produtos", "cliente",
+        "fornecedores", "funcionarios", "cargos", "categorias", "cest", "tab_cest", "cfop", "ncms", "contas_pagar",
+        "contas_receber", "movimentacoes", "logs_sistema", "notas_entrada", "sugestoes_fiscais"
+    };
+
+    private static string Estrutura()
+    {
+        using var conexao = new MySqlConnection(BancoFixture.Root + "database=pdv;");
+        conexao.Open();
+        using var cmd = new MySqlCommand(@"
+SELECT GROUP_CONCAT(CONCAT(TABLE_NAME, '.', COLUMN_NAME, ':', COLUMN_TYPE, ':', IS_NULLABLE, ':', IFNULL(COLUMN_DEFAULT, '-'))
+                    ORDER BY TABLE_NAME, COLUMN_NAME SEPARATOR '|')
+FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = 'pdv'", conexao);
+        using var grupo = new MySqlCommand("SET SESSION group_concat_max_len = 16777216", conexao);
+        grupo.ExecuteNonQuery();
+        string colunas = Convert.ToString(cmd.ExecuteScalar()) ?? string.Empty;
+        using var chaves = new MySqlCommand("SELECT GROUP_CONCAT(chave ORDER BY chave) FROM sistema_migracoes", conexao);
+        using var semente = new MySqlCommand("SELECT CONCAT((SELECT COUNT(*) FROM configuracoes), '/', (SELECT COUNT(*) FROM cargos))", conexao);
+        return colunas + "#" + chaves.ExecuteScalar() + "#" + semente.ExecuteScalar();
+    }
+
+    [Fact]
+    public void Bootstrap_CriaAsTabelasDoPrograma_EUmaSegundaExecucaoNaoMudaNada()
+    {
+        foreach (string tabela in TabelasBase.Concat(new[] { "sistema_migracoes", "usuarios_permissoes", "entregas", "estoque_movimentos", "nfce_numeracao" }))
+            Assert.Equal(1L, Convert.ToInt64(BancoFixture.Executar(
+                "SELECT COUNT(*) FROM information_schema.TABLES WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = @t", ("@t", tabela))));
+        // Columns the migrations add to the base tables are there too.
+        Assert.Equal(1L, Convert.ToInt64(BancoFixture.Executar(
+            "SELECT COUNT(*) FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = 'vendas' AND COLUMN_NAME = 'tipo_pix'")));
+        Assert.Equal(1L, Convert.ToInt64(BancoFixture.Executar("SELECT COUNT(*) FROM configuracoes WHERE id = 1")));
+
+        string antes = Estrutura();
+        PrimeiroAcessoService.GarantirBancoInicial();
+        Assert.Equal(antes, Estrutura());
+    }
+}
