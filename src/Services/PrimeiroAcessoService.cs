@@ -440,7 +440,7 @@ public static class PrimeiroAcessoService
         // Accepts either a CPF or a CNPJ, unlike PreencherDadosEmpresaOnline, which needs 14
         // digits.
         if (!DocumentoService.ValidarCpfOuCnpj(cnpj) ||
-            DocumentoService.Identificar(cnpj) == Business.Enums.TipoDocumentoFiscal.INDEFINIDO)
+            DocumentoService.Identificar(cnpj) == TipoDocumento.Invalido)
             throw new InvalidOperationException("O CPF ou CNPJ informado e invalido.");
 
         if (string.IsNullOrWhiteSpace(nomeLoja))
@@ -722,7 +722,7 @@ public static class PrimeiroAcessoService
     {
         string servidor = ObterServidorConfigurado();
         string banco = incluirBanco ? $"database={NomeBanco};" : string.Empty;
-        return $"server={servidor};port=3306;user id=root;password=root;{banco}" +
+        return $"server={servidor};port=3306;user id={Conexao.UsuarioRoot};password={Conexao.SenhaRoot};{banco}" +
                $"Character Set=utf8mb4;Persist Security Info=False;Connection Timeout=5;Default Command Timeout=30;";
     }
 
