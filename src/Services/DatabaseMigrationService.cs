@@ -2063,7 +2063,7 @@ WHERE UPPER(TRIM(tipo)) = 'PAGAMENTO'
 UPDATE funcionario_financeiro
 SET competencia = DATE_FORMAT(data_movimento, '%m/%Y')
 WHERE UPPER(TRIM(tipo)) <> 'ESTORNO'
-  AND TRIM(IFNULL(competencia, '')) NOT REGEXP '^(0[1-9]|1[0-2])/[0-9]{4}$|^SEMANA (0[1-9]|[1-4][0-9]|5[0-3])/[0-9]{4}$'",
+  AND TRIM(IFNULL(competencia, '')) NOT REGEXP '^(0[1-9]|1[0-2])/[0-9]{4}$|^SEMANA (0[1-9]|[1-4][0-9]|5[0-3])/[0-9]{4}$|^AVULSO [0-9]{2}/[0-9]{2}/[0-9]{4}$'",
             conexao);
         completarCompetencia.ExecuteNonQuery();
     }
