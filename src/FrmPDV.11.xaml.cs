@@ -187,6 +187,7 @@ LIMIT 1", con.con))
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 Owner = this
             };
+            var dialogo = new DialogoEntrega { pdv = this, popup = popup };
 
             var Card = new Border
             {
@@ -250,7 +251,7 @@ LIMIT 1", con.con))
                 Height = 38,
                 Padding = new Thickness(8, 8, 8, 6),
                 Margin = new Thickness(0, 0, 0, 12)
-            }; AplicarTemaControle(txtEnd);
+            }; dialogo.EstilizarCampo(txtEnd);
             blocoEntrega.Children.Add(txtEnd);
 
             blocoEntrega.Children.Add(RotuloEntrega("Contato / Telefone:"));
@@ -260,7 +261,7 @@ LIMIT 1", con.con))
                 Height = 38,
                 Padding = new Thickness(8, 8, 8, 6),
                 Margin = new Thickness(0, 0, 0, 12)
-            }; AplicarTemaControle(txtWhats);
+            }; dialogo.EstilizarCampo(txtWhats);
             blocoEntrega.Children.Add(txtWhats);
 
             blocoEntrega.Children.Add(RotuloEntrega("Cobrança:"));
@@ -269,7 +270,7 @@ LIMIT 1", con.con))
                 Height = 38,
                 Padding = new Thickness(7, 5, 7, 5),
                 Margin = new Thickness(0, 0, 0, 12)
-            }; AplicarTemaControle(cbCobranca);
+            }; dialogo.EstilizarCampo(cbCobranca);
             // Index 0 means the sale is charged at the counter and the payment text is filled in
             // from the register. Index 1 reveals the expected payment form and the change amount.
             cbCobranca.Items.Add("PAGO NO CAIXA — PREENCHER AUTOMATICAMENTE");
@@ -281,15 +282,15 @@ LIMIT 1", con.con))
             lblFormaReceber.Visibility = Visibility.Collapsed;
             blocoEntrega.Children.Add(lblFormaReceber);
 
-            // The payment form and change fields start collapsed. ConfigurarCobrancaEntrega and
-            // ConfigurarFormaPagamentoEntrega toggle them as the selections change.
+            // The payment form and change fields start collapsed. The dialog's CbCobranca and CbPag
+            // selection handlers toggle them as the selections change.
             var cbPag = new ComboBox
             {
                 Height = 38,
                 Padding = new Thickness(7, 5, 7, 5),
                 Margin = new Thickness(0, 0, 0, 12),
                 Visibility = Visibility.Collapsed
-            }; AplicarTemaControle(cbPag);
+            }; dialogo.EstilizarCampo(cbPag);
             cbPag.Items.Add("DINHEIRO");
             cbPag.Items.Add("MÁQUINA DE CARTÃO");
             cbPag.Items.Add("PIX");
@@ -309,13 +310,15 @@ LIMIT 1", con.con))
                 Text = "0,00",
                 TextAlignment = TextAlignment.Right,
                 Visibility = Visibility.Collapsed
-            }; AplicarTemaControle(txtTrocoPara);
+            }; dialogo.EstilizarCampo(txtTrocoPara);
             txtTrocoPara.TextChanged += Moeda_TextChanged;
             txtTrocoPara.GotFocus += CamposMoeda_GotFocus;
             blocoEntrega.Children.Add(txtTrocoPara);
 
-            cbCobranca.SelectionChanged += ConfigurarCobrancaEntrega;
-            cbPag.SelectionChanged += ConfigurarFormaPagamentoEntrega;
+            dialogo.cbCobranca = cbCobranca; dialogo.lblFormaReceber = lblFormaReceber; dialogo.cbPag = cbPag;
+            dialogo.lblTrocoPara = lblTrocoPara; dialogo.txtTrocoPara = txtTrocoPara; dialogo.txtEnd = txtEnd; dialogo.txtWhats = txtWhats;
+            cbCobranca.SelectionChanged += dialogo.CbCobranca_SelectionChanged;
+            cbPag.SelectionChanged += dialogo.CbPag_SelectionChanged;
 
             blocoEntrega.Children.Add(RotuloEntrega("Taxa de Entrega (R$):"));
             var txtTaxa = new TextBox
@@ -326,7 +329,8 @@ LIMIT 1", con.con))
                 Padding = new Thickness(8, 8, 8, 6),
                 TextAlignment = TextAlignment.Right,
                 Text = "0,00"
-            }; AplicarTemaControle(txtTaxa);
+            }; dialogo.EstilizarCampo(txtTaxa);
+            dialogo.txtTaxa = txtTaxa;
             // FontSize and Foreground are set again after AplicarTemaControle so the fee keeps its
             // own larger red style over whatever the theme applies.
             txtTaxa.FontSize = 18;
@@ -403,92 +407,7 @@ LIMIT 1", con.con))
                 popup.Loaded += (s, args) => { txtEnd.Focus(); txtEnd.SelectAll(); };
             }
 
-            btnIr.Click += async (s, args) =>
-            {
-                bool clienteConsumidor = true;
-
-                // If the counter total is zero or less, the sale is treated as consumer-final and
-                // the customer is not asked about linking, even when a client is identified.
-                if ((idClienteSelecionado > 0 || lblNomeCliente.Text != "CONSUMIDOR FINAL") && CalcularTotalBalcao() <= 0)
-                {
-                    clienteConsumidor = true;
-                }
-                else if (idClienteSelecionado > 0)
-                {
-                    var confirmar = MensagemBox.Show(
-                        $"Cliente identificado: {lblNomeCliente.Text}\n\nDeseja associar esta entrega ao cliente no sistema?",
-                        "Dados da entrega",
-                        MessageBoxButton.YesNo,
-                        MessageBoxImage.Question);
-
-                    if (confirmar == MessageBoxResult.Yes)
-                    {
-                        clienteConsumidor = false;
-                    }
-                    else
-                    {
-                        // Declining the link clears the selected client on the PDV itself, not
-                        // only for this delivery. The next sale therefore starts as
-                        // consumer-final.
-                        idClienteSelecionado = -1;
-                        lblNomeCliente.Text = "CONSUMIDOR FINAL";
-                        clienteConsumidor = true;
-                    }
-                }
-
-                string End = txtEnd.Text;
-                string Taxa = txtTaxa.Text;
-
-                decimal taxaEntrega = 0;
-                // Only the digits of the typed fee are kept and read as cents, so separators and
-                // the currency sign are ignored. For example, "R$ 1.234,56" becomes "123456",
-                // which parses to 1234.56.
-                string taxaDigits = new string((Taxa ?? "").Where(char.IsDigit).ToArray());
-                // At most the last 12 digits are kept, so the parsed value stays within ten digits
-                // of reais plus two of cents and decimal.Parse cannot fail on a very long paste.
-                taxaDigits = taxaDigits.Length > 12 ? taxaDigits.Substring(taxaDigits.Length - 12) : taxaDigits;
-
-                if (!string.IsNullOrWhiteSpace(taxaDigits))
-                {
-                    taxaEntrega = decimal.Parse(taxaDigits) / 100;
-                }
-
-                // The dialog is closed before the sale is saved, so GravarVenda and any prompts it
-                // raises appear over the PDV window rather than under this owned popup.
-                popup.Close();
-
-                // The delivery fee parsed above is passed into the sale itself. Printing, the
-                // WhatsApp offer and the PIX display below run only when the sale was saved.
-                bool sucesso = await GravarVenda(true, clienteConsumidor, true, taxaEntrega);
-
-                if (sucesso)
-                {
-                    if (CkImprimirCupom.IsChecked == true || ConfiguracaoSistema.ReceiptAutoPrintDefault)
-                    {
-                        ImprimirFundo();
-                    }
-                    // This runs after printing so the WhatsApp question appears once the receipt
-                    // has been queued. The pending delivery data is consumed by the call whether
-                    // or not the user accepts.
-                    OferecerEnvioEntregaWhatsAppAposFinalizar();
-
-                    // The PIX screen is shown to the customer only when the delivery is already
-                    // settled, the expected form is index 2 (PIX), something was received and the
-                    // customer display is enabled.
-                    if (chkPagEntregaJaQuitada.IsChecked == true && cbPag.SelectedIndex == 2
-                        && totalRecebidoFinal > 0
-                        && ConfiguracaoSistema.ClienteDisplayEnabled)
-                    {
-                        ClienteDisplayService.MostrarPix(
-                            ConfiguracaoSistema.ClienteExpressName,
-                            totalRecebidoFinal,
-                            clienteQrCodeImage,
-                            clienteDisplayWindow,
-                            null,
-                            ConfiguracaoSistema.PixManualModeEnabled);
-                    }
-                }
-            };
+            btnIr.Click += dialogo.BtnRegistrar_Click;
 
             botoes.Children.Add(btnCancelar);
             botoes.Children.Add(btnIr);

@@ -1,7 +1,5 @@
 using MercadoPago.Client.Payment;
-using MercadoPago.Client.PointIntegration;
 using MercadoPago.Resource.Payment;
-using MercadoPago.Resource.PointIntegration;
 using System;
 using System.Data;
 using System.IO.Ports;

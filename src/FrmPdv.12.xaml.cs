@@ -30,14 +30,6 @@ namespace Pdv_2._0
     public partial class FrmPdv : Window
     {
         /// <summary>
-        /// Wait of 2 seconds between attempts to reconnect to the scale.
-        /// </summary>
-        private static readonly TimeSpan intervaloReconexaoBalanca = TimeSpan.FromSeconds(2);
-        /// <summary>
-        /// The scale is treated as silent after 5 seconds without a response.
-        /// </summary>
-        private static readonly TimeSpan limiteSemRespostaBalanca = TimeSpan.FromSeconds(5);
-        /// <summary>
         /// Immutable snapshot of one delivery waiting to be sent by WhatsApp: customer, address,
         /// phone, fee, payment, total and the item rows.
         /// </summary>

@@ -6,9 +6,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using MySqlConnector;
 using QRCoder;
-using QuestPDF.Fluent;
-using QuestPDF.Helpers;
-using QuestPDF.Infrastructure;
 using Newtonsoft.Json;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 

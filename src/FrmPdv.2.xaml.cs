@@ -1,20 +1,3 @@
-using NFe.Classes;
-using NFe.Classes.Informacoes;
-using NFe.Classes.Informacoes.Destinatario;
-using NFe.Classes.Informacoes.Detalhe;
-using NFe.Classes.Informacoes.Detalhe.Tributacao;
-using NFe.Classes.Informacoes.Total;
-using NFe.Classes.Informacoes.Identificacao;
-using NFe.Classes.Informacoes.Identificacao.Tipos;
-using NFe.Classes.Informacoes.Pagamento;
-using NFe.Classes.Informacoes.Transporte;
-using NFe.Classes.Servicos.Retorno;
-using NFe.Servicos;
-using NFe.Servicos.Retorno;
-using NFe.Settings;
-using NFe.Utils;
-using NFe.Utils.InformacoesSuplementares;
-using NFe.Utils.Tag;
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;
@@ -27,14 +10,9 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
-using DFe.Classes.Erros;
-using DFe.Classes.Flags;
-using DFe.Utils;
 using MySqlConnector;
 using Newtonsoft.Json;
 using Pdv_2._0.Services;
-using Unimake.Business.DFe.Servicos;
-using Unimake.Business.DFe.Servicos.Interop;
 
 namespace Pdv_2._0
 {

@@ -12,14 +12,9 @@ using System.Linq;
 using System.Security.Cryptography;
 
 
-using DanfeSharp.Drawing;
-using DFe.Classes.Entidades;
-using DFe.Utils;
 using Newtonsoft.Json;
 using Microsoft.Win32; 
-using LiveCharts;
 using QRCoder;
-using Unimake.Business.DFe.Xml.NFe;
 using Pdv_2._0.Services;
 
 namespace Pdv_2._0
@@ -231,7 +226,7 @@ namespace Pdv_2._0
         // =====================================================================
         // VALIDA SE O CAIXA ESTÁ ABERTO PARA O OPERADOR
         // =====================================================================
-        private void VerificarCaixa()
+        private bool VerificarCaixa()
         {
             try
             {
@@ -269,6 +264,7 @@ namespace Pdv_2._0
                         if (abrirCaixa.ShowDialog() != true)
                         {
                             Close(); 
+                            return false;
                         }
                         else
                         {
@@ -285,6 +281,7 @@ namespace Pdv_2._0
             {
                 con.FecharConexao();
             }
+            return true;
         }
         
         private int ObterIdCaixaAberto()

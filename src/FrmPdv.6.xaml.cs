@@ -22,12 +22,12 @@ namespace Pdv_2._0
             int larguraUtil = Math.Max(1, larguraCupom - (margem * 2));
             using var formatoCentro = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Near };
             using var formatoDireita = new StringFormat { Alignment = StringAlignment.Far, LineAlignment = StringAlignment.Near };
-            using var fonteTitulo = new Font("Arial", 8.4f, FontStyle.Bold);
-            using var fonteSubtitulo = new Font("Arial", 7.8f, FontStyle.Bold);
-            using var fonteItem = new Font("Consolas", 7.9f, FontStyle.Bold);
-            using var fonteItemTotal = new Font("Consolas", 8.4f, FontStyle.Bold);
-            using var fonteTotal = new Font("Arial", 8.3f, FontStyle.Bold);
-            using var fonteSubtotal = new Font("Arial", 8.3f, FontStyle.Bold);
+            using var fonteTitulo = new Font("Arial", 8.4f, System.Drawing.FontStyle.Bold);
+            using var fonteSubtitulo = new Font("Arial", 7.8f, System.Drawing.FontStyle.Bold);
+            using var fonteItem = new Font("Consolas", 7.9f, System.Drawing.FontStyle.Bold);
+            using var fonteItemTotal = new Font("Consolas", 8.4f, System.Drawing.FontStyle.Bold);
+            using var fonteTotal = new Font("Arial", 8.3f, System.Drawing.FontStyle.Bold);
+            using var fonteSubtotal = new Font("Arial", 8.3f, System.Drawing.FontStyle.Bold);
             const int alturaLinha = 12;
             float y = 10;
             int larguraLinha = larguraUtil;

@@ -596,9 +596,9 @@ namespace Pdv_2._0
         private void AbrirSangria()
         {
             FrmMovimentacaoCaixa telaSangria = new FrmMovimentacaoCaixa(
-                idVenda: null,
-                comprovanteVenda: null,
-                tipoFixo: "Sangria")
+                idCaixaDestino: null,
+                descricaoCaixa: null,
+                tipoInicial: "Sangria")
             {
                 Owner = this,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner

@@ -483,7 +483,7 @@ namespace Pdv_2._0
             txtEstoque.Focusable = false;
             txtNcm.Focusable = false;
             txtCest.Focusable = false;
-            VerificarCaixa();
+            if (!VerificarCaixa()) return;
             ConfigurarCarrinho();
             CarregarDadosEmpresa();
             IniciarRelogio();

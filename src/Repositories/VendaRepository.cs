@@ -152,13 +152,13 @@ VALUES
                                     con.con,
                                     trans,
                                     idProduto: Convert.ToInt32(r["id"]),
-                                    quantidade: -quantidadeRetiradaAgora,
+                                    variacao: -quantidadeRetiradaAgora,
                                     permitirEstoqueNegativo: permitirVendaSemEstoque,
-                                    origem: "SAIDA_VENDA",
-                                    documentoTipo: "VENDA",
-                                    documentoId: idVendaGerada,
-                                    itemDocumentoId: idItemVenda,
-                                    motivo: $"Baixa da venda #{idVendaGerada}",
+                                    tipo: "SAIDA_VENDA",
+                                    origem: "VENDA",
+                                    idVenda: idVendaGerada,
+                                    idItemVenda: idItemVenda,
+                                    observacao: $"Baixa da venda #{idVendaGerada}",
                                     lotesVenda: r.Table.Columns.Contains("lotes_venda")
                                         ? r.Field<List<BaixaLoteVenda>>("lotes_venda")
                                         : null);

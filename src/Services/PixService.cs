@@ -28,10 +28,10 @@ namespace Pdv_2._0.Services
         }
 
         /// <summary>
-        /// Returns the Pix copy-and-paste code, not an image, despite the tuple name; the external
-        /// reference is what ConsultarStatus searches on later.
+        /// Returns the Pix copy-and-paste code, not an image; the external reference is what
+        /// ConsultarStatus searches on later.
         /// </summary>
-        public async Task<(string qrCodeBase64, string externalReference, long paymentId)> GerarPagamentoPix(decimal valor)
+        public async Task<(string Payload, string OrderId, long PagamentoId)> GerarPagamentoPix(decimal valor)
         {
             ConfigurarAcesso();
 
