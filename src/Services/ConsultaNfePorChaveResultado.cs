@@ -5,7 +5,6 @@ using DFe.Classes.Entidades;
 using DFe.Classes.Flags;
 using DFe.Utils;
 using Microsoft.Win32;
-using NFe.Classes.Resposta;
 
 namespace Pdv_2._0.Services;
 
