@@ -1836,14 +1836,13 @@ namespace Pdv_2._0.Services
             }
         }
         /// <summary>
-        /// Only the first config_fiscal row is read. The numbering code writes to id=1, so the two
-        /// refer to the same row only when that is the first one.
+        /// Reads the config_fiscal row id=1, the same row the numbering code and the form write.
         /// </summary>
         private DataTable ObterDadosEmpresa()
         {
             con.AbrirConexao();
             DatabaseMigrationService.GarantirEstruturaBase(con.con);
-            var da = new MySqlDataAdapter("SELECT * FROM config_fiscal LIMIT 1", con.con);
+            var da = new MySqlDataAdapter("SELECT * FROM config_fiscal WHERE id = 1", con.con);
             var dt = new DataTable();
             da.Fill(dt);
             con.FecharConexao();
