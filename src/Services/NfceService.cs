@@ -2423,7 +2423,7 @@ ORDER BY v.id", conexao))
         private static string TransmitirFilaContingencia(MySqlConnection conexao, DataTable notasPendentes, bool automatico)
         {
             DataTable empresas = new DataTable();
-            using (var da = new MySqlDataAdapter("SELECT * FROM config_fiscal LIMIT 1", conexao)) da.Fill(empresas);
+            using (var da = new MySqlDataAdapter("SELECT * FROM config_fiscal WHERE id = 1", conexao)) da.Fill(empresas);
             if (empresas.Rows.Count == 0)
                 throw new Exception("Configurações fiscais não encontradas.");
 
