@@ -21,6 +21,7 @@ namespace Pdv_2._0
             var login = new FrmLogin(false, true);
             PrepararJanelaAntesDeMostrar(login);
             login.Show();
+            _ = ThermalPrintHelper.VerificarImpressoraNaInicializacaoAsync();
 
             bool bancoOk = TentarGarantirEstruturaBanco(out _);
             if (bancoOk)
