@@ -196,9 +196,9 @@ namespace Pdv_2._0
                     if (resultado != null && resultado != DBNull.Value)
                     {
                         telefone = Regex.Replace(resultado.ToString() ?? string.Empty, @"[^\d]", "");
-                        // The prefix is skipped when the digits already start with 55. That also
-                        // covers a local number that happens to begin with those digits.
-                        if (!string.IsNullOrEmpty(telefone) && !telefone.StartsWith("55"))
+                        // The prefix is skipped when the digits already hold it (55 and 12 or more
+                        // digits); a local number from area code 55 still gets it.
+                        if (!string.IsNullOrEmpty(telefone) && !(telefone.StartsWith("55") && telefone.Length >= 12))
                             telefone = "55" + telefone;
                     }
                 }

@@ -441,7 +441,7 @@ namespace Pdv_2._0
                 int totalDigitos = telefone.Length;
                 // A 10- or 11-digit number is treated as a local number with an area code and gets
                 // the 55 country prefix. For example, "(11) 98765-4321" becomes "5511987654321".
-                if ((totalDigitos == 10 || totalDigitos == 11) && !telefone.StartsWith("55"))
+                if (totalDigitos == 10 || totalDigitos == 11)
                 {
                     telefone = "55" + telefone;
                 }

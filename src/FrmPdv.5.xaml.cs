@@ -57,12 +57,10 @@ namespace Pdv_2._0
             // A 10- or 11-digit result is taken as a number without country code and gets "55"
             // prepended. For example, "(11) 98765-4321" becomes 11 digits, "11987654321", and then
             // "5511987654321".
+            // A number from area code 55 (e.g. "(55) 99876-5432") gets the prefix like any other.
             if (tamanho == 10 || tamanho == 11)
             {
-                // A 10- or 11-digit number that already begins with "55" keeps its length. It then
-                // falls under 12 digits and is rejected by the next check.
-                if (!numero.StartsWith("55"))
-                    numero = "55" + numero;
+                numero = "55" + numero;
             }
 
             // Anything shorter than 12 digits after the prefix step is treated as unusable and

@@ -176,11 +176,11 @@ namespace Pdv_2._0
                         if (resZap != null && resZap != DBNull.Value)
                         {
                             // Only digits are kept. Numbers with 10 or more digits that don't
-                            // already start with 55 get the 55 prefix, so "(11) 98765-4321"
+                            // already hold the 55 prefix (12 or more digits) get it, so "(11) 98765-4321"
                             // becomes 5511987654321. Shorter numbers are used unprefixed.
                             string telBruto = Regex.Replace(resZap.ToString() ?? string.Empty, @"[^\d]", "");
                             telefoneClienteWhatsApp = telBruto;
-                            if (telBruto.Length >= 10 && !telBruto.StartsWith("55"))
+                            if (telBruto.Length >= 10 && !(telBruto.StartsWith("55") && telBruto.Length >= 12))
                             {
                                 telefoneClienteWhatsApp = "55" + telBruto;
                             }

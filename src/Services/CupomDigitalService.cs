@@ -153,7 +153,7 @@ ORDER BY i.id", con.con))
                 using var cmd = new MySqlCommand("SELECT c.telefone FROM vendas v INNER JOIN cliente c ON c.id = v.id_cliente WHERE v.id = @id LIMIT 1", con.con);
                 cmd.Parameters.AddWithValue("@id", idVenda);
                 string telefone = Regex.Replace(cmd.ExecuteScalar()?.ToString() ?? string.Empty, "[^\\d]", "");
-                if ((telefone.Length == 10 || telefone.Length == 11) && !telefone.StartsWith("55"))
+                if (telefone.Length == 10 || telefone.Length == 11)
                     telefone = "55" + telefone;
                 return telefone.Length >= 10 ? telefone : string.Empty;
             }
