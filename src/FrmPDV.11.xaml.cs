@@ -331,7 +331,7 @@ LIMIT 1", con.con))
                 Text = "0,00"
             }; dialogo.EstilizarCampo(txtTaxa);
             dialogo.txtTaxa = txtTaxa;
-            // FontSize and Foreground are set again after AplicarTemaControle so the fee keeps its
+            // FontSize and Foreground are set again after EstilizarCampo so the fee keeps its
             // own larger red style over whatever the theme applies.
             txtTaxa.FontSize = 18;
             txtTaxa.Foreground = Brush("#B84732");

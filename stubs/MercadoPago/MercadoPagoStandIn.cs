@@ -37,7 +37,6 @@ namespace MercadoPago.Resource.Payment
     {
         public long? Id { get; set; }
         public string Status { get; set; }
-        public decimal? TransactionAmount { get; set; }
         public string ExternalReference { get; set; }
         public PaymentPointOfInteraction PointOfInteraction { get; set; }
     }
@@ -93,7 +92,6 @@ namespace MercadoPago.Client.Payment
             {
                 Id = id,
                 Status = "pending",
-                TransactionAmount = request.TransactionAmount,
                 ExternalReference = request.ExternalReference,
                 PointOfInteraction = new PaymentPointOfInteraction
                 {
@@ -125,20 +123,8 @@ namespace MercadoPago.Client.Payment
         {
             ExigirToken();
             IEnumerable<Payment> encontrados = pagamentos.Values;
-            if (request?.Filters != null)
-            {
-                foreach (var filtro in request.Filters)
-                {
-                    string valor = Convert.ToString(filtro.Value, CultureInfo.InvariantCulture);
-                    encontrados = filtro.Key switch
-                    {
-                        "external_reference" => encontrados.Where(p => p.ExternalReference == valor),
-                        "status" => encontrados.Where(p => p.Status == valor),
-                        "id" => encontrados.Where(p => p.Id?.ToString(CultureInfo.InvariantCulture) == valor),
-                        _ => encontrados
-                    };
-                }
-            }
+            if (request?.Filters != null && request.Filters.TryGetValue("external_reference", out var referencia))
+                encontrados = encontrados.Where(p => p.ExternalReference == Convert.ToString(referencia, CultureInfo.InvariantCulture));
             var pagina = new ResultsResourcesPage<Payment>
             {
                 Results = encontrados.OrderByDescending(p => p.Id).Select(Copiar).ToList()
@@ -176,7 +162,6 @@ namespace MercadoPago.Client.Payment
                 {
                     Id = p.Id,
                     Status = p.Status,
-                    TransactionAmount = p.TransactionAmount,
                     ExternalReference = p.ExternalReference,
                     PointOfInteraction = new PaymentPointOfInteraction
                     {
