@@ -265,6 +265,10 @@ namespace Pdv_2._0
                             MensagemBox.Show("Esta venda nao possui comprovante eletronico disponivel para estorno automatico nesta forma.", "Estorno pendente", MessageBoxButton.OK, MessageBoxImage.Warning);
                             return;
                         }
+                        // A value below the opening one leaves the difference as customer credit,
+                        // which needs a customer.
+                        if (valorNovo < valorReferencia && idCliente <= 0 && !CadastrarClienteParaGuardarCredito(janela, ref idCliente, ref nomeCliente))
+                            return;
                     }
                 }
 

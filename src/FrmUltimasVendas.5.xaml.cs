@@ -237,11 +237,13 @@ namespace Pdv_2._0
 
                     // Store credit needs a customer. The sale is linked to that customer first,
                     // and only if it had no customer before.
-                    if (acerto.GuardarCreditoCliente)
+                    // An original-form reversal below the returned value keeps the difference
+                    // as stored credit, as the settlement dialog says.
+                    if (acerto.GuardarCreditoCliente || (acerto.UsarEstornoOriginal && acerto.EhCredito))
                     {
                         VincularVendaAoClienteCredito(idVenda, idCliente, trans);
                         ClienteCreditoValorService.RegistrarCredito(con.con, trans, idCliente, nomeCliente,
-                            valorReferencia, idVenda, produto, Sessao.NomeUsuario,
+                            acerto.GuardarCreditoCliente ? valorReferencia : acerto.ValorDiferencia, idVenda, produto, Sessao.NomeUsuario,
                             $"Credito guardado por troca/garantia do cupom #{idVenda}");
                     }
 
