@@ -229,7 +229,7 @@ namespace Pdv_2._0 {
         }
 
         private void GridContas_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) {
-            DataGridRow row = EncontrarAscendente<DataGridRow>(e.OriginalSource as DependencyObject);
+            DataGridRow row = EncontrarAncestral<DataGridRow>(e.OriginalSource as DependencyObject);
             if (row?.Item == null) {
                 return;
             }
@@ -459,7 +459,7 @@ namespace Pdv_2._0 {
         }
 
         private void GridItensCompra_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) {
-            DataGridRow row = EncontrarAscendente<DataGridRow>(e.OriginalSource as DependencyObject);
+            DataGridRow row = EncontrarAncestral<DataGridRow>(e.OriginalSource as DependencyObject);
             if (row == null) {
                 return;
             }

@@ -9,7 +9,6 @@ using System.Linq;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Windows;
-using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using MySqlConnector;
 using Pdv_2._0.Services;
@@ -26,23 +25,6 @@ namespace Pdv_2._0
         /// config_fiscal.
         /// </summary>
         private sealed record DadosEmpresaComprovante(string Nome, string Endereco, string Telefone, string Cnpj);
-
-        /// <summary>
-        /// Walks up from the clicked element to the first ancestor of type T. Text runs are not
-        /// visuals, so their logical parent is followed instead.
-        /// </summary>
-        private static T? EncontrarAscendente<T>(DependencyObject? origem) where T : DependencyObject
-        {
-            DependencyObject? atual = origem;
-            while (atual != null)
-            {
-                if (atual is T encontrado) return encontrado;
-                atual = atual is Visual || atual is System.Windows.Media.Media3D.Visual3D
-                    ? VisualTreeHelper.GetParent(atual)
-                    : LogicalTreeHelper.GetParent(atual);
-            }
-            return null;
-        }
 
         /// <summary>
         /// The company data is only a header: with no row or a failed query the fields stay empty.

@@ -107,4 +107,15 @@ public class RecebimentoFiadoTests
         Assert.Equal(10m, Dados.Decimal("SELECT valor FROM recebimentos_fiado_rateios WHERE id_movimentacao = @m AND id_conta_receber = @c", ("@m", mov1), ("@c", conta2)));
         Assert.Equal(40m, Dados.Decimal("SELECT valor FROM recebimentos_fiado_rateios WHERE id_movimentacao = @m AND id_conta_receber = @c", ("@m", mov2), ("@c", conta2)));
     }
+
+    [Fact]
+    public void Envio_do_fiado_por_WhatsApp_alterna_no_registro_de_configuracoes()
+    {
+        bool inicial = FiadoWhatsAppConfigService.EnvioAtivo();
+
+        Assert.Equal(!inicial, FiadoWhatsAppConfigService.AlternarEnvio());
+        Assert.Equal(!inicial, FiadoWhatsAppConfigService.EnvioAtivo());
+        Assert.Equal(inicial ? 0m : 1m, Dados.Decimal("SELECT enviar_fiado_whatsapp FROM configuracoes WHERE id = 1"));
+        Assert.Equal(inicial, FiadoWhatsAppConfigService.AlternarEnvio());
+    }
 }

@@ -80,4 +80,14 @@ public class RegrasFinanceirasTests
         Assert.False(DocumentoService.ValidarCpfOuCnpj("123456789012"));
         Assert.Equal(TipoDocumento.Cnpj, DocumentoService.Identificar("11.222.333/0001-81"));
     }
+
+    [Fact]
+    public void Aviso_de_vencimento_no_teste_a_7_dias_no_assinante_pela_antecedencia_limitada_a_30()
+    {
+        Assert.True(AvisoVencimentoService.DeveExibir(90, false, true, 5));
+        Assert.True(AvisoVencimentoService.DeveExibir(7, true, false, 0));
+        Assert.False(AvisoVencimentoService.DeveExibir(8, true, false, 30));
+        Assert.True(AvisoVencimentoService.DeveExibir(30, false, false, 45));
+        Assert.False(AvisoVencimentoService.DeveExibir(31, false, false, 45));
+    }
 }
