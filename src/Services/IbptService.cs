@@ -223,7 +223,7 @@ ON DUPLICATE KEY UPDATE
             var colunas = MapearCabecalho(header);
             var idxCodigo = ObterIndice(colunas, "CODIGO", "NCM");
             var idxEx = ObterIndice(colunas, "EX", "EXCECAO");
-            var idxTabela = ObterIndice(colunas, "TABELA");
+            var idxTabela = ObterIndice(colunas, "TABELA", "TIPO");
             var idxDescricao = ObterIndice(colunas, "DESCRICAO");
             var idxNacional = ObterIndice(colunas, "NACIONALFEDERAL", "ALIQUOTANACIONAL", "ALIQNACIONAL", "NACIONAL");
             var idxImportado = ObterIndice(colunas, "IMPORTADOSFEDERAL", "ALIQUOTAIMPORTADO", "ALIQIMPORTADO", "IMPORTADO", "IMPORTADOS");

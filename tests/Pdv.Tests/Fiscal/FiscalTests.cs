@@ -222,6 +222,37 @@ VALUES (@venda, 777001, 1, 2, 'AUTORIZADA', @chave, '135000000000001', 'VENDA');
     }
 }
 
+/// <summary>
+/// The NF-e 55 window (opened only with the module licensed; the test starts behind that opener):
+/// the customer picked for a sale becomes its recipient, unless the sale already has an NF-e.
+/// </summary>
+[Collection("banco")]
+public class DestinatarioNfeModelo55Tests
+{
+    [Fact]
+    public void ClienteVinculadoAVendaEODestinatarioDaNfe()
+    {
+        CenarioFiscal.Preparar();
+        var servico = new NfeModelo55Service();
+        var idVenda = CenarioFiscal.CriarVenda();
+        var idCliente = Convert.ToInt32(BancoFixture.Executar("INSERT INTO cliente (nome, cnpj) VALUES ('MERCADO DESTINO LTDA', '11444777000161'); SELECT LAST_INSERT_ID();"));
+
+        servico.VincularClienteVenda(idVenda, idCliente);
+
+        var venda = servico.CarregarVenda(idVenda);
+        Assert.Equal("MERCADO DESTINO LTDA", venda.Tables["Venda"]!.Rows[0]["cliente_nome"]);
+        Assert.Equal("11444777000161", venda.Tables["Venda"]!.Rows[0]["cliente_documento"]);
+        Assert.Single(venda.Tables["Itens"]!.Rows);
+        Assert.Equal("MERCADO DESTINO LTDA", servico.ListarVendasRecentes().Select($"id = {idVenda}")[0]["cliente"]);
+
+        BancoFixture.Executar(@"INSERT INTO nfe_saida (id_venda, numero, serie, ambiente, status, chave_acesso, protocolo, natureza_operacao)
+VALUES (@venda, 777002, 1, 2, 'AUTORIZADA', @chave, '135000000000003', 'VENDA')", ("@venda", idVenda), ("@chave", "35" + new string('4', 42)));
+        var outro = Convert.ToInt32(BancoFixture.Executar("INSERT INTO cliente (nome) VALUES ('OUTRO CLIENTE'); SELECT LAST_INSERT_ID();"));
+        Assert.Contains("NF-e autorizada", Assert.Throws<InvalidOperationException>(() => servico.VincularClienteVenda(idVenda, outro)).Message);
+        Assert.Equal((long)idCliente, Convert.ToInt64(BancoFixture.Executar("SELECT id_cliente FROM vendas WHERE id = @v", ("@v", idVenda))));
+    }
+}
+
 /// <summary>Purchase XML by access key (the XML import window), which the program runs with no licence check.</summary>
 [Collection("banco")]
 public class DistribuicaoNfeTests
@@ -356,7 +387,7 @@ public class IbptTests
     {
         var csv = Path.Combine(Path.GetTempPath(), "pdv-ibpt-" + Guid.NewGuid().ToString("N") + ".csv");
         File.WriteAllText(csv, string.Join("\n",
-            "codigo;ex;tabela;descricao;nacionalfederal;importadosfederal;estadual;municipal;vigenciainicio;vigenciafim;chave;versao;fonte",
+            "codigo;ex;tipo;descricao;nacionalfederal;importadosfederal;estadual;municipal;vigenciainicio;vigenciafim;chave;versao;fonte",
             $"22021000;;0;Refrigerantes;13,45;1875;18,00;0,00;01/01/2020;{DateTime.Today.AddYears(1):dd/MM/yyyy};ABC123;25.1.A;IBPT/empresometro.com.br",
             $"04012010;;0;Leite UHT;5,00;7,00;7,00;0,00;01/01/2020;{DateTime.Today.AddDays(-1):dd/MM/yyyy};ABC123;25.1.A;IBPT",
             "01010101;;1;Servico de informatica;13,45;15,00;0,00;2,00;01/01/2020;;ABC123;25.1.A;IBPT",
