@@ -128,11 +128,7 @@ namespace Pdv_2._0
         private static string FormatarCpf(string valor)
         {
             string d = DocumentoService.SomenteDigitos(valor ?? string.Empty);
-            if (d.Length > 11) d = d[..11];
-            if (d.Length <= 3) return d;
-            if (d.Length <= 6) return $"{d[..3]}.{d[3..]}";
-            if (d.Length <= 9) return $"{d[..3]}.{d[3..6]}.{d[6..]}";
-            return $"{d[..3]}.{d[3..6]}.{d[6..9]}-{d[9..]}";
+            return DocumentoService.FormatarCpfCnpjParcial(d.Length > 11 ? d[..11] : d);
         }
 
         /// <summary>

@@ -99,5 +99,47 @@ VALUES (@c, @cx, 'Concluida', @total, 0, @taxa, @din, 0, 0, 0, 0, NOW())",
         // Cancelling again repeats no stock movement.
         EntregaService.AtualizarStatus(entrega, "CANCELADO", null, "CLIENTE DESISTIU", null, null);
         Assert.Equal(10m, Convert.ToDecimal(BancoFixture.Executar("SELECT estoque FROM produtos WHERE id = @p", ("@p", produto))));
+
+        // A delivery whose sale was never saved is cancelled when the checkout clears the cart.
+        long pendente = EntregaService.Registrar(new EntregaNova
+        {
+            IdCaixaOrigem = caixa, IdCliente = cliente, Cliente = "CLIENTE ENTREGA", Endereco = "RUA B, 2", Pagamento = "PAGO NO CAIXA", Total = 10m
+        });
+        EntregaService.CancelarPendente(pendente, "VENDA CANCELADA NO PDV");
+        Assert.Equal("CANCELADO", EntregaService.ObterPorId(pendente).Status);
+    }
+
+    [Fact]
+    public void Venda_finalizada_recebe_cliente_e_entrega_sem_cobranca_e_cai_com_o_cancelamento_da_venda()
+    {
+        var (cliente, caixa, produto) = Cenario(10m);
+        long venda = Venda(cliente, caixa, produto, 1m, 25m, 0m, 25m);
+        BancoFixture.Executar("UPDATE vendas SET id_cliente = NULL WHERE id = @v", ("@v", venda));
+
+        // A CONSUMIDOR FINAL sale gets its customer first (Ultimas Vendas), then the delivery.
+        Assert.Throws<InvalidOperationException>(() => EntregaService.ObterVendaFinalizadaParaEntrega(venda));
+        EntregaService.VincularClienteVendaFinalizada(venda, cliente);
+        var dados = EntregaService.ObterVendaFinalizadaParaEntrega(venda);
+        Assert.Equal(25m, dados.Total);
+
+        long entrega = EntregaService.RegistrarVendaFinalizada(venda, "rua c, 3", dados.Telefone, "");
+        var criada = EntregaService.ObterPorId(entrega);
+        Assert.False(criada.CobrarNaEntrega);
+        Assert.Equal((venda, 0m, 25m, "RUA C, 3"), (criada.IdVenda!.Value, criada.Taxa, criada.Total, criada.Endereco));
+        Assert.Equal(entrega, EntregaService.ObterVendaFinalizadaParaEntrega(venda).EntregaExistenteId);
+        Assert.Throws<InvalidOperationException>(() => EntregaService.RegistrarVendaFinalizada(venda, "RUA C, 3", "", ""));
+
+        // Cancelling the sale cancels its delivery, in the sale's own transaction.
+        BancoFixture.Executar("UPDATE vendas SET status = 'Cancelada' WHERE id = @v", ("@v", venda));
+        var con = new Conexao();
+        con.AbrirConexao();
+        try
+        {
+            using var t = con.con.BeginTransaction();
+            EntregaService.CancelarEntregasDaVenda(con.con, t, venda);
+            t.Commit();
+        }
+        finally { con.FecharConexao(); }
+        Assert.Equal("CANCELADO", EntregaService.ObterPorId(entrega).Status);
     }
 }

@@ -158,7 +158,9 @@ VALUES (@f, @tipo, @tipo, @valor, @data, @competencia, 'DINHEIRO', @status, 'tes
         Pagar(b, 3000m);
         // A reversed payment leaves the month's charges.
         BancoFixture.Executar("UPDATE funcionario_financeiro SET status = 'ESTORNADO' WHERE id_funcionario = @f AND tipo = 'PAGAMENTO'", ("@f", b));
-        BancoFixture.Executar("UPDATE folha_encargos_competencia SET guia_confirmada = 1, valor_darf = 999.99 WHERE competencia = '06/2025'");
+        // The official slip saved in the charges window becomes a pending bill and is not recalculated.
+        long encargo = Convert.ToInt64(BancoFixture.Executar("SELECT id FROM folha_encargos_competencia WHERE competencia = '06/2025'"));
+        long conta = ComConexao(c => EncargosFolhaService.SalvarGuiaEGerarConta(c, encargo, 999.99m, new DateTime(2025, 7, 20), "", "", "teste"));
 
         ComConexao(c => EncargosFolhaService.AtualizarTodasCompetencias(c));
 
@@ -168,6 +170,9 @@ VALUES (@f, @tipo, @tipo, @valor, @data, @competencia, 'DINHEIRO', @status, 'tes
         Assert.Equal(160m, Convert.ToDecimal(BancoFixture.Executar("SELECT fgts FROM folha_encargos_competencia WHERE competencia = '06/2025'")));
         Assert.Equal(595.69m, Convert.ToDecimal(BancoFixture.Executar("SELECT total_previdenciario_calculado FROM folha_encargos_competencia WHERE competencia = '06/2025'")));
         Assert.Equal(999.99m, Convert.ToDecimal(BancoFixture.Executar("SELECT valor_darf FROM folha_encargos_competencia WHERE competencia = '06/2025'")));
+        Assert.Equal(999.99m, Convert.ToDecimal(BancoFixture.Executar(
+            "SELECT valor FROM contas_pagar WHERE id = @c AND folha_encargo_id = @e AND origem = 'ENCARGO_FOLHA' AND status = 'PENDENTE' AND numero_nota = 'DARF-202506'",
+            ("@c", conta), ("@e", encargo))));
 
         Assert.Throws<ArgumentException>(() => ComConexao(c =>
         {
@@ -207,5 +212,17 @@ VALUES (@f, @d, @t, @a, @e)", ("@f", f), ("@d", dia), ("@t", trabalhados), ("@a"
 
         // The whole of the last day counts (the 23:59 punch), the 7th and the other employee do not.
         Assert.Equal(new PontoFuncionarioService.Resumo(3, 2, 940, 1, 30, 10), resumo);
+    }
+
+    [Fact]
+    public void Regra_do_ponto_ativa_exige_wifi_e_local_e_e_guardada()
+    {
+        ComConexao(c => { DatabaseMigrationService.GarantirEstruturaPontoFuncionario(c); return 0; });
+        var semRede = new PontoFuncionarioService.Configuracao("", "", -30.03m, -51.23m, 150, 15, true, true, true);
+
+        Assert.Throws<InvalidOperationException>(() => ComConexao(c => { PontoFuncionarioService.SalvarConfiguracao(c, semRede, "teste"); return 0; }));
+        ComConexao(c => { PontoFuncionarioService.SalvarConfiguracao(c, semRede with { WifiSsid = " LOJA " }, "teste"); return 0; });
+
+        Assert.Equal(semRede with { WifiSsid = "LOJA" }, ComConexao(PontoFuncionarioService.ObterConfiguracao));
     }
 }
