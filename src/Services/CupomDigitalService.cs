@@ -33,7 +33,7 @@ namespace Pdv_2._0.Services
             {
                 con.AbrirConexao();
 
-                using (var cmdLoja = new MySqlCommand("SELECT nome_fantasia, cnpj, inscricao_estadual, logradouro, numero, bairro, cidade, uf FROM config_fiscal LIMIT 1", con.con))
+                using (var cmdLoja = new MySqlCommand("SELECT nome_fantasia, cnpj, inscricao_estadual, logradouro, numero, bairro, cidade, uf FROM config_fiscal WHERE id = 1", con.con))
                 using (var r = cmdLoja.ExecuteReader())
                 {
                     if (r.Read())
