@@ -1,7 +1,7 @@
 using System;
-using System.IO;
 using System.Threading.Tasks;
 using MySqlConnector;
+using Pdv_2._0.Services;
 
 namespace Pdv_2._0
 {
@@ -17,8 +17,6 @@ namespace Pdv_2._0
         internal const string SenhaRoot = "root";
         private const string NomeBanco = "pdv";
 
-        private static readonly object travaServidor = new object();
-        private static string? servidorEmCache;
         private bool usarRoot;
         private bool descartada;
 
@@ -97,11 +95,9 @@ namespace Pdv_2._0
             }
         }
 
-        /// <summary>Reads servidor.txt again (after it changed) and rebuilds the connection.</summary>
+        /// <summary>Rebuilds the connection from servidor.txt (after it changed), trying the application account first again.</summary>
         public void RecarregarConfiguracao()
         {
-            lock (travaServidor)
-                servidorEmCache = null;
             usarRoot = false;
             FecharConexao();
             RecriarConexao();
@@ -118,25 +114,8 @@ namespace Pdv_2._0
                 or MySqlErrorCode.UnknownDatabase;
         }
 
-        internal static string ObterServidor()
-        {
-            lock (travaServidor)
-            {
-                if (servidorEmCache != null)
-                    return servidorEmCache;
-
-                string caminho = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "servidor.txt");
-                string servidor = "localhost";
-                if (File.Exists(caminho))
-                {
-                    string configurado = File.ReadAllText(caminho).Trim();
-                    if (!string.IsNullOrWhiteSpace(configurado))
-                        servidor = configurado;
-                }
-                servidorEmCache = servidor;
-                return servidor;
-            }
-        }
+        /// <summary>The server of servidor.txt, read as the bootstrap reads it.</summary>
+        internal static string ObterServidor() => PrimeiroAcessoService.ObterServidorConfigurado();
 
         private static string MontarStringConexao(bool root)
         {

@@ -730,7 +730,7 @@ public static class PrimeiroAcessoService
     /// The server name comes from servidor.txt beside the executable, trimmed. The file is read on
     /// every connection string build. A missing or blank file means localhost.
     /// </summary>
-    private static string ObterServidorConfigurado()
+    internal static string ObterServidorConfigurado()
     {
         string caminhoConfig = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "servidor.txt");
         string servidor = "localhost";

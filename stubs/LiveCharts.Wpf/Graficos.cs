@@ -27,15 +27,12 @@ public class Axis : FrameworkElement
         nameof(MaxValue), typeof(double), typeof(Axis), new PropertyMetadata(double.NaN));
     public static readonly DependencyProperty ForegroundProperty = DependencyProperty.Register(
         nameof(Foreground), typeof(Brush), typeof(Axis), new PropertyMetadata(Brushes.Gray));
-    public static readonly DependencyProperty TitleProperty = DependencyProperty.Register(
-        nameof(Title), typeof(string), typeof(Axis), new PropertyMetadata(string.Empty));
 
     public IList<string>? Labels { get => (IList<string>?)GetValue(LabelsProperty); set => SetValue(LabelsProperty, value); }
     public Func<double, string>? LabelFormatter { get => (Func<double, string>?)GetValue(LabelFormatterProperty); set => SetValue(LabelFormatterProperty, value); }
     public double MinValue { get => (double)GetValue(MinValueProperty); set => SetValue(MinValueProperty, value); }
     public double MaxValue { get => (double)GetValue(MaxValueProperty); set => SetValue(MaxValueProperty, value); }
     public Brush Foreground { get => (Brush)GetValue(ForegroundProperty); set => SetValue(ForegroundProperty, value); }
-    public string Title { get => (string)GetValue(TitleProperty); set => SetValue(TitleProperty, value); }
     public Separator Separator { get; set; } = new Separator { Stroke = Brushes.LightGray };
 }
 

@@ -15,14 +15,6 @@ public interface IChartValues : IList
 
 public class ChartValues<T> : ObservableCollection<T>, IChartValues
 {
-    public ChartValues()
-    {
-    }
-
-    public ChartValues(IEnumerable<T> valores) : base(valores)
-    {
-    }
-
     public IReadOnlyList<ChartPoint> ObterPontos()
     {
         var pontos = new List<ChartPoint>(Count);
@@ -32,9 +24,7 @@ public class ChartValues<T> : ObservableCollection<T>, IChartValues
             pontos.Add(new ChartPoint
             {
                 X = i,
-                Y = valor == null ? 0d : Convert.ToDouble(valor, System.Globalization.CultureInfo.InvariantCulture),
-                Instance = valor,
-                Key = i
+                Y = valor == null ? 0d : Convert.ToDouble(valor, System.Globalization.CultureInfo.InvariantCulture)
             });
         }
         return pontos;
@@ -46,8 +36,6 @@ public class ChartPoint
 {
     public double X { get; set; }
     public double Y { get; set; }
-    public int Key { get; set; }
-    public object? Instance { get; set; }
 }
 
 /// <summary>A series a chart can show.</summary>

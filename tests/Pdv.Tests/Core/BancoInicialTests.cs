@@ -47,4 +47,23 @@ FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = 'pdv'", conexao);
         PrimeiroAcessoService.GarantirBancoInicial();
         Assert.Equal(antes, Estrutura());
     }
+
+    [Fact]
+    public void ReparoDeCodificacao_CorrigeSoTextoReversivel_EGuardaOOriginal()
+    {
+        int id = Convert.ToInt32(BancoFixture.Executar(
+            "INSERT INTO cliente (nome, cidade) VALUES (@n, @c); SELECT LAST_INSERT_ID();",
+            ("@n", "JosÃ© da ConceiÃ§Ã£o"), ("@c", "SÃO PAULO")));
+
+        var conexao = new Conexao();
+        conexao.AbrirConexao();
+        try { CodificacaoDadosService.CorrigirDadosLegados(conexao.con); }
+        finally { conexao.FecharConexao(); }
+
+        Assert.Equal("José da Conceição", BancoFixture.Executar("SELECT nome FROM cliente WHERE id = @id", ("@id", id)));
+        // Real text with an indicator letter that does not decode stays as it was.
+        Assert.Equal("SÃO PAULO", BancoFixture.Executar("SELECT cidade FROM cliente WHERE id = @id", ("@id", id)));
+        Assert.Equal("JosÃ© da ConceiÃ§Ã£o", BancoFixture.Executar(
+            "SELECT valor_original FROM codificacao_dados_backup WHERE tabela = 'cliente' AND coluna = 'nome' AND registro_id = @id", ("@id", id)));
+    }
 }
