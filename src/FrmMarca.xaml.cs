@@ -8,7 +8,8 @@ namespace Pdv_2._0
 {
     /// <summary>
     /// Brand picker for the product form: lists, adds and removes rows of marcas (the table
-    /// FrmProduto creates on first use) and hands the chosen name back in NomeMarcaSelecionada.
+    /// FrmProduto creates when it loads, before this picker can open) and hands the chosen name
+    /// back in NomeMarcaSelecionada.
     /// </summary>
     public partial class FrmMarca : Window
     {
@@ -32,15 +33,6 @@ namespace Pdv_2._0
             try
             {
                 con.AbrirConexao();
-                using (var criar = new MySqlCommand(@"CREATE TABLE IF NOT EXISTS marcas (
-                    id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
-                    nome VARCHAR(80) NOT NULL,
-                    UNIQUE KEY uq_marcas_nome (nome)
-                )", con.con))
-                {
-                    criar.ExecuteNonQuery();
-                }
-
                 var da = new MySqlDataAdapter("SELECT id, nome FROM marcas ORDER BY nome ASC", con.con);
                 var dt = new DataTable();
                 da.Fill(dt);

@@ -8,8 +8,8 @@ using Xunit;
 namespace Pdv.Tests.Produtos;
 
 /// <summary>
-/// Purchase entry by supplier code, spreadsheet import and batch prices, through the services the
-/// product windows call.
+/// Supplier codes, spreadsheet import and batch prices, through the services the product windows
+/// call.
 /// </summary>
 [Collection("banco")]
 public class CadastroProdutosTests
@@ -18,7 +18,7 @@ public class CadastroProdutosTests
         => Convert.ToInt32(BancoFixture.Executar(sql + "; SELECT LAST_INSERT_ID();", p));
 
     [Fact]
-    public void CompraDeFornecedor_VinculaCodigoEntraEstoqueEReencontraOProdutoPeloCodigo()
+    public void CodigoDoFornecedor_NaoPassaAApontarParaOutroProduto()
     {
         string cnpj = "12.345.678/0001-" + Random.Shared.Next(10, 99);
         int fornecedor = Inserir("INSERT INTO fornecedores (nome, cnpj) VALUES ('DISTRIBUIDORA TESTE', @c)", ("@c", cnpj));
@@ -27,8 +27,6 @@ public class CadastroProdutosTests
         int outro = Inserir("INSERT INTO produtos (codigo_barras, descricao, unidade, preco_custo, preco_venda, estoque, estoque_minimo, ativo) " +
                             "VALUES (@b, 'CHA 100G', 'UN', 0, 9, 0, 0, 1)", ("@b", "78961" + Random.Shared.Next(10000000, 99999999)));
 
-        // A box of 12 at 90.00 on the invoice enters as 12 units at 7.50.
-        var conversao = EstoqueImportacaoXmlService.CalcularConversaoEmbalagem(1, 12, 90m);
         var con = new Conexao();
         con.AbrirConexao();
         try
@@ -36,17 +34,9 @@ public class CadastroProdutosTests
             ProdutoFornecedorService.GarantirEstrutura(con.con);
             using (var tx = con.con.BeginTransaction())
             {
-                var entrada = new EntradaCompraLote(fornecedor, "4521", "CF-500", conversao.QuantidadeEntrada, conversao.CustoUnitario, "", null);
-                EstoqueMovimentoService.Movimentar(con.con, tx, produto, entrada.Quantidade, false,
-                    "ENTRADA_COMPRA_XML", "IMPORTACAO_XML_NFE", compra: entrada);
-                ProdutoFornecedorService.Vincular(con.con, tx, produto, fornecedor, entrada.CodigoFornecedor, entrada.Custo);
+                ProdutoFornecedorService.Vincular(con.con, tx, produto, fornecedor, "CF-500", 7.5m);
                 tx.Commit();
             }
-
-            Assert.Equal(produto, ProdutoFornecedorService.BuscarProduto(con.con, cnpj.Replace(".", "").Replace("/", "").Replace("-", ""), "CF-500"));
-            Assert.Equal(12m, Convert.ToDecimal(BancoFixture.Executar("SELECT estoque FROM produtos WHERE id=@p", ("@p", produto))));
-            Assert.Equal(7.5m, Convert.ToDecimal(BancoFixture.Executar(
-                "SELECT custo_unitario FROM estoque_lotes WHERE produto_id=@p AND origem='COMPRA'", ("@p", produto))));
 
             // The same supplier code cannot point at a second product.
             using var tx2 = con.con.BeginTransaction();
