@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using System.Windows;
 using Pdv_2._0.Services;
 
@@ -23,7 +24,8 @@ namespace Pdv_2._0
             login.Show();
             _ = ThermalPrintHelper.VerificarImpressoraNaInicializacaoAsync();
 
-            bool bancoOk = TentarGarantirEstruturaBanco(out _);
+            // The bootstrap runs off the UI thread so that the login window paints while it waits.
+            bool bancoOk = await Task.Run(() => TentarGarantirEstruturaBanco(out _));
             if (bancoOk)
             {
                 AppTemaService.InicializarCacheTema();
