@@ -1,6 +1,4 @@
 using System.Windows;
-using System.Windows.Media;
-using System.Windows.Media.Media3D;
 
 namespace Pdv_2._0
 {
@@ -16,17 +14,6 @@ namespace Pdv_2._0
         /// Run inside a TextBlock have no visual parent, so their logical parent is followed.
         /// </summary>
         public static T? EncontrarAncestral<T>(DependencyObject? origem) where T : DependencyObject
-        {
-            DependencyObject? atual = origem;
-            while (atual != null)
-            {
-                if (atual is T encontrado)
-                    return encontrado;
-                atual = atual is Visual || atual is Visual3D
-                    ? VisualTreeHelper.GetParent(atual)
-                    : LogicalTreeHelper.GetParent(atual);
-            }
-            return null;
-        }
+            => Services.NavegacaoTecladoService.ObterAncestral<T>(origem);
     }
 }

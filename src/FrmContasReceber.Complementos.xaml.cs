@@ -15,7 +15,6 @@ using Pdv_2._0.Services;
 
 namespace Pdv_2._0
 {
-    // Members of FrmContasReceber that its other files call and that no file of the first commit holds.
     public partial class FrmContasReceber
     {
         private static readonly CultureInfo CulturaBrasil = CultureInfo.GetCultureInfo("pt-BR");

@@ -7,8 +7,7 @@ using Pdv_2._0.Services;
 
 namespace Pdv_2._0
 {
-    // Members of FrmProduto that its other parts call but the first commit does not hold: the
-    // snapshot normaliser, the IBS/CBS check before saving, and the parameters of the product
+    // The snapshot normaliser, the IBS/CBS check before saving, and the parameters of the product
     // INSERT (Salvar_Click) and UPDATE (Editar_Click).
     public partial class FrmProduto
     {
@@ -88,7 +87,7 @@ namespace Pdv_2._0
             cmd.Parameters.AddWithValue("@ncm", ncm);
             cmd.Parameters.AddWithValue("@cest", cest);
             cmd.Parameters.AddWithValue("@cfop", cfop);
-            cmd.Parameters.AddWithValue("@origem", origem);
+            cmd.Parameters.AddWithValue("@origem", TextoOuNulo(origem));
             cmd.Parameters.AddWithValue("@csosn", csosn);
             cmd.Parameters.AddWithValue("@cstIcmsNormal", TextoOuNulo(NormalizarCodigoCurto(cbCstIcmsNormal.SelectedValue?.ToString(), 2)));
             cmd.Parameters.AddWithValue("@pis", cbCstPis.SelectedValue?.ToString() ?? "49");

@@ -1144,7 +1144,12 @@ namespace Pdv_2._0
 
         private void BtnAuditoria_Click(object sender, RoutedEventArgs e) => AbrirJanela<FrmAuditoria>("auditoria", "Auditoria");
 
-        private void BtnRede_Click(object sender, RoutedEventArgs e) => AbrirJanela<FrmConfigRede>("config_rede", "Configuração de rede");
+        private void BtnRede_Click(object sender, RoutedEventArgs e)
+        {
+            // Modal, because FrmConfigRede closes itself through DialogResult after saving.
+            if (PermissaoService.Exigir("config_rede", "Configuração de rede"))
+                new FrmConfigRede { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner }.ShowDialog();
+        }
 
         private void BtnGestorRemoto_Click(object sender, RoutedEventArgs e) => AbrirJanela<FrmGestorRemoto>("config_empresa", "Gestor Online");
 

@@ -4,8 +4,7 @@ using MySqlConnector;
 
 namespace Pdv_2._0.Services;
 
-// Scale label and serial settings (written for the build: the first commit uses these types but
-// holds none of them). Tables balanca_configuracao and balanca_layout come from
+// Scale label and serial settings. Tables balanca_configuracao and balanca_layout come from
 // DatabaseMigrationService.GarantirEstruturaBalanca.
 
 /// <summary>What the value field of a scale label holds. Preco is the default.</summary>

@@ -12,9 +12,9 @@ using MySqlConnector;
 
 namespace Pdv_2._0.Services;
 
-// Scale devices and product loads (written for the build: the first commit's FrmBalancasIntegracao
-// and FrmProduto call these types but hold none of them). Tables balanca_equipamento and
-// balanca_sincronizacao come from DatabaseMigrationService.GarantirEstruturaIntegracaoBalancas.
+// Scale devices and product loads, used by FrmBalancasIntegracao and FrmProduto. Tables
+// balanca_equipamento and balanca_sincronizacao come from
+// DatabaseMigrationService.GarantirEstruturaIntegracaoBalancas.
 
 /// <summary>A row of balanca_equipamento.</summary>
 public sealed class BalancaEquipamento

@@ -6,7 +6,7 @@ namespace Pdv_2._0.Services;
 internal static partial class NavegacaoTecladoService
 {
     /// <summary>The nearest ancestor of type T in the visual (or logical) tree, or null.</summary>
-    private static T? ObterAncestral<T>(DependencyObject? origem) where T : DependencyObject
+    internal static T? ObterAncestral<T>(DependencyObject? origem) where T : DependencyObject
     {
         DependencyObject? atual = origem;
         while (atual != null)

@@ -93,6 +93,7 @@ public static class PrimeiroAcessoService
 
         DatabaseMigrationService.GarantirEstruturaRastreamentoEstornos(conexaoBanco);
         DatabaseMigrationService.GarantirEstruturaIbsCbs(conexaoBanco);
+        FechamentoCaixaService.GarantirEstruturaSnapshot(conexaoBanco);
 
         // The legacy text-encoding repair runs once per database, after all structural steps.
         if (!MigracaoJaAplicada(conexaoBanco, "codificacao_mojibake_cp1252_utf8_v1"))

@@ -6,11 +6,6 @@ namespace Pdv.Tests.Vendascaixa;
 [Collection("banco")]
 public class EstornoVendaTests
 {
-    public EstornoVendaTests(BancoFixture _)
-    {
-        FechamentoCaixaService.GarantirEstruturaConferencia();
-    }
-
     [Fact]
     public void DevolucaoParcialEstornaNaFormaOriginalDevolveEstoqueEBaixaOSaldo()
     {

@@ -6,12 +6,6 @@ namespace Pdv.Tests.Vendascaixa;
 [Collection("banco")]
 public class FechamentoCaixaTests
 {
-    public FechamentoCaixaTests(BancoFixture _)
-    {
-        // As the closing history screen does before reading closings.
-        FechamentoCaixaService.GarantirEstruturaConferencia();
-    }
-
     [Fact]
     public void ResumoSomaCadaFormaSemCanceladasEFechamentoCongelaOsValores()
     {
@@ -34,7 +28,9 @@ public class FechamentoCaixaTests
         Assert.Equal(215m, resumo.TotalVendidoTurno);
         Assert.Equal(135m, resumo.TotalGavetaFinal);
 
-        // Closing as the closing screen does: status, totals and the snapshot in one transaction.
+        // Closing as the closing screen does: the conference structure first, then status, totals
+        // and the snapshot in one transaction.
+        FechamentoCaixaService.GarantirEstruturaConferencia();
         Dados.EmTransacao((con, trans) =>
         {
             var vivo = FechamentoCaixaService.ObterResumo(caixa, con, trans)!;
