@@ -2,8 +2,10 @@
 // distribution of an NF-e by access key (DistribuicaoDFe) and the recipient's acknowledgement event
 // (RecepcaoEvento, 210210). The national environment can't be reached here; this one answers from
 // the documents the SEFAZ stand-in (stubs/NFe, NFe.Servicos.ServicosNFe) authorised, in its state
-// folder, and records the events there. The event is really signed and checked; NfeProc.GerarXML is
-// local. Own code, written from the program's calls.
+// folder, and records the events there. As the national environment does, the recipient gets only
+// the summary (resNFe) until its Ciência da Operação for the key is recorded; the issuer gets the
+// document. The event is really signed and checked; NfeProc.GerarXML is local. Own code, written
+// from the program's calls.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -99,9 +101,21 @@ namespace Unimake.Business.DFe.Xml.NFe
         }
     }
 
-    /// <summary>A document summary (resNFe); the stand-in returns full documents only.</summary>
+    /// <summary>A document summary (resNFe): issuer, date, value and authorisation of the NF-e.</summary>
     public class ResNFe
     {
+        public string ChNFe { get; set; }
+        public string CNPJ { get; set; }
+        public string XNome { get; set; }
+        public string IE { get; set; }
+        public DateTimeOffset DhEmi { get; set; }
+        public int TpNF { get; set; }
+        public decimal VNF { get; set; }
+        public string DigVal { get; set; }
+        public DateTimeOffset DhRecbto { get; set; }
+        public string NProt { get; set; }
+        /// <summary>1 authorised, 3 cancelled.</summary>
+        public int CSitNFe { get; set; }
     }
 
     public abstract class EventoDetalhe
@@ -202,6 +216,7 @@ namespace Unimake.Business.DFe.Servicos.NFe
         {
             AmbienteNacional.Certificado(_configuracao);
             ProcNFes.Clear();
+            ResNFes.Clear();
             var chave = AmbienteNacional.Digitos(_consulta.ConsChNFe?.ChNFe);
             var interessado = AmbienteNacional.Digitos(_consulta.CNPJ);
             if (chave.Length != 44)
@@ -226,7 +241,32 @@ namespace Unimake.Business.DFe.Servicos.NFe
                 return;
             }
 
-            ProcNFes.Add(new NfeProc(proc.ToString(SaveOptions.DisableFormatting)));
+            // The recipient gets the summary until it has recorded its Ciência da Operação (210210).
+            var ambiente = AmbienteNacional.Ambiente(_consulta.TpAmb);
+            var manifestacoes = Path.Combine(global::NFe.Servicos.ServicosNFe.Pasta(ambiente), "manifestacoes");
+            if (interessado != Documento("emit") && !(Directory.Exists(manifestacoes) &&
+                Directory.EnumerateFiles(manifestacoes, $"{chave}_210210_{interessado}_*.xml").Any()))
+            {
+                string Valor(string nome) => proc.Descendants().FirstOrDefault(e => e.Name.LocalName == nome)?.Value;
+                var emitente = proc.Descendants().First(e => e.Name.LocalName == "emit");
+                string DoEmitente(string nome) => emitente.Elements().FirstOrDefault(e => e.Name.LocalName == nome)?.Value;
+                ResNFes.Add(new ResNFe
+                {
+                    ChNFe = chave,
+                    CNPJ = Documento("emit"),
+                    XNome = DoEmitente("xNome"),
+                    IE = DoEmitente("IE"),
+                    DhEmi = DateTimeOffset.Parse(Valor("dhEmi"), CultureInfo.InvariantCulture),
+                    TpNF = int.Parse(Valor("tpNF"), CultureInfo.InvariantCulture),
+                    VNF = decimal.Parse(Valor("vNF"), CultureInfo.InvariantCulture),
+                    DigVal = Valor("digVal"),
+                    DhRecbto = DateTimeOffset.Parse(Valor("dhRecbto"), CultureInfo.InvariantCulture),
+                    NProt = Valor("nProt"),
+                    CSitNFe = File.Exists(Path.Combine(global::NFe.Servicos.ServicosNFe.Pasta(ambiente), "canceladas", chave + ".xml")) ? 3 : 1
+                });
+            }
+            else
+                ProcNFes.Add(new NfeProc(proc.ToString(SaveOptions.DisableFormatting)));
             Result = new RetDistDFeInt { CStat = 138, XMotivo = "Documento localizado" };
         }
     }

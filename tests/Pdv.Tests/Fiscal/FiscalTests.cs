@@ -264,8 +264,13 @@ public class DistribuicaoNfeTests
         var nfe = CenarioFiscal.Documento(ModeloDocumento.NFe, TipoEmissao.teNormal, CenarioFiscal.CnpjFornecedor, CenarioFiscal.ArquivoCertificadoFornecedor, cnpjDestinatario: CenarioFiscal.Cnpj);
         var (chave, protocolo) = CenarioFiscal.Autorizar(nfe, CenarioFiscal.ArquivoCertificadoFornecedor);
 
-        // Pasted with separators, as it is printed on the DANFE.
-        var resultado = NfeDistribuicaoService.ConsultarPorChave(string.Join(" ", Enumerable.Range(0, 11).Select(i => chave.Substring(i * 4, 4))));
+        // Pasted with separators, as it is printed on the DANFE. The recipient first gets the summary,
+        // registers the Ciência da Operação in the environment that answered, and asks again.
+        var resumo = NfeDistribuicaoService.ConsultarPorChave(string.Join(" ", Enumerable.Range(0, 11).Select(i => chave.Substring(i * 4, 4))));
+        Assert.True(resumo.PossuiResumo, resumo.Motivo);
+        Assert.False(resumo.XmlDisponivel);
+        NfeDistribuicaoService.RegistrarCienciaDaOperacao(chave, resumo.AmbienteProducao);
+        var resultado = NfeDistribuicaoService.ConsultarPorChave(chave);
 
         Assert.True(resultado.XmlDisponivel, resultado.Motivo);
         Assert.False(resultado.AmbienteProducao);
