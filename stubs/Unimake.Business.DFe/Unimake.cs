@@ -101,21 +101,9 @@ namespace Unimake.Business.DFe.Xml.NFe
         }
     }
 
-    /// <summary>A document summary (resNFe): issuer, date, value and authorisation of the NF-e.</summary>
+    /// <summary>A document summary (resNFe); the program reads only that one came.</summary>
     public class ResNFe
     {
-        public string ChNFe { get; set; }
-        public string CNPJ { get; set; }
-        public string XNome { get; set; }
-        public string IE { get; set; }
-        public DateTimeOffset DhEmi { get; set; }
-        public int TpNF { get; set; }
-        public decimal VNF { get; set; }
-        public string DigVal { get; set; }
-        public DateTimeOffset DhRecbto { get; set; }
-        public string NProt { get; set; }
-        /// <summary>1 authorised, 3 cancelled.</summary>
-        public int CSitNFe { get; set; }
     }
 
     public abstract class EventoDetalhe
@@ -246,25 +234,7 @@ namespace Unimake.Business.DFe.Servicos.NFe
             var manifestacoes = Path.Combine(global::NFe.Servicos.ServicosNFe.Pasta(ambiente), "manifestacoes");
             if (interessado != Documento("emit") && !(Directory.Exists(manifestacoes) &&
                 Directory.EnumerateFiles(manifestacoes, $"{chave}_210210_{interessado}_*.xml").Any()))
-            {
-                string Valor(string nome) => proc.Descendants().FirstOrDefault(e => e.Name.LocalName == nome)?.Value;
-                var emitente = proc.Descendants().First(e => e.Name.LocalName == "emit");
-                string DoEmitente(string nome) => emitente.Elements().FirstOrDefault(e => e.Name.LocalName == nome)?.Value;
-                ResNFes.Add(new ResNFe
-                {
-                    ChNFe = chave,
-                    CNPJ = Documento("emit"),
-                    XNome = DoEmitente("xNome"),
-                    IE = DoEmitente("IE"),
-                    DhEmi = DateTimeOffset.Parse(Valor("dhEmi"), CultureInfo.InvariantCulture),
-                    TpNF = int.Parse(Valor("tpNF"), CultureInfo.InvariantCulture),
-                    VNF = decimal.Parse(Valor("vNF"), CultureInfo.InvariantCulture),
-                    DigVal = Valor("digVal"),
-                    DhRecbto = DateTimeOffset.Parse(Valor("dhRecbto"), CultureInfo.InvariantCulture),
-                    NProt = Valor("nProt"),
-                    CSitNFe = File.Exists(Path.Combine(global::NFe.Servicos.ServicosNFe.Pasta(ambiente), "canceladas", chave + ".xml")) ? 3 : 1
-                });
-            }
+                ResNFes.Add(new ResNFe());
             else
                 ProcNFes.Add(new NfeProc(proc.ToString(SaveOptions.DisableFormatting)));
             Result = new RetDistDFeInt { CStat = 138, XMotivo = "Documento localizado" };
