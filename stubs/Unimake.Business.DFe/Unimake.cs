@@ -2,8 +2,10 @@
 // distribution of an NF-e by access key (DistribuicaoDFe) and the recipient's acknowledgement event
 // (RecepcaoEvento, 210210). The national environment can't be reached here; this one answers from
 // the documents the SEFAZ stand-in (stubs/NFe, NFe.Servicos.ServicosNFe) authorised, in its state
-// folder, and records the events there. The event is really signed and checked; NfeProc.GerarXML is
-// local. Own code, written from the program's calls.
+// folder, and records the events there. As the national environment does, the recipient gets only
+// the summary (resNFe) until its Ciência da Operação for the key is recorded; the issuer gets the
+// document. The event is really signed and checked; NfeProc.GerarXML is local. Own code, written
+// from the program's calls.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -99,7 +101,7 @@ namespace Unimake.Business.DFe.Xml.NFe
         }
     }
 
-    /// <summary>A document summary (resNFe); the stand-in returns full documents only.</summary>
+    /// <summary>A document summary (resNFe); the program reads only that one came.</summary>
     public class ResNFe
     {
     }
@@ -202,6 +204,7 @@ namespace Unimake.Business.DFe.Servicos.NFe
         {
             AmbienteNacional.Certificado(_configuracao);
             ProcNFes.Clear();
+            ResNFes.Clear();
             var chave = AmbienteNacional.Digitos(_consulta.ConsChNFe?.ChNFe);
             var interessado = AmbienteNacional.Digitos(_consulta.CNPJ);
             if (chave.Length != 44)
@@ -226,7 +229,14 @@ namespace Unimake.Business.DFe.Servicos.NFe
                 return;
             }
 
-            ProcNFes.Add(new NfeProc(proc.ToString(SaveOptions.DisableFormatting)));
+            // The recipient gets the summary until it has recorded its Ciência da Operação (210210).
+            var ambiente = AmbienteNacional.Ambiente(_consulta.TpAmb);
+            var manifestacoes = Path.Combine(global::NFe.Servicos.ServicosNFe.Pasta(ambiente), "manifestacoes");
+            if (interessado != Documento("emit") && !(Directory.Exists(manifestacoes) &&
+                Directory.EnumerateFiles(manifestacoes, $"{chave}_210210_{interessado}_*.xml").Any()))
+                ResNFes.Add(new ResNFe());
+            else
+                ProcNFes.Add(new NfeProc(proc.ToString(SaveOptions.DisableFormatting)));
             Result = new RetDistDFeInt { CStat = 138, XMotivo = "Documento localizado" };
         }
     }
