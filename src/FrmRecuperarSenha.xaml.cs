@@ -15,7 +15,7 @@ namespace Pdv_2._0
 {
     public partial class FrmRecuperarSenha : Window
     {
-        private const string UrlRecuperacao = "https://suporte.example/recuperar_senha.php";
+        private static string UrlRecuperacao => Properties.Settings.Default.ServidorSuporte.TrimEnd('/') + "/recuperar_senha.php";
 
         private readonly Conexao con = new Conexao();
         private readonly HttpClient http = CriarHttpClientRecuperacao();

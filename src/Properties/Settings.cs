@@ -2,7 +2,7 @@ using System.Configuration;
 
 namespace Pdv_2._0.Properties
 {
-    /// <summary>Per-user settings of this computer (printer, receipt width, payment key, NFC-e mode, PDV theme, licence panel address).</summary>
+    /// <summary>Per-user settings of this computer (printer, receipt width, payment key, NFC-e mode, PDV theme, licence panel and support desk addresses).</summary>
     internal sealed class Settings : ApplicationSettingsBase
     {
         public static Settings Default { get; } = (Settings)Synchronized(new Settings());
@@ -55,6 +55,14 @@ namespace Pdv_2._0.Properties
         {
             get => (string)this[nameof(ServidorLicenca)];
             set => this[nameof(ServidorLicenca)] = value;
+        }
+
+        /// <summary>Address of the support desk (password recovery, support unlock of the fiscal settings). It points at the support-server stand-in on this machine (stubs/SuporteServidor).</summary>
+        [UserScopedSetting, DefaultSettingValue("http://127.0.0.1:47814/")]
+        public string ServidorSuporte
+        {
+            get => (string)this[nameof(ServidorSuporte)];
+            set => this[nameof(ServidorSuporte)] = value;
         }
 
         [UserScopedSetting, DefaultSettingValue("")]

@@ -14,7 +14,7 @@ namespace Pdv_2._0.Services
         {
             Timeout = TimeSpan.FromSeconds(15)
         };
-        private const string UrlValidacao = "https://suporte-desbloqueio.example/consulta/api/manager/support_unlock.php";
+        private static string UrlValidacao => Properties.Settings.Default.ServidorSuporte.TrimEnd('/') + "/consulta/api/manager/support_unlock.php";
         private const string AcaoEmpresa = "empresa_config";
 
         public static async Task<ResultadoDesbloqueioSuporte> ValidarSenhaEmpresaAsync(string codigo)
