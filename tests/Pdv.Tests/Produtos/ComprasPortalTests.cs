@@ -1,6 +1,6 @@
 using System.Data;
-using System.Net;
 using System.Text.Json.Nodes;
+using GestorServidor;
 using Pdv_2._0;
 using Pdv_2._0.Services;
 using Xunit;
@@ -8,33 +8,19 @@ using Xunit;
 namespace Pdv.Tests.Produtos;
 
 /// <summary>
-/// Purchase orders from the remote manager, as FrmComprasPortal works them through
-/// ComprasPortalService: received (with the manager's HTTP answered in-process), listed, quoted
-/// with the current cost, saved and deleted.
+/// Gestor Online against its stand-in (stubs/GestorServidor, over HTTPS with its own certificate, which
+/// this machine trusts): the window's connection test, then one sync (GestorRemotoService.SincronizarAsync)
+/// sends the snapshot, writes off a bill paid on the panel and receives a purchase order, which
+/// FrmComprasPortal works through ComprasPortalService: listed, quoted with the current cost, saved and
+/// deleted.
 /// </summary>
 [Collection("banco")]
 public class ComprasPortalTests
 {
-    /// <summary>Answers the manager's GET with the given orders and records each acknowledgement.</summary>
-    private sealed class GestorEmMemoria(string pedidos) : HttpMessageHandler
-    {
-        public List<string> Confirmacoes { get; } = new();
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage pedido, CancellationToken cancelamento)
-        {
-            if (pedido.Method == HttpMethod.Post)
-            {
-                Confirmacoes.Add(await pedido.Content!.ReadAsStringAsync(cancelamento));
-                return new HttpResponseMessage(HttpStatusCode.OK);
-            }
-            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(pedidos) };
-        }
-    }
-
     [Fact]
-    public async Task PedidoDoGestor_RecebidoOrcadoComCustoAtualEExcluido()
+    public async Task SincronizacaoComGestor_BaixaContaEPedidoOrcadoComCustoAtualEExcluido()
     {
-        // The orders belong to the company's tax id; the fiscal tests may already have set one.
+        // The snapshot and the orders belong to the company's tax id; the fiscal tests may already have set one.
         string cnpj = new string((BancoFixture.Executar("SELECT IFNULL(cnpj, '') FROM config_fiscal WHERE id = 1")?.ToString() ?? "")
             .Where(char.IsDigit).ToArray());
         if (cnpj.Length != 14)
@@ -45,21 +31,46 @@ public class ComprasPortalTests
         int produto = Convert.ToInt32(BancoFixture.Executar(
             "INSERT INTO produtos (codigo_barras, descricao, unidade, preco_custo, preco_venda, estoque, estoque_minimo, ativo) " +
             "VALUES (@b, 'FEIJAO 1KG', 'UN', 6.25, 9.90, 0, 0, 1); SELECT LAST_INSERT_ID();", ("@b", "78973" + Random.Shared.Next(10000000, 99999999))));
-        long pedido = Random.Shared.Next(100000, 999999);
+        int conta = Convert.ToInt32(BancoFixture.Executar(
+            "INSERT INTO contas_pagar (descricao, valor, data_vencimento, status) VALUES ('BOLETO GESTOR', 150.40, CURDATE(), 'PENDENTE'); SELECT LAST_INSERT_ID();"));
+        long pedido = Random.Shared.Next(100000, 999999), baixa = Random.Shared.Next(100000, 999999);
 
-        var gestor = new GestorEmMemoria(new JsonObject
+        // The panel holds a payment of the bill and an order, as files in the stand-in's folder.
+        using var gestor = new ServidorGestorSubstituto(ServidorGestorSubstituto.PastaPadrao, 47813);
+        await gestor.IniciarAsync();
+        string arquivoBaixa = Path.Combine(gestor.Pasta, "baixas", $"{baixa}.json");
+        string arquivoPedido = Path.Combine(gestor.Pasta, "compras", $"{pedido}.json");
+        File.WriteAllText(arquivoBaixa, new JsonObject
         {
-            ["cnpj"] = cnpj,
-            ["pedidos"] = new JsonArray(new JsonObject
-            {
-                ["id"] = pedido, ["fornecedor"] = "ATACADO TESTE", ["criado_em"] = "2026-05-01 10:00",
-                ["itens"] = new JsonArray(new JsonObject { ["id"] = produto, ["descricao"] = "FEIJAO 1KG", ["unidade"] = "UN", ["quantidade"] = 10 })
-            })
+            ["id"] = baixa, ["conta_pagar_id"] = conta, ["valor"] = 150.40m, ["data_pagamento"] = "2026-05-02",
+            ["forma_pagamento"] = "pix", ["observacao"] = "PAGO NO GESTOR"
         }.ToJsonString());
-        await using (var conexao = await new Conexao().AbrirConexaoSecundariaAsync())
-        using (var cliente = new HttpClient(gestor))
-            await ComprasPortalService.ReceberAsync(new GestorRemotoConfiguracao { UrlServidor = "http://127.0.0.1" }, cliente, conexao);
-        Assert.Contains($"\"id\":{pedido}", Assert.Single(gestor.Confirmacoes));
+        File.WriteAllText(arquivoPedido, new JsonObject
+        {
+            ["id"] = pedido, ["fornecedor"] = "ATACADO TESTE", ["criado_em"] = "2026-05-01 10:00",
+            ["itens"] = new JsonArray(new JsonObject { ["id"] = produto, ["descricao"] = "FEIJAO 1KG", ["unidade"] = "UN", ["quantidade"] = 10 })
+        }.ToJsonString());
+        var fotografiasAntes = Directory.GetFiles(Path.Combine(gestor.Pasta, "snapshots"));
+
+        var configuracao = new GestorRemotoConfiguracao { Ativo = true, UrlServidor = "https://localhost:47813/", Token = gestor.Token };
+        Assert.Equal("Conexão com o Gestor confirmada.", await GestorRemotoService.TestarConexaoAsync(configuracao));
+        GestorRemotoService.Salvar(configuracao);
+        try { await GestorRemotoService.SincronizarAsync(); }
+        finally { File.Delete(Path.Combine(AppContext.BaseDirectory, "gestor_remoto.json")); }
+
+        // The snapshot lists the bill unpaid; once the panel's payment is written off it is sent again without it.
+        var fotografias = Directory.GetFiles(Path.Combine(gestor.Pasta, "snapshots")).Except(fotografiasAntes).Order().ToList();
+        bool ListaConta(string arquivo) => JsonNode.Parse(File.ReadAllText(arquivo))!["contas_pagar"]!.AsArray()
+            .Any(c => c!["id"]!.GetValue<long>() == conta);
+        Assert.Equal(2, fotografias.Count);
+        Assert.True(ListaConta(fotografias[0]));
+        Assert.False(ListaConta(fotografias[1]));
+        fotografias.ForEach(File.Delete);
+        Assert.Equal("PAGO|PORTAL|PIX|2026-05-02", BancoFixture.Executar(
+            "SELECT CONCAT_WS('|', status, local_pagamento, forma_pagamento, DATE(data_pagamento)) FROM contas_pagar WHERE id = @id", ("@id", conta)));
+        // Both were acknowledged, so the panel drops them.
+        Assert.False(File.Exists(arquivoBaixa));
+        Assert.False(File.Exists(arquivoPedido));
 
         DataRow Linha(DataTable t) => t.AsEnumerable().Single(r => Convert.ToInt64(r["Pedido"]) == pedido);
         var recebido = Linha(await ComprasPortalService.ListarAsync());
