@@ -261,6 +261,29 @@ CREATE TABLE IF NOT EXISTS cfop (
     descricao VARCHAR(500) NULL
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
+-- Official CFOP titles of the sales a shop makes (Ajuste SINIEF 07/01 table as used on NF-e), the
+-- list the product form offers. A code already in the table is left as it is.
+INSERT INTO cfop (codigo, descricao)
+SELECT oficiais.codigo, oficiais.descricao FROM (
+    SELECT '5101' AS codigo, 'Venda de produção do estabelecimento.' AS descricao
+    UNION ALL SELECT '5102', 'Venda de mercadoria adquirida ou recebida de terceiros, ou qualquer venda de mercadoria efetuada pelo MEI com exceção das saídas classificadas nos códigos 5.501, 5.502, 5.504 e 5.505.'
+    UNION ALL SELECT '5103', 'Venda de produção do estabelecimento, efetuada fora do estabelecimento.'
+    UNION ALL SELECT '5104', 'Venda de mercadoria adquirida ou recebida de terceiros, efetuada fora do estabelecimento.'
+    UNION ALL SELECT '5401', 'Venda de produção do estabelecimento em operação com produto sujeito ao regime de substituição tributária, na condição de contribuinte substituto.'
+    UNION ALL SELECT '5403', 'Venda de mercadoria adquirida ou recebida de terceiros em operação com mercadoria sujeita ao regime de substituição tributária, na condição de contribuinte substituto.'
+    UNION ALL SELECT '5405', 'Venda de mercadoria adquirida ou recebida de terceiros em operação com mercadoria sujeita ao regime de substituição tributária, na condição de contribuinte substituído.'
+    UNION ALL SELECT '6101', 'Venda de produção do estabelecimento.'
+    UNION ALL SELECT '6102', 'Venda de mercadoria adquirida ou recebida de terceiros, ou qualquer venda de mercadoria efetuada pelo MEI com exceção das saídas classificadas nos códigos 6.501, 6.502, 6.504 e 6.505.'
+    UNION ALL SELECT '6103', 'Venda de produção do estabelecimento, efetuada fora do estabelecimento.'
+    UNION ALL SELECT '6104', 'Venda de mercadoria adquirida ou recebida de terceiros, efetuada fora do estabelecimento.'
+    UNION ALL SELECT '6107', 'Venda de produção do estabelecimento, destinada a não contribuinte.'
+    UNION ALL SELECT '6108', 'Venda de mercadoria adquirida ou recebida de terceiros, destinada a não contribuinte.'
+    UNION ALL SELECT '6401', 'Venda de produção do estabelecimento em operação com produto sujeito ao regime de substituição tributária, na condição de contribuinte substituto.'
+    UNION ALL SELECT '6403', 'Venda de mercadoria adquirida ou recebida de terceiros em operação com mercadoria sujeita ao regime de substituição tributária, na condição de contribuinte substituto.'
+    UNION ALL SELECT '6404', 'Venda de mercadoria sujeita ao regime de substituição tributária, cujo imposto já tenha sido retido anteriormente.'
+) AS oficiais
+WHERE NOT EXISTS (SELECT 1 FROM cfop WHERE cfop.codigo = oficiais.codigo);
+
 CREATE TABLE IF NOT EXISTS sugestoes_fiscais (
     id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
     palavra_chave VARCHAR(100) NOT NULL,
