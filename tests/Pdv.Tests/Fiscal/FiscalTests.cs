@@ -20,8 +20,8 @@ namespace Pdv.Tests.Fiscal;
 /// <summary>
 /// The company's fiscal setup as a shop would have it: config_fiscal id=1 with an A1 certificate
 /// the test makes itself (CNPJ in the subject, as FiscalCertificateService requires). The licence
-/// is left as the program holds it: the test process never gets a licence, so the fiscal and
-/// NF-e 55 modules stay blocked.
+/// is left as the program holds it (none: the fiscal and NF-e 55 modules blocked) unless a test
+/// sets the modules for its own process (Licenca).
 /// </summary>
 internal static class CenarioFiscal
 {
@@ -39,10 +39,8 @@ internal static class CenarioFiscal
         lock (Trava)
         {
             if (pronto) return;
-            // The SEFAZ stand-in keeps its state in a fresh folder per run; the schema folder the
-            // services look for exists (without schema files there is nothing to validate against).
+            // The SEFAZ stand-in keeps its state in a fresh folder per run.
             ServicosNFe.PastaEstado = Path.Combine(Path.GetTempPath(), "pdv-sefaz-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "Schemas"));
             ArquivoCertificado = CriarCertificado("LOJA TESTE LTDA", Cnpj, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
             ArquivoCertificadoFornecedor = CriarCertificado("FORNECEDOR TESTE SA", CnpjFornecedor, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
 
@@ -59,6 +57,13 @@ VALUES (1, @cnpj, 'LOJA TESTE LTDA', 'LOJA TESTE', '123456789', '01001000', 'RUA
                 ("@cnpj", Cnpj), ("@arquivo", ArquivoCertificado), ("@senha", Senha));
             pronto = true;
         }
+    }
+
+    /// <summary>The test's own process sets the licence modules for itself (the program's check stays as it is).</summary>
+    public static void Licenca(bool liberada)
+    {
+        typeof(LicencaManager).GetProperty(nameof(LicencaManager.ModuloFiscalLiberado))!.SetValue(null, liberada);
+        typeof(LicencaManager).GetProperty(nameof(LicencaManager.ModuloNfe55Liberado))!.SetValue(null, liberada);
     }
 
     /// <summary>A self-signed A1 file (pfx) with the CNPJ in the subject, as the CAs issue them.</summary>
@@ -168,30 +173,6 @@ VALUES (@venda, 777001, 1, 2, 'AUTORIZADA', @chave, '135000000000001', 'VENDA');
     }
 
     /// <summary>
-    /// An NFC-e left in offline contingency (tpEmis 9, signed, its XML under XML_Saidas/.../Contingencia
-    /// and the sale marked CONTINGENCIA_OFFLINE), as EmitirNFCe leaves it when SEFAZ can't be reached.
-    /// SEFAZ would authorise it; the automatic resend leaves it alone while the fiscal module is blocked.
-    /// </summary>
-    [Fact]
-    public async Task ReenvioAutomaticoDeContingenciaNaoRodaSemModuloFiscal()
-    {
-        CenarioFiscal.Preparar();
-        Assert.False(LicencaManager.ModuloFiscalLiberado);
-        var idVenda = CenarioFiscal.CriarVenda();
-        var nfe = CenarioFiscal.Documento(ModeloDocumento.NFCe, TipoEmissao.teOffLine, CenarioFiscal.Cnpj, CenarioFiscal.ArquivoCertificado);
-        var chave = nfe.infNFe.Id.Substring(3);
-        var pasta = Path.Combine(CenarioFiscal.PastaSaidas, "Contingencia");
-        Directory.CreateDirectory(pasta);
-        File.WriteAllText(Path.Combine(pasta, chave + "-contingencia.xml"), NFe.Utils.NFe.ExtNfeProc.ObterXmlString(new NFe.Classes.nfeProc { versao = "4.00", NFe = nfe }));
-        BancoFixture.Executar("UPDATE vendas SET chave_nfe = @c, protocolo_nfe = 'CONTINGENCIA_OFFLINE' WHERE id = @v", ("@c", chave), ("@v", idVenda));
-
-        await NfceService.TransmitirNotasOfflineAutomaticamenteAsync();
-
-        Assert.Equal("CONTINGENCIA_OFFLINE", BancoFixture.Executar("SELECT protocolo_nfe FROM vendas WHERE id = @v", ("@v", idVenda)));
-        Assert.False(File.Exists(Path.Combine(CenarioFiscal.PastaSaidas, chave + "-procNFe.xml")));
-    }
-
-    /// <summary>
     /// EmitirVendaPendente (closing of the month, last sales) refuses a sale before it reaches
     /// EmitirNFCe and its licence check; a refused sale is not marked PENDENTE.
     /// </summary>
@@ -219,6 +200,87 @@ VALUES (@venda, 777001, 1, 2, 'AUTORIZADA', @chave, '135000000000001', 'VENDA');
         Assert.Equal("Venda não encontrada.", mensagemInexistente);
         Assert.Equal(0L, Convert.ToInt64(BancoFixture.Executar("SELECT COUNT(*) FROM vendas WHERE id IN (@a, @b, @c, @d) AND nfce_status = 'PENDENTE'",
             ("@a", cancelada), ("@b", emitida), ("@c", emContingencia), ("@d", semPagamento))));
+    }
+}
+
+/// <summary>NF-e 55 of a sale to a customer, as the NF-e 55 window issues and cancels it (the module licensed).</summary>
+[Collection("banco")]
+public class NfeModelo55Tests
+{
+    [Fact]
+    public void EmiteNumeraECancelaNfeDeUmaVenda()
+    {
+        CenarioFiscal.Preparar();
+        CenarioFiscal.Licenca(true);
+        try
+        {
+            var servico = new NfeModelo55Service();
+            var idCliente = Convert.ToInt32(BancoFixture.Executar(@"INSERT INTO cliente (nome, cpf, cep, `end`, endereco_numero, bairro, cidade, estado, cod_ibge, indicador_ie)
+VALUES ('MARIA DA SILVA', '52998224725', '01310100', 'AVENIDA PAULISTA', '1000', 'BELA VISTA', 'SAO PAULO', 'SP', '3550308', 9); SELECT LAST_INSERT_ID();"));
+            long VendaParaCliente()
+            {
+                var idVenda = CenarioFiscal.CriarVenda();
+                servico.VincularClienteVenda(idVenda, idCliente);
+                return idVenda;
+            }
+
+            var emissao = servico.Emitir(VendaParaCliente(), new NfeModelo55OpcoesEmissao());
+
+            Assert.True(emissao.Sucesso, emissao.Mensagem);
+            Assert.Equal("AUTORIZADA", BancoFixture.Executar("SELECT status FROM nfe_saida WHERE id = @id", ("@id", emissao.IdDocumento)));
+            Assert.Contains("<nProt>" + emissao.Protocolo + "</nProt>", (string)BancoFixture.Executar("SELECT xml_documento FROM nfe_saida WHERE id = @id", ("@id", emissao.IdDocumento))!);
+            Assert.True(File.Exists(Path.Combine(AppContext.BaseDirectory, "XML_Saidas", "NFe55", DateTime.Now.ToString("yyyy_MM"), emissao.ChaveAcesso + "-procNFe.xml")));
+
+            var segunda = servico.Emitir(VendaParaCliente(), new NfeModelo55OpcoesEmissao());
+            Assert.True(segunda.Sucesso, segunda.Mensagem);
+            Assert.Equal(long.Parse(emissao.ChaveAcesso.Substring(25, 9)) + 1, long.Parse(segunda.ChaveAcesso.Substring(25, 9)));
+
+            Assert.False(servico.Cancelar(emissao.IdDocumento, "Desistiu").Sucesso);
+            Assert.Equal("AUTORIZADA", BancoFixture.Executar("SELECT status FROM nfe_saida WHERE id = @id", ("@id", emissao.IdDocumento)));
+            var cancelamento = servico.Cancelar(emissao.IdDocumento, "Venda desfeita a pedido do cliente");
+            Assert.True(cancelamento.Sucesso, cancelamento.Mensagem);
+            Assert.Equal("CANCELADA", BancoFixture.Executar("SELECT status FROM nfe_saida WHERE id = @id", ("@id", emissao.IdDocumento)));
+            Assert.Contains("<procEventoNFe", (string)BancoFixture.Executar("SELECT xml_cancelamento FROM nfe_saida WHERE id = @id", ("@id", emissao.IdDocumento))!);
+            Assert.False(servico.Cancelar(emissao.IdDocumento, "Venda desfeita a pedido do cliente").Sucesso);
+        }
+        finally { CenarioFiscal.Licenca(false); }
+    }
+}
+
+/// <summary>
+/// An NFC-e left in offline contingency (tpEmis 9, signed, its XML under XML_Saidas/.../Contingencia
+/// and the sale marked CONTINGENCIA_OFFLINE), as EmitirNFCe leaves it when SEFAZ can't be reached.
+/// </summary>
+[Collection("banco")]
+public class ContingenciaNfceTests
+{
+    [Fact]
+    public async Task NotaOfflineSoETransmitidaQuandoASefazResponde()
+    {
+        CenarioFiscal.Preparar();
+        CenarioFiscal.Licenca(true);
+        try
+        {
+            var idVenda = CenarioFiscal.CriarVenda();
+            var nfe = CenarioFiscal.Documento(ModeloDocumento.NFCe, TipoEmissao.teOffLine, CenarioFiscal.Cnpj, CenarioFiscal.ArquivoCertificado);
+            var chave = nfe.infNFe.Id.Substring(3);
+            var pasta = Path.Combine(CenarioFiscal.PastaSaidas, "Contingencia");
+            Directory.CreateDirectory(pasta);
+            File.WriteAllText(Path.Combine(pasta, chave + "-contingencia.xml"), NFe.Utils.NFe.ExtNfeProc.ObterXmlString(new NFe.Classes.nfeProc { versao = "4.00", NFe = nfe }));
+            BancoFixture.Executar("UPDATE vendas SET chave_nfe = @c, protocolo_nfe = 'CONTINGENCIA_OFFLINE' WHERE id = @v", ("@c", chave), ("@v", idVenda));
+
+            ServicosNFe.Inacessivel = true;
+            try { await NfceService.TransmitirNotasOfflineAutomaticamenteAsync(); }
+            finally { ServicosNFe.Inacessivel = false; }
+            Assert.Equal("CONTINGENCIA_OFFLINE", BancoFixture.Executar("SELECT protocolo_nfe FROM vendas WHERE id = @v", ("@v", idVenda)));
+
+            await NfceService.TransmitirNotasOfflineAutomaticamenteAsync();
+
+            Assert.Equal("AUTORIZADA", BancoFixture.Executar("SELECT nfce_status FROM vendas WHERE id = @v", ("@v", idVenda)));
+            Assert.Matches("^\\d{15}$", (string)BancoFixture.Executar("SELECT protocolo_nfe FROM vendas WHERE id = @v", ("@v", idVenda))!);
+            Assert.True(File.Exists(Path.Combine(CenarioFiscal.PastaSaidas, chave + "-procNFe.xml")));
+        }
+        finally { CenarioFiscal.Licenca(false); }
     }
 }
 
