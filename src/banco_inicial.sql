@@ -1,6 +1,7 @@
 -- Base schema of the pdv database, imported once by PrimeiroAcessoService.GarantirBancoInicial
--- when the usuarios table is absent. It holds the base tables only, with the columns the program
--- reads and writes before DatabaseMigrationService adds its own (those are left to the migrations).
+-- when the usuarios table is absent. It holds the base tables, with the columns the program
+-- reads and writes before DatabaseMigrationService adds its own (those are left to the migrations),
+-- and the official CFOPs of the sales a shop makes.
 -- The importer splits on semicolons and does not know comments: no quotes or semicolons in them.
 
 CREATE TABLE IF NOT EXISTS usuarios (
