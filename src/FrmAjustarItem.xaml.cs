@@ -132,7 +132,12 @@ namespace Pdv_2._0
             if (txtPreco.IsKeyboardFocusWithin)
             {
                 // No segundo ENTER, valor do item recalcula a quantidade em kg e avança.
-                RecalcularPesoKgPeloValorDesejado();
+                // Only a value still waiting on the debounce is applied, so a typed weight stays.
+                if (timerRecalculoPeso.IsEnabled)
+                {
+                    timerRecalculoPeso.Stop();
+                    RecalcularPesoKgPeloValorDesejado();
+                }
                 FocarESelecionar(txtDescontoItem);
                 e.Handled = true;
                 return;
@@ -287,10 +292,12 @@ namespace Pdv_2._0
 
         private void Confirmar_Click(object sender, RoutedEventArgs e)
         {
-            // The pending debounce is cancelled and the recalculation run synchronously so the
+            // A pending debounce is cancelled and its recalculation run synchronously so the
             // quantity read next reflects the last typed value.
+            bool recalculoPendente = timerRecalculoPeso.IsEnabled;
             timerRecalculoPeso.Stop();
-            RecalcularPesoKgPeloValorDesejado();
+            if (recalculoPendente)
+                RecalcularPesoKgPeloValorDesejado();
             NovaQtd = decimal.TryParse(txtQtd.Text, NumberStyles.Any,
                           new CultureInfo("pt-BR"), out decimal q) ? q : 1m;
 
