@@ -98,12 +98,12 @@ namespace Pdv_2._0
         }
 
         /// <summary>
-        /// For a mandatory update every close path except "Atualizar agora" is cancelled, including
-        /// the title-bar close button.
+        /// For a mandatory update with a download available every close path except "Atualizar agora"
+        /// is cancelled, including the title-bar close button.
         /// </summary>
         private void Window_Closing(object? sender, CancelEventArgs e)
         {
-            if (atualizacaoObrigatoria && !AtualizarAgora)
+            if (atualizacaoObrigatoria && !AtualizarAgora && btnAtualizar.IsEnabled)
                 e.Cancel = true;
         }
     }
