@@ -103,9 +103,10 @@ namespace Pdv_2._0
                     "Balança",
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);
-                // Reloading keeps the layout being edited selected, because saving the general
-                // settings does not touch layouts.
-                CarregarTudo(layoutSelecionadoId);
+                // Only the general settings are reloaded, so the layout editor and the grid keep
+                // any unsaved changes.
+                configuracao = BalancaConfigService.Carregar(con.con);
+                AplicarConfiguracaoGeral();
             }
             catch (Exception ex)
             {
