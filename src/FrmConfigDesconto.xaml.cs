@@ -156,7 +156,7 @@ namespace Pdv_2._0
         {
             var texto = (campo.Text ?? string.Empty).Replace("%", "").Trim();
 
-            if (decimal.TryParse(texto, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out var valor) ||
+            if (decimal.TryParse(texto, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out var valor) ||
                 decimal.TryParse(texto.Replace(".", ","), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.GetCultureInfo("pt-BR"), out valor) ||
                 decimal.TryParse(texto.Replace(",", "."), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out valor))
             {
@@ -178,9 +178,9 @@ namespace Pdv_2._0
             var texto = (campo.Text ?? "").Replace("%", "").Trim();
 
             // Tried in order: current culture, then pt-BR with "." turned into ",", then invariant
-            // with "," turned into ".". With Number style a group separator is accepted, so under
-            // pt-BR "1.5" can parse as 15, not 1,5.
-            if (decimal.TryParse(texto, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out var valor) ||
+            // with "," turned into ".". Group separators are not accepted in the first parse, so
+            // under pt-BR "1.5" falls through and parses as 1,5.
+            if (decimal.TryParse(texto, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out var valor) ||
                 decimal.TryParse(texto.Replace(".", ","), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.GetCultureInfo("pt-BR"), out valor) ||
                 decimal.TryParse(texto.Replace(",", "."), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out valor))
             {
