@@ -414,6 +414,7 @@ namespace Pdv_2._0
                     cnpjDosDadosEmpresa = ApenasDigitos(txtCnpj.Text);
                     txtInscricaoEstadual.Text = rdr["inscricao_estadual"].ToString();
                     txtTelefoneEmpresa.Text = rdr["telefone"]?.ToString() ?? string.Empty;
+                    ultimoCepConsultado = ApenasDigitos(rdr["cep"].ToString());
                     txtCep.Text = rdr["cep"].ToString();
                     txtLogradouro.Text = rdr["logradouro"].ToString();
                     txtNumero.Text = rdr["numero"].ToString();
@@ -521,7 +522,15 @@ namespace Pdv_2._0
             // fiscal field and no CNPJ check are touched.
             if (!camposEmpresaDesbloqueados)
             {
-                SalvarSomenteImpressao();
+                try
+                {
+                    SalvarSomenteImpressao();
+                }
+                catch (Exception ex)
+                {
+                    MensagemBox.Show("Erro ao guardar dados: " + ex.Message);
+                    return;
+                }
                 MensagemBox.Show("Impressora guardada com sucesso!", "Impressao", MessageBoxButton.OK, MessageBoxImage.Information);
                 WindowDialogService.Encerrar(this, true);
                 return;
