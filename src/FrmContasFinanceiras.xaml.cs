@@ -220,7 +220,9 @@ namespace Pdv_2._0
             System.Collections.Generic.List<ContaFinanceiraService.ContaItem> contas;
             // The account list is reloaded so the dialog offers the current active accounts rather
             // than the grid's possibly stale copy.
-            try { con.AbrirConexao(); contas = ContaFinanceiraService.ListarAtivas(con.con); } finally { con.FecharConexao(); }
+            try { con.AbrirConexao(); contas = ContaFinanceiraService.ListarAtivas(con.con); }
+            catch (Exception ex) { MensagemBox.Show(ex.Message, "Transferência", MessageBoxButton.OK, MessageBoxImage.Error); return; }
+            finally { con.FecharConexao(); }
             var dlg = new DialogoTransferencia(origem, contas) { Owner = this };
             if (dlg.ShowDialog() != true) return;
             try { con.AbrirConexao(); using (var transacao = con.con.BeginTransaction()) {
