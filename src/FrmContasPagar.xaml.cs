@@ -2204,6 +2204,12 @@ VALUES (NOW(), @usuario, 'EXCLUIR_CONTA_PAGAR', @detalhes, 'INFO')", con.con, tr
                 con.AbrirConexao();
                 contasFinanceiras = ContaFinanceiraService.ListarAtivas(con.con);
             }
+            catch (Exception ex)
+            {
+                MensagemBox.Show("Erro ao carregar contas financeiras: " + ex.Message, "Erro",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+                return null;
+            }
             finally
             {
                 con.FecharConexao();
@@ -2689,11 +2695,11 @@ FOR UPDATE";
 
         private static bool TryParseValor(string texto, out decimal valor)
         {
-            // "R$" is removed first. pt-BR parsing is tried before the current culture, so
-            // "1.234,56" reads as 1234.56 even on a machine with another locale.
+            // "R$" is removed first. The current culture, which formats the amount box, is tried
+            // before pt-BR, so "1.234,56" still reads as 1234.56 when the current culture rejects it.
             string texto2 = texto.Replace("R$", "").Trim();
-            return decimal.TryParse(texto2, NumberStyles.Currency, CultureInfo.GetCultureInfo("pt-BR"), out valor)
-                   || decimal.TryParse(texto2, NumberStyles.Currency, CultureInfo.CurrentCulture, out valor);
+            return decimal.TryParse(texto2, NumberStyles.Currency, CultureInfo.CurrentCulture, out valor)
+                   || decimal.TryParse(texto2, NumberStyles.Currency, CultureInfo.GetCultureInfo("pt-BR"), out valor);
         }
 
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
