@@ -114,9 +114,9 @@ public partial class FrmContasReceber : IComponentConnector, ITemaLocalAplicavel
         };
         btnConfirmar.Click += (_, _) =>
         {
-            // The current culture is tried first. Then dots are turned into commas and pt-BR
-            // parsing is tried, so "1.5" is read as 1,5.
-            if (!decimal.TryParse(txtQuantidade.Text, System.Globalization.NumberStyles.Number,
+            // The current culture is tried first, without thousands separators. Then dots are
+            // turned into commas and pt-BR parsing is tried, so "1.5" is read as 1,5.
+            if (!decimal.TryParse(txtQuantidade.Text, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands,
                     System.Globalization.CultureInfo.CurrentCulture, out decimal valorInformado) &&
                 !decimal.TryParse(txtQuantidade.Text.Replace(".", ","), System.Globalization.NumberStyles.Number,
                     new System.Globalization.CultureInfo("pt-BR"), out valorInformado))
