@@ -248,8 +248,9 @@ namespace Pdv_2._0
 
         private void btnExportarPdf_Click(object sender, RoutedEventArgs e)
         {
-            // The data is reloaded first so the PDF follows the dates now typed. If that load
-            // fails, ultimoRelatorio still holds the earlier period and gets exported.
+            // The data is reloaded first so the PDF follows the dates now typed. The cache is
+            // emptied beforehand, so if that load fails there is nothing to export.
+            ultimoRelatorio = new DataTable();
             ProcessarDados(false);
 
             // The check looks at the unfiltered table. A period that has rows but none of the
@@ -849,7 +850,8 @@ SELECT COUNT(*), COALESCE(SUM(
                 AND UPPER(IFNULL(m.forma_pagamento,''))='DINHEIRO'),0)
     + IFNULL((SELECT SUM(m.valor) FROM movimentacoes m
               WHERE m.id_caixa=c.id AND (m.origem LIKE 'RECEBIMENTO_FIADO%' OR m.tipo LIKE '%Fiado%')
-                AND UPPER(IFNULL(m.tipo,'')) NOT LIKE '%PIX%' AND UPPER(IFNULL(m.tipo,'')) NOT LIKE '%CART%'),0)
+                AND UPPER(IFNULL(m.tipo,'')) NOT LIKE '%PIX%' AND UPPER(IFNULL(m.tipo,'')) NOT LIKE '%CART%'
+                AND UPPER(IFNULL(m.forma_pagamento,'')) NOT LIKE '%PIX%' AND UPPER(IFNULL(m.forma_pagamento,'')) NOT LIKE '%CART%'),0)
     + IFNULL((SELECT SUM(m.valor) FROM movimentacoes m WHERE m.id_caixa=c.id AND UPPER(m.tipo)='SUPRIMENTO'),0)
     - IFNULL((SELECT SUM(m.valor) FROM movimentacoes m WHERE m.id_caixa=c.id AND UPPER(m.tipo)='SANGRIA'),0)
 ),0)
