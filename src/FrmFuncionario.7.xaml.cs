@@ -170,10 +170,11 @@ namespace Pdv_2._0
                 }
 
                 // The table always shows at least 10 rows. When there are more items, rows shrink
-                // from 34 to 30 so more fit. For example, 14 items take 14 x 30 = 420 pixels,
-                // against 340 pixels for 10 rows at 34.
+                // from 34 to at most 30, and further if needed so all rows fit in 378 pixels and
+                // the signature block stays above the footer. For example, 14 items take
+                // 14 x 27 = 378 pixels, against 340 pixels for 10 rows at 34.
                 int linhasVisiveis = Math.Max(10, itens.Count);
-                float alturaLinha = linhasVisiveis > 10 ? 30f : 34f;
+                float alturaLinha = linhasVisiveis > 10 ? Math.Min(30f, 378f / linhasVisiveis) : 34f;
 
                 for (int i = 0; i < linhasVisiveis; i++)
                 {
