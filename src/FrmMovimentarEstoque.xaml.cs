@@ -420,7 +420,14 @@ namespace Pdv_2._0
 
                 // The balance is reloaded after a failure, since the stored stock may differ from
                 // what was shown.
-                CarregarSaldoAtual();
+                try
+                {
+                    CarregarSaldoAtual();
+                }
+                catch (Exception exSaldo)
+                {
+                    ErroTecnicoService.Registrar("FrmMovimentarEstoque.CarregarSaldoAtual", exSaldo);
+                }
                 txtQuantidade.Focus();
             }
             finally
