@@ -539,7 +539,16 @@ public partial class FrmNfeModelo55 : Window
         };
         if (destino.ShowDialog(this) == true)
         {
-            File.WriteAllText(destino.FileName, xml);
+            try
+            {
+                File.WriteAllText(destino.FileName, xml);
+            }
+            catch (Exception ex)
+            {
+                MensagemBox.Show("Não foi possível salvar o XML: " + ex.Message, "NF-e",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             MensagemBox.Show("XML exportado com sucesso.", "NF-e",
                 MessageBoxButton.OK, MessageBoxImage.Information);
         }
