@@ -20,7 +20,7 @@ private sealed partial class DialogoCreditoQuantidade
 /// example, "1.5" typed under an invariant-style culture still yields 1,5 in pt-BR. If both
 /// attempts fail, the dialog shows a warning and stays open.
 /// </summary>
-internal void BtnConfirmar_Click(object sender, RoutedEventArgs e){if(!decimal.TryParse(txtQuantidadeCredito.Text,System.Globalization.NumberStyles.Number,System.Globalization.CultureInfo.CurrentCulture,out decimal quantidade)&&!decimal.TryParse(txtQuantidadeCredito.Text.Replace(".", ","),System.Globalization.NumberStyles.Number,new System.Globalization.CultureInfo("pt-BR"),out quantidade)){
+internal void BtnConfirmar_Click(object sender, RoutedEventArgs e){if(!decimal.TryParse(txtQuantidadeCredito.Text,System.Globalization.NumberStyles.Number&~System.Globalization.NumberStyles.AllowThousands,System.Globalization.CultureInfo.CurrentCulture,out decimal quantidade)&&!decimal.TryParse(txtQuantidadeCredito.Text.Replace(".", ","),System.Globalization.NumberStyles.Number,new System.Globalization.CultureInfo("pt-BR"),out quantidade)){
 MensagemBox.Show("Informe uma quantidade válida.","Crédito de Produto",MessageBoxButton.OK,MessageBoxImage.Warning);
 // Rounds to three decimals, then truncates for units that don't allow fractions, and only then
 // checks the range. So 2.9 becomes 2 when usaDecimal is false. Zero is accepted, and the upper
