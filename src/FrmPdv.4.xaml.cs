@@ -567,8 +567,8 @@ namespace Pdv_2._0
 
                 string documento = DocumentoService.SomenteDigitos(txtCpfCliente.Text);
                 // A consumer document is sent only when it has 11 or 14 digits and passes
-                // validation. An invalid one stops the issue so it can be corrected, and any other
-                // length is dropped.
+                // validation. An invalid one is reported and the note is issued without it, and any
+                // other length is dropped.
                 if (documento.Length == 11 || documento.Length == 14)
                 {
                     if (!DocumentoService.ValidarCpfOuCnpj(documento))
@@ -576,7 +576,7 @@ namespace Pdv_2._0
                         MensagemBox.Show(DocumentoService.MensagemDocumentoInvalido(documento), "Documento invalido", MessageBoxButton.OK, MessageBoxImage.Warning);
                         txtCpfCliente.Focus();
                         txtCpfCliente.SelectAll();
-                        return;
+                        documento = "";
                     }
                 }
                 else
