@@ -310,9 +310,9 @@ namespace Pdv_2._0
                     // is shown as 0,05 rather than 0,5.
                     somenteNumeros = somenteNumeros.PadLeft(3, '0');
                     double valor = Convert.ToDouble(somenteNumeros) / 100;
-                    // Formats with pt-BR explicitly so the comma decimal separator is produced
-                    // whatever culture the machine runs, which the cents logic above assumes.
-                    txt.Text = valor.ToString("N2", new CultureInfo("pt-BR"));
+                    // Formats with the current culture so the text reads back through ParseMoeda,
+                    // which parses with the same culture.
+                    txt.Text = valor.ToString("N2", CultureInfo.CurrentCulture);
                 }
                 // Moves the caret to the end because replacing Text would otherwise put it at the
                 // start, and the next typed digit would land in front of the value.
