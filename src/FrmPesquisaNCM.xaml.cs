@@ -322,9 +322,13 @@ LIMIT 100", con.con))
 
         private static Task<List<NcmAgilize>> ObterBaseNcmsAgilizeAsync()
         {
-            // The download runs once per process and every window shares the same task. Concurrent
-            // searches await one request, and later ones reuse the list already in memory.
-            cacheNcmsAgilize ??= BaixarBaseNcmsAgilizeAsync();
+            // The download runs once per process, or again after a failed attempt, and every window
+            // shares the same task. Concurrent searches await one request, and later ones reuse the
+            // list already in memory.
+            if (cacheNcmsAgilize == null || cacheNcmsAgilize.IsFaulted || cacheNcmsAgilize.IsCanceled)
+            {
+                cacheNcmsAgilize = BaixarBaseNcmsAgilizeAsync();
+            }
             return cacheNcmsAgilize;
         }
 
