@@ -154,6 +154,12 @@ namespace Pdv_2._0
                 LimparEnderecoConsultado();
             }
 
+            // Any change to the digits allows the same CEP to be looked up again once retyped.
+            if (!string.Equals(ultimoCepConsultado, cep, StringComparison.Ordinal))
+            {
+                ultimoCepConsultado = string.Empty;
+            }
+
             if (cep.Length == 8)
             {
                 await ConsultarCepAutomaticamenteAsync(cep);
