@@ -146,6 +146,15 @@ namespace Pdv_2._0
                 return;
             }
 
+            // Backspace and Delete keep the shortened text as typed, with no completion, so the
+            // user can remove characters.
+            if (e.Key == System.Windows.Input.Key.Back || e.Key == System.Windows.Input.Key.Delete)
+            {
+                combosPesquisaPendentes.Add(combo);
+                sugestoesComboPesquisa[combo] = null;
+                return;
+            }
+
             var textBox = combo.Template.FindName("PART_EditableTextBox", combo) as TextBox;
             // The text is upper-cased before matching and display, because every item text from
             // ObterTextoItemComboPesquisa is upper-case too. Leading spaces are dropped only for
