@@ -145,9 +145,17 @@ namespace Pdv_2._0
                     return;
                 }
 
-                // Runs only after the server accepts the code. An exception here propagates out of
-                // the async void handler after the button is re-enabled.
-                AtualizarSenhaLocal(idUsuario, novaSenha);
+                // Runs only after the server accepts the code. A local failure is shown to the
+                // user instead of leaving the async void handler.
+                try
+                {
+                    AtualizarSenhaLocal(idUsuario, novaSenha);
+                }
+                catch (Exception ex)
+                {
+                    MensagemBox.Show("Nao foi possivel atualizar a senha local: " + ex.Message, "Recuperacao de Senha", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
 
                 MensagemBox.Show("Senha alterada com sucesso. Use a nova senha para entrar no sistema.", "Recuperacao de Senha", MessageBoxButton.OK, MessageBoxImage.Information);
                 DialogResult = true;
