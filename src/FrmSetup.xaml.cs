@@ -1316,6 +1316,13 @@ namespace Pdv_2._0
                         }
                         catch (IOException)
                         {
+                            // A client that is still running is waiting for input that will not
+                            // arrive, so it is stopped and the read error is reported.
+                            if (!process.HasExited)
+                            {
+                                process.Kill();
+                                throw;
+                            }
                         }
 
                         // Standard error is read to the end before WaitForExit, so a client
