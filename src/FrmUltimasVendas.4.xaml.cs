@@ -225,10 +225,12 @@ namespace Pdv_2._0
                 if (tipo == "SEM_CAIXA" || tipo == "PIX" || tipo == "DINHEIRO" || tipo == "ESTORNO_ORIGINAL")
                 {
                     string bruto = txtValorNovo.Text.Trim();
-                    // Tries the current culture first, then pt-BR with dots turned into commas.
-                    // Empty or unparsable input keeps the dialog open.
-                    if (!decimal.TryParse(bruto, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out valorNovo) &&
-                        !decimal.TryParse(bruto.Replace(".", ","), System.Globalization.NumberStyles.Number, new System.Globalization.CultureInfo("pt-BR"), out valorNovo))
+                    // Tries the current culture without group separators, then pt-BR with dots
+                    // turned into commas, then the current culture with group separators, as the
+                    // N2 text the field starts with. Empty or unparsable input keeps the dialog open.
+                    if (!decimal.TryParse(bruto, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out valorNovo) &&
+                        !decimal.TryParse(bruto.Replace(".", ","), System.Globalization.NumberStyles.Number, new System.Globalization.CultureInfo("pt-BR"), out valorNovo) &&
+                        !decimal.TryParse(bruto, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out valorNovo))
                     {
                         MensagemBox.Show("Informe o valor do novo produto.", "Valor invalido", MessageBoxButton.OK, MessageBoxImage.Warning);
                         txtValorNovo.Focus();
@@ -476,9 +478,9 @@ namespace Pdv_2._0
             };
             btnOk.Click += (_, _) =>
             {
-                // Uses the same two-step parsing as the settlement dialog: current culture, then
-                // pt-BR with dots turned into commas.
-                if (!decimal.TryParse(txtQuantidade.Text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out var quantidade) &&
+                // Two-step parsing: current culture without group separators, then pt-BR with
+                // dots turned into commas.
+                if (!decimal.TryParse(txtQuantidade.Text, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out var quantidade) &&
                     !decimal.TryParse(txtQuantidade.Text.Replace(".", ","), System.Globalization.NumberStyles.Number, new System.Globalization.CultureInfo("pt-BR"), out quantidade))
                 {
                     MensagemBox.Show("Informe uma quantidade valida.", "Quantidade invalida", MessageBoxButton.OK, MessageBoxImage.Warning);
