@@ -63,6 +63,7 @@ namespace Pdv_2._0
                         // apenas bloqueia a nova devolucao para evitar dupla baixa.
                         if (dr["status"]?.ToString()?.Equals("Cancelada", StringComparison.OrdinalIgnoreCase) == true)
                         {
+                            dr.Close();
                             trans.Rollback();
                             MensagemBox.Show("Esta venda esta cancelada.", "Venda cancelada",
                                 MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -76,6 +77,7 @@ namespace Pdv_2._0
                         int diasCompra = (DateTime.Now.Date - dataVenda.Date).Days;
                         if (diasCompra > DiasGarantiaTrocaVenda)
                         {
+                            dr.Close();
                             trans.Rollback();
                             MensagemBox.Show(
                                 $"Troca/devolucao bloqueada. Esta venda tem {diasCompra} dias e passou do limite de {DiasGarantiaTrocaVenda} dias.",
