@@ -16,6 +16,8 @@ namespace Pdv_2._0
     {
         private readonly Conexao con = new();
         private readonly List<CupomFiscalResumo> cupons = new();
+        private int mesCarregado;
+        private int anoCarregado;
 
         public FrmFechamentoMensalFiscal()
         {
@@ -150,8 +152,8 @@ namespace Pdv_2._0
                 return;
             }
 
-            int mes = ObterMesSelecionado();
-            int ano = ObterAnoSelecionado();
+            int mes = mesCarregado;
+            int ano = anoCarregado;
 
             var dialog = new Microsoft.Win32.SaveFileDialog
             {
@@ -196,6 +198,8 @@ namespace Pdv_2._0
                 DateTime fim = inicio.AddMonths(1);
 
                 cupons.Clear();
+                mesCarregado = mes;
+                anoCarregado = ano;
                 con.AbrirConexao();
                 // The column is ensured before the query because the SELECT reads v.nfce_status;
                 // on a database without it the query would fail.
