@@ -1172,13 +1172,12 @@ WHERE id_cliente = @idCliente
                 // Missing or unknown states fall back to MG inside SelecionarEstado.
                 SelecionarEstado(tabela.Columns.Contains("estado") ? selected["estado"]?.ToString() : "MG");
 
-                // The radio button takes only "SIM" (any case) as blocked, while the grid's
-                // situacao also accepts S, 1 and TRUE, so those rows show BLOQUEADO in the list
-                // but load as unblocked here.
+                // The radio button takes SIM, S, 1 or TRUE (any case) as blocked, the same
+                // values the grid's situacao shows as BLOQUEADO.
                 if (tabela.Columns.Contains("Bloqueado"))
                 {
                     string bloqueado = selected["Bloqueado"]?.ToString()?.Trim() ?? "";
-                    if (bloqueado.Equals("SIM", StringComparison.OrdinalIgnoreCase))
+                    if (bloqueado.ToUpperInvariant() is "SIM" or "S" or "1" or "TRUE")
                     {
                         if (rbBloqueado != null) rbBloqueado.IsChecked = true;
                     }
