@@ -35,7 +35,7 @@ public sealed class ItemOrcamentoCompra : INotifyPropertyChanged
             string texto = (value ?? string.Empty).Trim();
             // Culture parse first, then a retry with commas turned into dots under invariant
             // culture. Text that fails both is ignored and the old quantity stays.
-            if (decimal.TryParse(texto, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out decimal quantidadeCultura)
+            if (decimal.TryParse(texto, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out decimal quantidadeCultura)
                 || decimal.TryParse(texto.Replace(',', '.'), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out quantidadeCultura))
             {
                 Quantidade = quantidadeCultura;

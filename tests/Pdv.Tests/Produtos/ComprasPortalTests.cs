@@ -1,4 +1,5 @@
 using System.Data;
+using System.Globalization;
 using System.Text.Json.Nodes;
 using GestorServidor;
 using Pdv_2._0;
@@ -96,5 +97,18 @@ public class ComprasPortalTests
         await ComprasPortalService.ExcluirPedidoAsync(pedido);
         Assert.DoesNotContain((await ComprasPortalService.ListarAsync()).AsEnumerable(), r => Convert.ToInt64(r["Pedido"]) == pedido);
         await Assert.ThrowsAsync<InvalidOperationException>(() => ComprasPortalService.ExcluirPedidoAsync(pedido));
+    }
+
+    [Fact]
+    public void QuantidadeDigitadaComPontoEmPtBr_EDecimal()
+    {
+        var cultura = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("pt-BR");
+        try
+        {
+            var item = new ItemOrcamentoCompra { Unidade = "KG", QuantidadeTexto = "1.5" };
+            Assert.Equal(1.5m, item.Quantidade);
+        }
+        finally { CultureInfo.CurrentCulture = cultura; }
     }
 }
