@@ -11,9 +11,10 @@ namespace Pdv_2._0
         /// </summary>
         public static void RegistrarAcao(string acao, string detalhes)
         {
+            Conexao con = null;
             try
             {
-                Conexao con = new Conexao();
+                con = new Conexao();
                 con.AbrirConexao();
 
                 string sql = "INSERT INTO logs_sistema (usuario, acao, detalhes) VALUES (@usu, @acao, @detalhes)";
@@ -36,8 +37,7 @@ namespace Pdv_2._0
             }
             finally
             {
-                Conexao con = new Conexao();
-                con.FecharConexao();
+                con?.FecharConexao();
             }
         }
     }
