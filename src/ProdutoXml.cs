@@ -241,9 +241,12 @@ namespace Pdv_2._0
         private static decimal ConverterQuantidade(string texto)
         {
             string valor = (texto ?? string.Empty).Trim();
-            // pt-BR is tried first, so "1.234,5" is 1234.5; with NumberStyles.Any an input such as
-            // "1.5" is read under pt-BR and never reaches the invariant parse. Text no culture
-            // accepts yields 0.
+            // pt-BR is tried first, so "1.234,5" is 1234.5; a single dot with no comma that is not
+            // followed by exactly three digits, such as "1.5", is read as a decimal mark. Text no
+            // culture accepts yields 0.
+            if (!valor.Contains(',') && valor.Count(c => c == '.') == 1 &&
+                valor.Length - valor.IndexOf('.') - 1 != 3 &&
+                decimal.TryParse(valor, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal p)) return p;
             if (decimal.TryParse(valor, NumberStyles.Any, CultureInfo.GetCultureInfo("pt-BR"), out decimal v) ||
                 decimal.TryParse(valor, NumberStyles.Any, CultureInfo.CurrentCulture, out v) ||
                 decimal.TryParse(valor, NumberStyles.Any, CultureInfo.InvariantCulture, out v)) return v;

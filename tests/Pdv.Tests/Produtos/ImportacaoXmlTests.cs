@@ -202,4 +202,14 @@ public class ImportacaoXmlTests
         Assert.Equal(1.001m, EstoqueImportacaoXmlService.CalcularConversaoEmbalagem(1.0005m, 1, 10m).QuantidadeEntrada);
         Assert.Throws<ArgumentOutOfRangeException>(() => EstoqueImportacaoXmlService.CalcularConversaoEmbalagem(3, 0, 10m));
     }
+
+    [Fact]
+    public void QuantidadeDigitadaComPonto_EDecimalEMilharDaGradeSegue()
+    {
+        // 1.5 kg typed with a dot is one and a half; "1.500", as the grid shows 1500 units, stays 1500.
+        var item = new ProdutoXml { Unidade = "KG", QuantidadeFormatada = "1.5" };
+        Assert.Equal(1.5m, item.Quantidade);
+        item.QuantidadeFormatada = "1.500";
+        Assert.Equal(1500m, item.Quantidade);
+    }
 }
