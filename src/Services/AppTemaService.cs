@@ -823,21 +823,21 @@ namespace Pdv_2._0.Services
                 switch (controle)
                 {
                     case TextBox txt:
-                        // The fields use a light background with white text and caret as written.
+                        // The fields use a light background with dark text and caret.
                         // The orange selection comes with white selected text.
                         txt.Background = fundoTextoClaro;
-                        txt.Foreground = textoOlhoCansadoParaFortografiaClara;
+                        txt.Foreground = textoEscuro;
                         txt.BorderBrush = cinzaClaro;
-                        txt.CaretBrush = textoOlhoCansadoParaFortografiaClara;
+                        txt.CaretBrush = textoEscuro;
                         txt.SelectionBrush = fronteiraALaranja;
                         txt.SelectionTextBrush = System.Windows.Media.Brushes.White;
                         break;
 
                     case PasswordBox txt:
                         txt.Background = fundoTextoClaro;
-                        txt.Foreground = textoOlhoCansadoParaFortografiaClara;
+                        txt.Foreground = textoEscuro;
                         txt.BorderBrush = cinzaClaro;
-                        txt.CaretBrush = textoOlhoCansadoParaFortografiaClara;
+                        txt.CaretBrush = textoEscuro;
                         txt.SelectionBrush = fronteiraALaranja;
                         txt.SelectionTextBrush = System.Windows.Media.Brushes.White;
                         break;
@@ -1073,9 +1073,7 @@ namespace Pdv_2._0.Services
             comboBox.Background = comboBox.IsEnabled
                 ? Brush("#F4F7F6")
                 : Brush("#AEB7BA");
-            comboBox.Foreground = comboBox.IsEnabled
-                ? Brush("#E7EDEE")
-                : Brush("#192226");
+            comboBox.Foreground = Brush("#192226");
             comboBox.BorderBrush = Brush("#718085");
             // Opacity is reset to 1 so no outer style can dim the disabled control.
             comboBox.Opacity = 1;
@@ -1274,11 +1272,11 @@ namespace Pdv_2._0.Services
                     campo.KeyUp += DatePickerTextBox_AtualizarTextoInterno;
                 }
 
-                if (datePicker.SelectedDate.HasValue)
+                if (datePicker.SelectedDate.HasValue && !campo.IsKeyboardFocusWithin)
                 {
-                    // With a date selected, the text is always rewritten as dd/MM/yyyy in pt-BR,
-                    // for example 05/03/2024. The assignments happen only when the text differs,
-                    // so they don't fire extra change events.
+                    // With a date selected and the field not being typed in, the text is rewritten
+                    // as dd/MM/yyyy in pt-BR, for example 05/03/2024. The assignments happen only
+                    // when the text differs, so they don't fire extra change events.
                     string textoSelecionado = datePicker.SelectedDate.Value.ToString(
                         "dd/MM/yyyy",
                         System.Globalization.CultureInfo.GetCultureInfo("pt-BR"));
