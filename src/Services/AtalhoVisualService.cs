@@ -40,13 +40,13 @@ internal static class AtalhoVisualService
         DependencyPropertyDescriptor.FromProperty(ContentControl.ContentProperty, typeof(Button));
     private const string TagAtalho = "__ATALHO_VISUAL__";
     private static readonly Regex AtalhoEntreParenteses = new(
-        @"[\(\[]\s*((?:(?:CTRL|CONTROL|ALT|SHIFT)\s*\+\s*)*(?:F(?:1[0-2]|[1-9])|ENTER|ESC|ESCAPE|DEL|DELETE|TAB|SPACE|[A-Z]))\s*[\)\]]",
+        @"(?!(?<=[\p{L}\p{N}])[\(\[]\s*[A-Z]\s*[\)\]])[\(\[]\s*((?:(?:CTRL|CONTROL|ALT|SHIFT)\s*\+\s*)*(?:F(?:1[0-2]|[1-9])|ENTER|ESC|ESCAPE|DEL|DELETE|TAB|SPACE|[A-Z]))\s*[\)\]]",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex AtalhoEmLinhaPropria = new(
         @"(?m)^\s*((?:(?:CTRL|CONTROL|ALT|SHIFT)\s*\+\s*)*(?:F(?:1[0-2]|[1-9])|ENTER|ESC|ESCAPE|DEL|DELETE|TAB|SPACE|[A-Z]))\s*$",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex AtalhoNoFinal = new(
-        @"(?:^|[\s\(\[])(?:ATALHO\s*:\s*)?(?:[\(\[]\s*)?((?:(?:CTRL|CONTROL|ALT|SHIFT)\s*\+\s*)*(?:F(?:1[0-2]|[1-9])|ENTER|ESC|ESCAPE|DEL|DELETE|TAB|SPACE|[A-Z]))(?:\s*[\)\]])?\s*$",
+        @"(?!(?<=[\p{L}\p{N}])[\(\[]\s*[A-Z]\s*[\)\]])(?:^|[\s\(\[])(?:ATALHO\s*:\s*)?(?:[\(\[]\s*)?((?:(?:CTRL|CONTROL|ALT|SHIFT)\s*\+\s*)*(?:F(?:1[0-2]|[1-9])|ENTER|ESC|ESCAPE|DEL|DELETE|TAB|SPACE|[A-Z]))(?:\s*[\)\]])?\s*$",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     public static void Aplicar(Window? janela)
@@ -695,6 +695,12 @@ internal static class AtalhoVisualService
             return false;
         }
 
+        if (dependencyObject is TextBlock raiz &&
+            (Equals(raiz.Tag, TagAtalho) || TextoContemAtalho((raiz.Text ?? string.Empty).Trim(), rotulo)))
+        {
+            return true;
+        }
+
         foreach (var textBlock in EnumerarDescendentes<TextBlock>(dependencyObject))
         {
             var texto = (textBlock.Text ?? string.Empty).Trim();
@@ -950,7 +956,7 @@ internal static class AtalhoVisualService
 
     private static bool PodeAcionar(Button botao)
     {
-        return botao.IsEnabled && botao.Visibility == Visibility.Visible;
+        return botao.IsEnabled && botao.IsVisible;
     }
 
     /// <summary>
