@@ -367,7 +367,7 @@ public static class AtualizacaoPrecoLoteService
                            descricao,
                            IFNULL(categoria, '') AS categoria,
                            IFNULL(marca, '') AS marca,
-                           IFNULL(unidade, '') AS unidade,
+                           IFNULL(unidade, 'UN') AS unidade,
                            IFNULL(preco_custo, 0) AS preco_custo,
                            IFNULL(preco_venda, 0) AS preco_venda
                     FROM produtos
