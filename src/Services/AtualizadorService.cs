@@ -459,6 +459,7 @@ public static class AtualizadorService
     {
         StringBuilder sb = new();
         sb.AppendLine("@echo off");
+        sb.AppendLine("chcp 65001 >nul");
         sb.AppendLine("setlocal");
         sb.AppendLine("title Atualizando SelviNia Gestor");
         sb.AppendLine("echo Atualizando o sistema. Aguarde...");
@@ -510,7 +511,7 @@ public static class AtualizadorService
         sb.AppendLine("rd /s /q \"%WORK_DIR%\" >nul 2>nul");
         sb.AppendLine("exit /b 0");
 
-        File.WriteAllText(scriptPath, sb.ToString(), Encoding.Default);
+        File.WriteAllText(scriptPath, sb.ToString(), new UTF8Encoding(false));
     }
 
     private static void CriarScriptInstalador(
@@ -523,6 +524,7 @@ public static class AtualizadorService
     {
         StringBuilder sb = new();
         sb.AppendLine("@echo off");
+        sb.AppendLine("chcp 65001 >nul");
         sb.AppendLine("setlocal");
         sb.AppendLine("title Atualizando SelviNia Gestor");
         sb.AppendLine("echo Atualizando o sistema. Aguarde...");
@@ -550,7 +552,7 @@ public static class AtualizadorService
         sb.AppendLine("rd /s /q \"%WORK_DIR%\" >nul 2>nul");
         sb.AppendLine("exit /b 0");
 
-        File.WriteAllText(scriptPath, sb.ToString(), Encoding.Default);
+        File.WriteAllText(scriptPath, sb.ToString(), new UTF8Encoding(false));
     }
 
     private static AtualizacaoResultado Falha(string mensagem) => new()
