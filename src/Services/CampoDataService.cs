@@ -89,7 +89,7 @@ namespace Pdv_2._0.Services
             }
 
             // Alt+Down opens the calendar; Enter formats and moves to the next control.
-            if (e.Key == Key.Down && (Keyboard.Modifiers & ModifierKeys.Alt) == ModifierKeys.Alt)
+            if ((e.Key == Key.System ? e.SystemKey : e.Key) == Key.Down && (Keyboard.Modifiers & ModifierKeys.Alt) == ModifierKeys.Alt)
             {
                 AbrirCalendario(campo);
                 e.Handled = true;
