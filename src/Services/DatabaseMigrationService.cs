@@ -1997,6 +1997,8 @@ CREATE TABLE IF NOT EXISTS funcionario_competencia_fechada (
         // linked entries settled by it. When the period already exists for that employee, it is
         // reopened as 'FECHADA' and pointed at this payment, so reopening data from a later run
         // can be replaced.
+        GarantirColuna(conexao, "funcionario_financeiro",
+            "id_pagamento_baixa", "BIGINT NULL");
         using var migrarFechamentos = new MySqlCommand(
             @"
 INSERT INTO funcionario_competencia_fechada
@@ -2519,9 +2521,9 @@ WHERE data_venda IS NULL
             comando.ExecuteNonQuery();
         }
 
-        // Creates an account, already marked paid, for each non-cancelled fiado sale that has
+        // Creates a pending account, with nothing paid, for each non-cancelled fiado sale that has
         // none. The value is total - discount + surcharge. For example, 100.00 - 10.00 + 5.00
-        // gives 95.00 for both valor and valor_pago.
+        // gives 95.00 for valor, with valor_pago 0.
         using (var comando = new MySqlCommand(
             @"
 INSERT INTO contas_receber
@@ -2533,12 +2535,12 @@ SELECT
     COALESCE(NULLIF(cl.nome, ''), 'CLIENTE NAO IDENTIFICADO'),
     'Conta recuperada automaticamente de venda fiada legada',
     ROUND(IFNULL(v.valor_total, 0) - IFNULL(v.desconto, 0) + IFNULL(v.acrescimo, 0), 2),
-    ROUND(IFNULL(v.valor_total, 0) - IFNULL(v.desconto, 0) + IFNULL(v.acrescimo, 0), 2),
+    0,
     DATE(v.data_venda),
     DATE_ADD(DATE(v.data_venda), INTERVAL 30 DAY),
     DATE(v.data_venda),
-    DATE(v.data_venda),
-    'Pago'
+    NULL,
+    'Pendente'
 FROM vendas v
 LEFT JOIN cliente cl ON cl.id = v.id_cliente
 LEFT JOIN contas_receber c ON c.id_venda = v.id
@@ -2560,6 +2562,8 @@ UPDATE contas_receber c
 INNER JOIN (
     SELECT
         c2.id,
+        c2.valor AS valor_atual,
+        IFNULL(c2.valor_pago, 0) AS valor_pago_atual,
         LEAST(
             IFNULL(c2.valor, 0),
             IFNULL(dev.valor_devolvido, 0),
@@ -2591,16 +2595,16 @@ INNER JOIN (
     WHERE c2.status = 'Pendente'
 ) x ON x.id = c.id
 SET
-    c.valor = GREATEST(0, c.valor - x.valor_corrigir),
-    c.valor_pago = GREATEST(0, IFNULL(c.valor_pago, 0) - x.valor_corrigir),
+    c.valor = GREATEST(0, x.valor_atual - x.valor_corrigir),
+    c.valor_pago = GREATEST(0, x.valor_pago_atual - x.valor_corrigir),
     c.status = CASE
-        WHEN GREATEST(0, c.valor - x.valor_corrigir) <= 0 THEN 'Cancelado'
-        WHEN GREATEST(0, IFNULL(c.valor_pago, 0) - x.valor_corrigir)
-             >= GREATEST(0, c.valor - x.valor_corrigir) THEN 'Pago'
+        WHEN GREATEST(0, x.valor_atual - x.valor_corrigir) <= 0 THEN 'Cancelado'
+        WHEN GREATEST(0, x.valor_pago_atual - x.valor_corrigir)
+             >= GREATEST(0, x.valor_atual - x.valor_corrigir) THEN 'Pago'
         ELSE 'Pendente'
     END,
     c.data_recebimento = CASE
-        WHEN GREATEST(0, c.valor - x.valor_corrigir) <= 0 THEN NULL
+        WHEN GREATEST(0, x.valor_atual - x.valor_corrigir) <= 0 THEN NULL
         ELSE c.data_recebimento
     END
 WHERE x.valor_corrigir > 0",

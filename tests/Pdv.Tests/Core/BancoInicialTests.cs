@@ -49,6 +49,21 @@ FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = 'pdv'", conexao);
     }
 
     [Fact]
+    public void EstruturaFuncionarios_EmBaseAntigaSemColunaDeBaixa_AcrescentaAColuna()
+    {
+        using var conexao = new MySqlConnection(BancoFixture.Root + "database=pdv;");
+        conexao.Open();
+        // A payroll table from before the settlement link was added.
+        using (var cmd = new MySqlCommand("ALTER TABLE funcionario_financeiro DROP COLUMN id_pagamento_baixa", conexao))
+            cmd.ExecuteNonQuery();
+
+        DatabaseMigrationService.GarantirEstruturaFuncionarios(conexao);
+
+        Assert.Equal(1L, Convert.ToInt64(BancoFixture.Executar(
+            "SELECT COUNT(*) FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = 'funcionario_financeiro' AND COLUMN_NAME = 'id_pagamento_baixa'")));
+    }
+
+    [Fact]
     public void ReparoDeCodificacao_CorrigeSoTextoReversivel_EGuardaOOriginal()
     {
         int id = Convert.ToInt32(BancoFixture.Executar(
