@@ -760,11 +760,11 @@ WHERE id = @caixa";
                         conexao,
                         transacao))
                     {
-                        // This writes TotalVendidoTurno, which may differ from the frozen
-                        // TotalVendidoTurnoCongelado set above.
+                        // This writes the frozen TotalVendidoTurnoCongelado set above, so the
+                        // till row matches its snapshot.
                         comando.Parameters.AddWithValue(
                             "@total",
-                            resumo.TotalVendidoTurno);
+                            resumo.TotalVendidoTurnoCongelado);
                         comando.Parameters.AddWithValue(
                             "@divergencia",
                             (object?)resumo.DivergenciaCaixa ?? DBNull.Value);
