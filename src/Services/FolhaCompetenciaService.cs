@@ -90,7 +90,7 @@ public static class FolhaCompetenciaService
     /// one in "BENEFÍCIO", are left unchanged.
     /// </summary>
     private static string NormalizarTipo(string tipo)
-        => (tipo ?? string.Empty).Trim().ToUpperInvariant()
+        => (tipo ?? string.Empty).Trim().Replace("Ãƒ", "A").ToUpperInvariant()
             .Replace("Ã‡", "C").Replace("Ç", "C")
-            .Replace("Ãƒ", "A").Replace("Ã", "A");
+            .Replace("Ã", "A");
 }
