@@ -243,10 +243,12 @@ ORDER BY cp.data_vencimento, cp.id", conexao));
         var houveBaixaAplicada = false;
         foreach (var item in baixas.EnumerateArray())
         {
-            var idRemoto = item.TryGetProperty("id", out var id) && id.TryGetInt64(out var valorId)
+            var idRemoto = item.TryGetProperty("id", out var id) && long.TryParse(id.ToString(),
+                System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var valorId)
                 ? valorId : 0L;
             var contaId = item.TryGetProperty("conta_pagar_id", out var conta)
-                          && conta.TryGetInt32(out var valorConta) ? valorConta : 0;
+                          && int.TryParse(conta.ToString(), System.Globalization.NumberStyles.Integer,
+                              System.Globalization.CultureInfo.InvariantCulture, out var valorConta) ? valorConta : 0;
             var textoValor = item.TryGetProperty("valor", out var valorJson) ? valorJson.ToString() : "";
             var valor = decimal.TryParse(textoValor, System.Globalization.NumberStyles.Number,
                 System.Globalization.CultureInfo.InvariantCulture, out var valorLido)
