@@ -120,7 +120,7 @@ ORDER BY CASE WHEN codigo = @codigoExato THEN 0 ELSE 1 END,
 LIMIT @limite", con.con);
             // An empty search term switches the text filter off and returns the first valid rows.
             cmd.Parameters.AddWithValue("@busca", textoBusca);
-            cmd.Parameters.AddWithValue("@codigo", "%" + digitosBusca + "%");
+            cmd.Parameters.AddWithValue("@codigo", digitosBusca.Length == 0 ? (object)DBNull.Value : "%" + digitosBusca + "%");
             cmd.Parameters.AddWithValue("@codigoExato", digitosBusca);
             cmd.Parameters.AddWithValue("@descricao", "%" + textoBusca + "%");
             cmd.Parameters.AddWithValue("@limite", limite);
