@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -115,8 +116,10 @@ internal static partial class NavegacaoTecladoService
         if (botao is not null && botao.IsEnabled &&
             botao.Visibility == Visibility.Visible)
         {
-            botao.RaiseEvent(new RoutedEventArgs(
-                ButtonBase.ClickEvent, botao));
+            // OnClick acts as a mouse click: it toggles a check box or toggle button, raises Click
+            // and runs a bound command.
+            typeof(ButtonBase).GetMethod("OnClick",
+                BindingFlags.Instance | BindingFlags.NonPublic)?.Invoke(botao, null);
             return true;
         }
 
