@@ -554,7 +554,8 @@ LIMIT 1", con.con, tx))
                 };
                 var proc = new NFe.Classes.nfeProc { versao = "4.00", NFe = nfe, protNFe = protocoloObjeto };
                 var xmlProc = FuncoesXml.ClasseParaXmlString(proc);
-                SalvarXmlFisico(chave, xmlProc);
+                try { SalvarXmlFisico(chave, xmlProc); }
+                catch (Exception ex) { ErroTecnicoService.Registrar("NfeModelo55Service.SalvarXml", ex); }
                 AtualizarDocumento(idDocumento, "AUTORIZADA", chave, protocolo, cStat, xMotivo, xmlProc);
                 return new NfeModelo55Resultado(true, "NF-e autorizada com sucesso.", idDocumento, chave, protocolo);
             }
@@ -702,9 +703,13 @@ WHERE id = @id";
     private NFe.Classes.NFe MontarNfe(DataRow empresa, DataRow venda, DataTable itens, long idVenda, int numero, int serie,
         TipoAmbiente ambiente, Estado estadoEmitente, NfeModelo55OpcoesEmissao opcoes)
     {
-        var desconto = Decimal(venda, "desconto");
-        var acrescimo = Decimal(venda, "acrescimo");
-        var valorProdutos = Decimal(venda, "valor_total");
+        var valorProdutos = itens.AsEnumerable().Sum(r => r["subtotal"] == DBNull.Value ? 0m : Convert.ToDecimal(r["subtotal"], System.Globalization.CultureInfo.InvariantCulture));
+        // valor_total is the gross before item discounts, which the item subtotals already carry
+        // and the sale's discount counts too. The gap comes off the discount (a negative rest goes
+        // to the surcharge), so the note total stays the sale's net total.
+        var desconto = Decimal(venda, "desconto") - (Decimal(venda, "valor_total") - valorProdutos);
+        var acrescimo = Decimal(venda, "acrescimo") + Math.Max(0m, -desconto);
+        desconto = Math.Max(0m, desconto);
         // Note total before IPI: products - discount + surcharge + freight. For example, 100 - 10
         // + 5 + 7.50 = 102.50.
         var valorTotalNota = CalcularValorTotalNfe(valorProdutos, desconto, acrescimo, opcoes.ValorFrete);
@@ -1548,8 +1553,9 @@ LIMIT 1";
 
     /// <summary>
     /// Queries the status by key. It returns a result only if the invoice is authorized (100/150)
-    /// or cancelled (101). Otherwise it returns null so the caller carries on. 217, not found,
-    /// marks the number as reusable by ReservarNumeracao. Any exception also gives null.
+    /// or cancelled (101). Only 217, not found, returns null so the caller carries on, and marks
+    /// the number as reusable by ReservarNumeracao. Any other code or an exception gives a failure
+    /// result, because the earlier attempt may still be authorized.
     /// </summary>
     private NfeModelo55Resultado? ConsultarAutorizacaoPelaChave(ConfiguracaoServico cfg, long idDocumento,
         string chave, string xmlAssinado)
@@ -1575,11 +1581,19 @@ LIMIT 1";
                         "A NF-e foi localizada, mas está cancelada na SEFAZ.", idDocumento, chave, "");
                 }
                 if (cStat == 217)
+                {
                     AtualizarDocumento(idDocumento, "NAO_ENCONTRADA", chave, null, cStat.ToString(System.Globalization.CultureInfo.InvariantCulture), xMotivo, xmlAssinado);
-                return null;
+                    return null;
+                }
+                return new NfeModelo55Resultado(false,
+                    "A situação da NF-e pendente não pôde ser confirmada na SEFAZ (" + cStat + "): " + xMotivo + ". Consulte novamente antes de emitir outra nota.",
+                    idDocumento, chave, "");
             }
 
-            if (protocoloSefaz == null) return null;
+            if (protocoloSefaz == null)
+                return new NfeModelo55Resultado(false,
+                    "A NF-e consta como autorizada na SEFAZ, mas o protocolo não foi retornado. Consulte novamente antes de emitir outra nota.",
+                    idDocumento, chave, "");
 
             // The saved signed XML is combined with the protocol from the tax authority, so the
             // final document is assembled without signing again.
@@ -1587,7 +1601,8 @@ LIMIT 1";
             var xmlProc = ExtNfeProc.ObterXmlString(new NFe.Classes.nfeProc { versao = "4.00", NFe = nfeAssinada, protNFe = protocoloSefaz });
             var nProt = protocoloSefaz.infProt?.nProt ?? string.Empty;
             var motivo = protocoloSefaz.infProt?.xMotivo ?? xMotivo;
-            SalvarXmlFisico(chave, xmlProc);
+            try { SalvarXmlFisico(chave, xmlProc); }
+            catch (Exception ex) { ErroTecnicoService.Registrar("NfeModelo55Service.SalvarXml", ex); }
             AtualizarDocumento(idDocumento, "AUTORIZADA", chave, nProt,
                 (protocoloSefaz.infProt?.cStat is null or 0 ? cStat : protocoloSefaz.infProt.cStat).ToString(System.Globalization.CultureInfo.InvariantCulture), motivo, xmlProc);
             return new NfeModelo55Resultado(true,
@@ -1596,7 +1611,9 @@ LIMIT 1";
         catch (Exception ex)
         {
             ErroTecnicoService.Registrar("NfeModelo55Service.ConsultarPendencia", ex);
-            return null;
+            return new NfeModelo55Resultado(false,
+                "Não foi possível consultar a situação da NF-e pendente na SEFAZ. Consulte novamente antes de emitir outra nota.\n\n" + ex.GetBaseException().Message,
+                idDocumento, chave, "");
         }
     }
 
