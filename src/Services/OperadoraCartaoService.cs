@@ -73,9 +73,9 @@ INSERT INTO operadoras_cartao
     (nome, taxa_debito, taxa_credito_1x, taxa_credito_2x, taxa_credito_3x,
      taxa_credito_4x, taxa_credito_5x, taxa_credito_6x, repassar_taxa, padrao)
 SELECT 'MAQUININHA PADRÃO', IFNULL(taxa_debito,0), IFNULL(taxa_credito,0),
-       IFNULL(taxa_credito_2x,taxa_credito), IFNULL(taxa_credito_3x,taxa_credito),
-       IFNULL(taxa_credito_4x,taxa_credito), IFNULL(taxa_credito_5x,taxa_credito),
-       IFNULL(taxa_credito_6x,taxa_credito), IFNULL(repassar_taxa_cartao,0), 1
+       COALESCE(taxa_credito_2x,taxa_credito,0), COALESCE(taxa_credito_3x,taxa_credito,0),
+       COALESCE(taxa_credito_4x,taxa_credito,0), COALESCE(taxa_credito_5x,taxa_credito,0),
+       COALESCE(taxa_credito_6x,taxa_credito,0), IFNULL(repassar_taxa_cartao,0), 1
 FROM configuracoes WHERE id=1
   AND NOT EXISTS (SELECT 1 FROM operadoras_cartao)", conexao);
         migracao.ExecuteNonQuery();
