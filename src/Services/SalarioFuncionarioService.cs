@@ -140,16 +140,16 @@ ON DUPLICATE KEY UPDATE
         decimal proventos = 0, vales = 0, outros = 0;
         // Proventos and outros_descontos take every non-reversed entry of the month, but vales
         // only count open or effective entries dated up to @data_limite. An entry with an explicit
-        // competencia is matched by it; for vales, an empty competencia falls back to the month of
-        // data_movimento, while proventos and discounts also match by movement month even when
-        // competencia names another month.
+        // competencia is matched by it; an empty competencia falls back to the month of
+        // data_movimento.
         const string sqlMovimentos = @"
 SELECT
     COALESCE(SUM(CASE
         WHEN UPPER(TRIM(tipo)) IN ('COMISSAO', 'HORA EXTRA', 'ADICIONAL', 'BENEFICIO', 'OUTRO PROVENTO')
              AND UPPER(TRIM(IFNULL(status, ''))) <> 'ESTORNADO'
              AND (TRIM(IFNULL(competencia, '')) = @competencia
-                  OR DATE_FORMAT(data_movimento, '%m/%Y') = @competencia)
+                  OR (TRIM(IFNULL(competencia, '')) = ''
+                      AND DATE_FORMAT(data_movimento, '%m/%Y') = @competencia))
         THEN valor ELSE 0 END), 0) AS proventos,
     COALESCE(SUM(CASE
          WHEN UPPER(TRIM(tipo)) = 'VALE'
@@ -178,7 +178,8 @@ SELECT
         WHEN UPPER(TRIM(tipo)) IN ('FALTA', 'ATRASO', 'OUTRO DESCONTO')
              AND UPPER(TRIM(IFNULL(status, ''))) <> 'ESTORNADO'
              AND (TRIM(IFNULL(competencia, '')) = @competencia
-                  OR DATE_FORMAT(data_movimento, '%m/%Y') = @competencia)
+                  OR (TRIM(IFNULL(competencia, '')) = ''
+                      AND DATE_FORMAT(data_movimento, '%m/%Y') = @competencia))
         THEN valor ELSE 0 END), 0) AS outros_descontos
 FROM funcionario_financeiro
 WHERE id_funcionario = @funcionario_id";
@@ -245,7 +246,8 @@ WHERE id_funcionario = @funcionario_id
   AND UPPER(TRIM(tipo)) = 'PAGAMENTO'
   AND UPPER(TRIM(status)) = 'PAGO'
   AND (TRIM(IFNULL(competencia, '')) = @competencia
-       OR DATE_FORMAT(data_movimento, '%m/%Y') = @competencia)
+       OR (TRIM(IFNULL(competencia, '')) = ''
+           AND DATE_FORMAT(data_movimento, '%m/%Y') = @competencia))
 LIMIT 1
 FOR UPDATE", conexao, transacao))
         {
@@ -316,7 +318,8 @@ WHERE id_funcionario = @funcionario_id
       ('COMISSAO', 'HORA EXTRA', 'ADICIONAL', 'BENEFICIO', 'OUTRO PROVENTO',
        'FALTA', 'ATRASO', 'OUTRO DESCONTO')
   AND (TRIM(IFNULL(competencia, '')) = @competencia
-       OR DATE_FORMAT(data_movimento, '%m/%Y') = @competencia)", conexao, transacao))
+       OR (TRIM(IFNULL(competencia, '')) = ''
+           AND DATE_FORMAT(data_movimento, '%m/%Y') = @competencia))", conexao, transacao))
         {
             cmd.Parameters.AddWithValue("@id_pagamento", idPagamento);
             cmd.Parameters.AddWithValue("@usuario", usuario);
@@ -588,7 +591,8 @@ WHERE id_funcionario = @funcionario_id
   AND UPPER(TRIM(tipo)) = 'PAGAMENTO'
   AND UPPER(TRIM(status)) = 'PAGO'
   AND (TRIM(IFNULL(competencia, '')) = @competencia
-       OR DATE_FORMAT(data_movimento, '%m/%Y') = @competencia)
+       OR (TRIM(IFNULL(competencia, '')) = ''
+           AND DATE_FORMAT(data_movimento, '%m/%Y') = @competencia))
 ORDER BY id DESC
 LIMIT 1
 FOR UPDATE", conexao, transacao);

@@ -109,6 +109,28 @@ VALUES (@f, @tipo, @tipo, @valor, @data, @competencia, 'DINHEIRO', @status, 'tes
     }
 
     [Fact]
+    public void Lancamentos_e_pagamentos_contam_so_na_competencia_informada()
+    {
+        int id = NovoFuncionario("COMPETENCIA", 2000m);
+        // March's salary paid on 2 April, and a commission dated in April that belongs to May.
+        Lancar(id, "PAGAMENTO", 1844.31m, new DateTime(2025, 4, 2), "03/2025", "PAGO");
+        Lancar(id, "COMISSAO", 300m, new DateTime(2025, 4, 20), "05/2025");
+
+        ComConexao(c =>
+        {
+            using var t = c.BeginTransaction();
+            var calculo = SalarioFuncionarioService.CalcularSalario(c, t, id, 2000m, "04/2025", new DateTime(2025, 4, 30));
+            Assert.Equal(0m, calculo.Proventos);
+            SalarioFuncionarioService.RegistrarPagamento(c, t, id, "04/2025", new DateTime(2025, 4, 30), calculo.ValorLiquido, "PIX", "teste", calculo);
+            t.Commit();
+            return 0;
+        });
+
+        Assert.Equal("ABERTO", BancoFixture.Executar(
+            "SELECT status FROM funcionario_financeiro WHERE id_funcionario = @f AND tipo = 'COMISSAO'", ("@f", id)));
+    }
+
+    [Fact]
     public void Folha_semanal_rateia_o_salario_e_fecha_sem_encargos_mensais()
     {
         int id = NovoFuncionario("SEMANAL", 1300m, "SEMANAL");
