@@ -567,6 +567,7 @@ namespace Pdv_2._0
                 if (substituir != MessageBoxResult.Yes) return;
             }
 
+            if (!gridProdutos.CommitEdit(DataGridEditingUnit.Row, true)) gridProdutos.CancelEdit(DataGridEditingUnit.Row);
             // The flag holds back per-row status refreshes. The single Refresh and AtualizarStatus
             // below run after it is cleared.
             atualizandoValoresEmMassa = true;
