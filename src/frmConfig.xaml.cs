@@ -23,7 +23,15 @@ namespace Pdv_2._0
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            CarregarOperadoras();
+            try
+            {
+                CarregarOperadoras();
+            }
+            catch (Exception ex)
+            {
+                MensagemBox.Show("Erro ao carregar operadoras: " + ex.Message, "Erro",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void CarregarOperadoras(int? selecionarId = null)
@@ -139,7 +147,7 @@ namespace Pdv_2._0
                 const string insertOperadora = @"
 INSERT INTO operadoras_cartao
  (nome,taxa_debito,taxa_credito_1x,taxa_credito_2x,taxa_credito_3x,taxa_credito_4x,taxa_credito_5x,taxa_credito_6x,repassar_taxa,padrao)
-VALUES (@nome,@deb,@cre1,@cre2,@cre3,@cre4,@cre5,@cre6,@repassar,IF((SELECT COUNT(*) FROM operadoras_cartao)=0,1,0))";
+SELECT @nome,@deb,@cre1,@cre2,@cre3,@cre4,@cre5,@cre6,@repassar,IF(COUNT(*)=0,1,0) FROM operadoras_cartao";
                 using (MySqlCommand maquininha = new MySqlCommand(operadoraSelecionadaId.HasValue
                     ? updateOperadora
                     : insertOperadora, con.con))
