@@ -26,6 +26,7 @@ namespace Pdv_2._0
         private decimal totalVendaFiadoLancadaCaixa = 0;
         private decimal totalRecebimentoFiadoCaixa = 0;
         private decimal totalGeralRecebidoCaixa = 0;
+        private bool ignorarRecargaAoAtivar = false;
 
         public FrmFechamentoCaixa()
         {
@@ -48,10 +49,15 @@ namespace Pdv_2._0
         {
             base.OnActivated(e);
             // Atualizar o resumo (PIX, cartão, etc.) sempre que a janela for trazida para frente
-            if (IsLoaded && idCaixaAtual != 0)
+            if (IsLoaded && idCaixaAtual != 0 && !ignorarRecargaAoAtivar)
             {
-                CarregarResumoCaixa();
-                CarregarListaDeVendas();
+                ignorarRecargaAoAtivar = true;
+                try
+                {
+                    CarregarResumoCaixa();
+                    CarregarListaDeVendas();
+                }
+                finally { ignorarRecargaAoAtivar = false; }
             }
         }
 
@@ -996,7 +1002,11 @@ namespace Pdv_2._0
 
             // Nothing is written until the user confirms. Everything after this point is
             // re-validated against the database.
-            if (MensagemBox.Show(msgConfirmacao, "Confirmação de Encerramento", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+            bool confirmado;
+            ignorarRecargaAoAtivar = true;
+            try { confirmado = MensagemBox.Show(msgConfirmacao, "Confirmação de Encerramento", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes; }
+            finally { ignorarRecargaAoAtivar = false; }
+            if (confirmado)
             {
                 try
                 {
