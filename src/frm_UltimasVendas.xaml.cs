@@ -340,7 +340,13 @@ WHERE v.id = @idVenda", con.con);
                 // rows are shown.
                 gridItens.ItemsSource = CriarTabelaItensFormatada(dt).DefaultView;
             }
-            catch { } // Se der erro, não faz nada
+            catch (Exception ex)
+            {
+                // Se der erro, limpa a grade e registra o erro
+                gridItens.ItemsSource = null;
+                Pdv_2._0.Services.ErroTecnicoService.Registrar(
+                    "FrmUltimasVendas.CarregarItensVenda", ex);
+            }
             finally { con.FecharConexao(); }
         }
 
