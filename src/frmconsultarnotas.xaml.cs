@@ -97,10 +97,16 @@ namespace Pdv_2._0
 
                 if (saveFileDialog.ShowDialog() == true)
                 {
-                    // Runs outside any try, so a write failure such as a denied path is not caught
-                    // in this method.
-                    File.WriteAllText(saveFileDialog.FileName, xmlConteudo);
-                    MensagemBox.Show("XML exportado com sucesso!", "Sucesso", MessageBoxButton.OK, MessageBoxImage.Information);
+                    // A write failure such as a denied path is reported by the catch below.
+                    try
+                    {
+                        File.WriteAllText(saveFileDialog.FileName, xmlConteudo);
+                        MensagemBox.Show("XML exportado com sucesso!", "Sucesso", MessageBoxButton.OK, MessageBoxImage.Information);
+                    }
+                    catch (Exception ex)
+                    {
+                        MensagemBox.Show("Erro ao exportar XML: " + ex.Message, "Erro", MessageBoxButton.OK, MessageBoxImage.Error);
+                    }
                 }
             }
             else
