@@ -195,6 +195,7 @@ public partial class FrmGerenciaFundos : Window
             con.AbrirConexao();
 
             using var transacao = con.con.BeginTransaction();
+            var confirmado = false;
             try
             {
                 // Re-reads inside the transaction and locks the row with FOR UPDATE, so a register
@@ -287,6 +288,7 @@ public partial class FrmGerenciaFundos : Window
                 // The audit entry is written after commit, so a failed log call cannot undo the
                 // balance change.
                 transacao.Commit();
+                confirmado = true;
 
                 Pdv_2._0.Services.LogService.Registrar(
                     Sessao.NomeUsuario,
@@ -304,10 +306,17 @@ public partial class FrmGerenciaFundos : Window
             }
             catch (Exception ex)
             {
-                // Any failure after BeginTransaction, including in logging or the reload, lands
-                // here and rolls back.
-                transacao.Rollback();
-                MensagemBox.Show("Houve uma falha ao tentar atualizar o banco de dados. A operação foi cancelada.\n\n" + ex.Message, "Erro na transação", MessageBoxButton.OK, MessageBoxImage.Error);
+                // Any failure after BeginTransaction lands here; only failures before the commit
+                // roll back, later ones (logging or the reload) leave the saved balance in place.
+                if (!confirmado)
+                {
+                    transacao.Rollback();
+                    MensagemBox.Show("Houve uma falha ao tentar atualizar o banco de dados. A operação foi cancelada.\n\n" + ex.Message, "Erro na transação", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
+                else
+                {
+                    MensagemBox.Show("O novo fundo foi salvo, mas houve uma falha ao concluir a operação.\n\n" + ex.Message, "Aviso", MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
             }
         }
         catch (Exception ex)
