@@ -887,7 +887,8 @@ namespace Pdv_2._0
                 SalvarCopiaXml();
 
                 foreach (ProdutoXml item in listaProdutos)
-                    AlimentarNuvemSilenciosamente(item.EAN, item.Descricao, item.NCM, item.CEST);
+                    if (!item.CodigoBarrasGeradoAutomaticamente)
+                        AlimentarNuvemSilenciosamente(item.EAN, item.Descricao, item.NCM, item.CEST);
 
                 DashboardAtualizacaoService.SolicitarAtualizacao();
                 AtualizarTelasEstoqueAbertas();
@@ -1454,7 +1455,8 @@ namespace Pdv_2._0
             }
 
             // O usuário pode corrigir a leitura do saldo atual e manter a soma automática.
-            if (campoEditado != nameof(ProdutoXml.EstoqueAposFormatado))
+            if (campoEditado != nameof(ProdutoXml.EstoqueAposFormatado) &&
+                !item.EstoqueAposEditadoManualmente)
             {
                 item.EstoqueApos = item.EstoqueAtual + item.Quantidade;
             }
