@@ -706,13 +706,14 @@ WHERE DATE(m.data_hora) BETWEEN @ini AND @fim
                 return false;
             }
 
-            // Parsing tries three cultures in turn. The current culture goes first. Then pt-BR
-            // with dots turned into commas, so "1234.56" reads as 1234,56. Then invariant with
-            // commas turned into dots. Input such as "1.234,56" is handled by the first step when
-            // the current culture is pt-BR.
-            return decimal.TryParse(texto, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out valor)
+            // Parsing tries three cultures in turn. The current culture goes first, without group
+            // separators. Then pt-BR with dots turned into commas, so "1234.56" reads as 1234,56.
+            // Then invariant with commas turned into dots. Input such as "1.234,56" is handled by
+            // the last step, the current culture with group separators, when it is pt-BR.
+            return decimal.TryParse(texto, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out valor)
                 || decimal.TryParse(texto.Replace(".", ","), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.GetCultureInfo("pt-BR"), out valor)
-                || decimal.TryParse(texto.Replace(",", "."), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out valor);
+                || decimal.TryParse(texto.Replace(",", "."), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out valor)
+                || decimal.TryParse(texto, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out valor);
         }
 
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
