@@ -803,7 +803,7 @@ LIMIT 1";
                         acr = Math.Max(0m, acr - acrescimoTaxaCartaoAplicado);
                         acrescimoTaxaCartaoAplicado = 0m;
                         txtAcrescimo.TextChanged -= Moeda_TextChanged;
-                        txtAcrescimo.Text = acr.ToString("N2", System.Globalization.CultureInfo.GetCultureInfo("pt-BR"));
+                        txtAcrescimo.Text = acr.ToString("N2");
                         txtAcrescimo.TextChanged += Moeda_TextChanged;
                         totalDepois = Math.Max(0m, totalBruto - desc + acr);
                     }
