@@ -134,7 +134,7 @@ namespace Pdv_2._0
             // Detach the handler so writing the formatted value does not trigger Moeda_TextChanged
             // as if the user had typed it.
             txtAcrescimo.TextChanged -= Moeda_TextChanged;
-            txtAcrescimo.Text = (acrescimoBase + novoAcrescimo + acrescimoTaxaEntregaAplicado).ToString("N2", System.Globalization.CultureInfo.GetCultureInfo("pt-BR"));
+            txtAcrescimo.Text = (acrescimoBase + novoAcrescimo + acrescimoTaxaEntregaAplicado).ToString("N2");
             txtAcrescimo.TextChanged += Moeda_TextChanged;
 
             // The flag is set during the total recalculation and always reset in finally, even if
@@ -159,7 +159,7 @@ namespace Pdv_2._0
             acrescimoTaxaEntregaAplicado = Math.Max(0m, taxa);
 
             txtAcrescimo.TextChanged -= Moeda_TextChanged;
-            txtAcrescimo.Text = (acrescimoBase + acrescimoTaxaEntregaAplicado).ToString("N2", System.Globalization.CultureInfo.GetCultureInfo("pt-BR"));
+            txtAcrescimo.Text = (acrescimoBase + acrescimoTaxaEntregaAplicado).ToString("N2");
             txtAcrescimo.TextChanged += Moeda_TextChanged;
 
             AtualizarTotalVenda();
