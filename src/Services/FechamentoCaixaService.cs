@@ -226,8 +226,8 @@ SELECT
               AND UPPER(IFNULL(mPixCanc.origem, '')) IN ('CANCELAMENTO_VENDA','CANCELAMENTO_ENTREGA')), 0) as estornos_pix_cancelamento,
     IFNULL((SELECT SUM(valor_total - desconto + acrescimo) FROM vendas WHERE id_caixa = @id AND eh_fiado = 1 AND status <> 'Cancelada'), 0) as vendas_fiado_lancadas,
     IFNULL((SELECT SUM(valor) FROM movimentacoes WHERE id_caixa = @id AND (origem LIKE 'RECEBIMENTO_FIADO%' OR tipo LIKE '%Fiado%')), 0) as fiado_total_recebido,
-    IFNULL((SELECT SUM(valor) FROM movimentacoes WHERE id_caixa = @id AND (origem LIKE 'RECEBIMENTO_FIADO%' OR tipo LIKE '%Fiado%') AND tipo LIKE '%Pix%'), 0) as fiado_pix,
-    IFNULL((SELECT SUM(valor) FROM movimentacoes WHERE id_caixa = @id AND (origem LIKE 'RECEBIMENTO_FIADO%' OR tipo LIKE '%Fiado%') AND tipo LIKE '%Cart%'), 0) as fiado_cartao,
+    IFNULL((SELECT SUM(valor) FROM movimentacoes WHERE id_caixa = @id AND (origem LIKE 'RECEBIMENTO_FIADO%' OR tipo LIKE '%Fiado%') AND (tipo LIKE '%Pix%' OR forma_pagamento LIKE '%Pix%')), 0) as fiado_pix,
+    IFNULL((SELECT SUM(valor) FROM movimentacoes WHERE id_caixa = @id AND (origem LIKE 'RECEBIMENTO_FIADO%' OR tipo LIKE '%Fiado%') AND (tipo LIKE '%Cart%' OR forma_pagamento LIKE '%Cart%')), 0) as fiado_cartao,
     IFNULL((SELECT SUM(valor)
             FROM movimentacoes
             WHERE id_caixa = @id
