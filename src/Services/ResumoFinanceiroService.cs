@@ -264,8 +264,8 @@ LEFT JOIN (
     SELECT
         id_caixa,
         SUM(CASE WHEN (origem LIKE 'RECEBIMENTO_FIADO%' OR tipo LIKE '%Fiado%') THEN valor ELSE 0 END) as fiado_recebido,
-        SUM(CASE WHEN (origem LIKE 'RECEBIMENTO_FIADO%' OR tipo LIKE '%Fiado%') AND tipo LIKE '%Pix%' THEN valor ELSE 0 END) as fiado_pix,
-        SUM(CASE WHEN (origem LIKE 'RECEBIMENTO_FIADO%' OR tipo LIKE '%Fiado%') AND tipo LIKE '%Cartao%' THEN valor ELSE 0 END) as fiado_cartao,
+        SUM(CASE WHEN (origem LIKE 'RECEBIMENTO_FIADO%' OR tipo LIKE '%Fiado%') AND (tipo LIKE '%Pix%' OR forma_pagamento LIKE '%Pix%') THEN valor ELSE 0 END) as fiado_pix,
+        SUM(CASE WHEN (origem LIKE 'RECEBIMENTO_FIADO%' OR tipo LIKE '%Fiado%') AND (tipo LIKE '%Cartao%' OR forma_pagamento LIKE '%Cart%') THEN valor ELSE 0 END) as fiado_cartao,
         SUM(CASE WHEN origem IN ('RECEBIMENTO_ENTREGA','CREDITO_CLIENTE_CANCELAMENTO') AND forma_pagamento = 'DINHEIRO' THEN valor ELSE 0 END) as entrega_dinheiro,
         SUM(CASE WHEN origem IN ('RECEBIMENTO_ENTREGA','CREDITO_CLIENTE_CANCELAMENTO') AND UPPER(forma_pagamento) LIKE 'CART%' THEN valor ELSE 0 END) as entrega_cartao,
         SUM(CASE WHEN origem IN ('RECEBIMENTO_ENTREGA','CREDITO_CLIENTE_CANCELAMENTO') AND forma_pagamento = 'PIX' THEN valor ELSE 0 END) as entrega_pix,
