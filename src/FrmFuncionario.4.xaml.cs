@@ -40,7 +40,7 @@ WHERE id_funcionario = @id_funcionario
   AND UPPER(TRIM(status)) IN ('ABERTO', 'EFETIVADO')
   AND data_movimento <= @data_pagamento
   AND (TRIM(IFNULL(competencia, '')) = @competencia
-       OR (@mensal = 1 AND DATE_FORMAT(data_movimento, '%m/%Y') = @competencia))
+       OR (@mensal = 1 AND TRIM(IFNULL(competencia, '')) = '' AND DATE_FORMAT(data_movimento, '%m/%Y') = @competencia))
 ORDER BY data_movimento, id
 FOR UPDATE", con.con, transacao))
             {
@@ -76,7 +76,7 @@ WHERE id_funcionario = @id_funcionario
   AND UPPER(TRIM(status)) IN ('ABERTO', 'EFETIVADO')
   AND data_movimento <= @data_pagamento
   AND (TRIM(IFNULL(competencia, '')) = @competencia
-       OR (@mensal = 1 AND DATE_FORMAT(data_movimento, '%m/%Y') = @competencia))", con.con, transacao))
+       OR (@mensal = 1 AND TRIM(IFNULL(competencia, '')) = '' AND DATE_FORMAT(data_movimento, '%m/%Y') = @competencia))", con.con, transacao))
             {
                 cmdBaixar.Parameters.AddWithValue("@id_pagamento", idPagamento);
                 cmdBaixar.Parameters.AddWithValue("@usuario", Sessao.NomeUsuario ?? string.Empty);
@@ -123,7 +123,7 @@ WHERE id_funcionario = @id_funcionario
        'FALTA', 'ATRASO', 'OUTRO DESCONTO')
   AND (
       TRIM(IFNULL(competencia, '')) = @competencia
-      OR (@mensal = 1 AND DATE_FORMAT(data_movimento, '%m/%Y') = @competencia)
+      OR (@mensal = 1 AND TRIM(IFNULL(competencia, '')) = '' AND DATE_FORMAT(data_movimento, '%m/%Y') = @competencia)
   )", con.con, transacao))
             {
                 cmd.Parameters.AddWithValue("@id_pagamento", idPagamento);
