@@ -127,8 +127,8 @@ namespace Pdv_2._0
             var salarioBase = ObterSalarioBaseDaCompetencia();
 
             // A row belongs to the period when its competencia text matches. For monthly pay, a
-            // row whose movement date formats to the same MM/yyyy also counts, even if competencia
-            // is blank or different. In the descontos column, a VALE already marked DESCONTADO
+            // row whose movement date formats to the same MM/yyyy also counts when competencia
+            // is blank. In the descontos column, a VALE already marked DESCONTADO
             // still counts when the PAGO payment that settled it belongs to this period. That
             // keeps settled advances in the total after payment. DESCONTO VALE rows enter as
             // negatives and offset advances.
@@ -139,45 +139,45 @@ SELECT
              AND UPPER(TRIM(f.status)) IN ('ABERTO', 'EFETIVADO')
              AND f.data_movimento <= @fim_periodo
              AND (TRIM(IFNULL(f.competencia, '')) = @competencia
-                  OR (@mensal = 1 AND DATE_FORMAT(f.data_movimento, '%m/%Y') = @competencia)) THEN f.valor
+                  OR (@mensal = 1 AND TRIM(IFNULL(f.competencia, '')) = '' AND DATE_FORMAT(f.data_movimento, '%m/%Y') = @competencia)) THEN f.valor
         WHEN UPPER(TRIM(f.tipo)) = 'DESCONTO VALE'
              AND UPPER(TRIM(f.status)) IN ('ABERTO', 'EFETIVADO')
              AND f.data_movimento <= @fim_periodo
              AND (TRIM(IFNULL(f.competencia, '')) = @competencia
-                  OR (@mensal = 1 AND DATE_FORMAT(f.data_movimento, '%m/%Y') = @competencia)) THEN -f.valor
+                  OR (@mensal = 1 AND TRIM(IFNULL(f.competencia, '')) = '' AND DATE_FORMAT(f.data_movimento, '%m/%Y') = @competencia)) THEN -f.valor
         WHEN UPPER(TRIM(f.tipo)) = 'AJUSTE'
              AND UPPER(TRIM(f.status)) IN ('ABERTO', 'EFETIVADO')
              AND f.data_movimento <= @fim_periodo
              AND (TRIM(IFNULL(f.competencia, '')) = @competencia
-                  OR (@mensal = 1 AND DATE_FORMAT(f.data_movimento, '%m/%Y') = @competencia)) THEN f.valor
+                  OR (@mensal = 1 AND TRIM(IFNULL(f.competencia, '')) = '' AND DATE_FORMAT(f.data_movimento, '%m/%Y') = @competencia)) THEN f.valor
         ELSE 0
     END), 0) AS vales_abertos,
     COALESCE(SUM(CASE
         WHEN UPPER(TRIM(f.tipo)) = 'PAGAMENTO'
              AND UPPER(TRIM(f.status)) = 'PAGO'
              AND (TRIM(IFNULL(f.competencia, '')) = @competencia
-                  OR (@mensal = 1 AND DATE_FORMAT(f.data_movimento, '%m/%Y') = @competencia))
+                  OR (@mensal = 1 AND TRIM(IFNULL(f.competencia, '')) = '' AND DATE_FORMAT(f.data_movimento, '%m/%Y') = @competencia))
         THEN f.valor ELSE 0
     END), 0) AS pagamentos,
     COALESCE(SUM(CASE
         WHEN UPPER(TRIM(f.tipo)) IN ('COMISSAO', 'HORA EXTRA', 'ADICIONAL', 'BENEFICIO', 'OUTRO PROVENTO')
              AND UPPER(TRIM(f.status)) <> 'ESTORNADO'
              AND (TRIM(IFNULL(f.competencia, '')) = @competencia
-                  OR (@mensal = 1 AND DATE_FORMAT(f.data_movimento, '%m/%Y') = @competencia))
+                  OR (@mensal = 1 AND TRIM(IFNULL(f.competencia, '')) = '' AND DATE_FORMAT(f.data_movimento, '%m/%Y') = @competencia))
         THEN f.valor ELSE 0
     END), 0) AS proventos,
     COALESCE(SUM(CASE
         WHEN UPPER(TRIM(f.tipo)) IN ('FALTA', 'ATRASO', 'OUTRO DESCONTO')
              AND UPPER(TRIM(f.status)) <> 'ESTORNADO'
              AND (TRIM(IFNULL(f.competencia, '')) = @competencia
-                  OR (@mensal = 1 AND DATE_FORMAT(f.data_movimento, '%m/%Y') = @competencia))
+                  OR (@mensal = 1 AND TRIM(IFNULL(f.competencia, '')) = '' AND DATE_FORMAT(f.data_movimento, '%m/%Y') = @competencia))
         THEN f.valor
         WHEN UPPER(TRIM(f.tipo)) = 'VALE'
              AND (
                  (UPPER(TRIM(f.status)) IN ('ABERTO', 'EFETIVADO')
                   AND f.data_movimento <= @fim_periodo
                   AND (TRIM(IFNULL(f.competencia, '')) = @competencia
-                       OR (@mensal = 1 AND DATE_FORMAT(f.data_movimento, '%m/%Y') = @competencia)) )
+                       OR (@mensal = 1 AND TRIM(IFNULL(f.competencia, '')) = '' AND DATE_FORMAT(f.data_movimento, '%m/%Y') = @competencia)) )
                  OR (
                      UPPER(TRIM(f.status)) = 'DESCONTADO'
                      AND EXISTS (
@@ -187,7 +187,7 @@ SELECT
                            AND UPPER(TRIM(p.tipo)) = 'PAGAMENTO'
                            AND UPPER(TRIM(p.status)) = 'PAGO'
                            AND (TRIM(IFNULL(p.competencia, '')) = @competencia
-                                OR (@mensal = 1 AND DATE_FORMAT(p.data_movimento, '%m/%Y') = @competencia))
+                                OR (@mensal = 1 AND TRIM(IFNULL(p.competencia, '')) = '' AND DATE_FORMAT(p.data_movimento, '%m/%Y') = @competencia))
                      )
                  )
              )
@@ -196,20 +196,20 @@ SELECT
              AND UPPER(TRIM(f.status)) IN ('ABERTO', 'EFETIVADO')
              AND f.data_movimento <= @fim_periodo
              AND (TRIM(IFNULL(f.competencia, '')) = @competencia
-                  OR (@mensal = 1 AND DATE_FORMAT(f.data_movimento, '%m/%Y') = @competencia))
+                  OR (@mensal = 1 AND TRIM(IFNULL(f.competencia, '')) = '' AND DATE_FORMAT(f.data_movimento, '%m/%Y') = @competencia))
         THEN -f.valor
         WHEN UPPER(TRIM(f.tipo)) = 'AJUSTE'
              AND UPPER(TRIM(f.status)) IN ('ABERTO', 'EFETIVADO')
              AND f.data_movimento <= @fim_periodo
              AND (TRIM(IFNULL(f.competencia, '')) = @competencia
-                  OR (@mensal = 1 AND DATE_FORMAT(f.data_movimento, '%m/%Y') = @competencia))
+                  OR (@mensal = 1 AND TRIM(IFNULL(f.competencia, '')) = '' AND DATE_FORMAT(f.data_movimento, '%m/%Y') = @competencia))
         THEN f.valor
         ELSE 0
     END), 0) AS descontos,
     COALESCE(SUM(CASE WHEN UPPER(TRIM(f.tipo)) IN ('FALTA', 'ATRASO', 'OUTRO DESCONTO')
         AND UPPER(TRIM(f.status)) <> 'ESTORNADO'
         AND (TRIM(IFNULL(f.competencia, '')) = @competencia
-            OR (@mensal = 1 AND DATE_FORMAT(f.data_movimento, '%m/%Y') = @competencia))
+            OR (@mensal = 1 AND TRIM(IFNULL(f.competencia, '')) = '' AND DATE_FORMAT(f.data_movimento, '%m/%Y') = @competencia))
         THEN f.valor ELSE 0 END), 0) AS outros_descontos
 FROM funcionario_financeiro f
 WHERE f.id_funcionario = @id";
