@@ -419,7 +419,7 @@ WHERE id_funcionario = @id_funcionario
                id_pagamento_baixa IS NULL
                AND (
                    TRIM(IFNULL(competencia, '')) = @competencia
-                   OR (@mensal = 1 AND DATE_FORMAT(data_movimento, '%m/%Y') = @competencia)
+                   OR (@mensal = 1 AND TRIM(IFNULL(competencia, '')) = '' AND DATE_FORMAT(data_movimento, '%m/%Y') = @competencia)
                )
                AND data_registro <= COALESCE(
                    (SELECT p.data_registro FROM funcionario_financeiro p WHERE p.id = @id_pagamento),
