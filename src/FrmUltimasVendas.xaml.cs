@@ -308,7 +308,7 @@ namespace Pdv_2._0
                 return;
             }
 
-            if (e.Key == Key.Down && (Keyboard.Modifiers & ModifierKeys.Alt) == ModifierKeys.Alt)
+            if ((e.Key == Key.System ? e.SystemKey : e.Key) == Key.Down && (Keyboard.Modifiers & ModifierKeys.Alt) == ModifierKeys.Alt)
             {
                 AbrirCalendario(campo);
                 e.Handled = true;
