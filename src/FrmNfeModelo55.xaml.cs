@@ -681,21 +681,24 @@ public partial class FrmNfeModelo55 : Window
     }
 
     /// <summary>
-    /// Accepts the user's culture first (e.g. "12,50" under pt-BR), then falls back to invariant so
-    /// "12.50" is also read; if both fail the out value is 0 and the call returns false. A text
-    /// like "1.234" parses under pt-BR as one thousand two hundred thirty-four before the invariant
-    /// attempt is ever tried.
+    /// Accepts the user's culture first (e.g. "12,50" under pt-BR), then invariant so "12.50" is
+    /// also read, both without group separators; then the user's culture with them, so "1.234,56"
+    /// still reads under pt-BR. If all fail the out value is 0 and the call returns false.
     /// </summary>
     private static bool TryDecimal(string? texto, out decimal valor)
     {
         return decimal.TryParse(
             texto,
-            NumberStyles.Number,
+            NumberStyles.Number & ~NumberStyles.AllowThousands,
             CultureInfo.CurrentCulture,
             out valor) || decimal.TryParse(
             texto,
-            NumberStyles.Number,
+            NumberStyles.Number & ~NumberStyles.AllowThousands,
             CultureInfo.InvariantCulture,
+            out valor) || decimal.TryParse(
+            texto,
+            NumberStyles.Number,
+            CultureInfo.CurrentCulture,
             out valor);
     }
 
