@@ -15,7 +15,7 @@ namespace Pdv_2._0
     /// <summary>
     /// Purchase orders the remote manager sent (stored by ComprasPortalService.ReceberAsync): the
     /// buyer reviews an order, fills quantities and costs into a local quote and saves it, or
-    /// deletes the order. Opened from the remote-manager settings (gestor_remoto).
+    /// deletes the order. Opened from the remote-manager settings (FrmGestorRemoto).
     /// </summary>
     public partial class FrmComprasPortal : Window
     {

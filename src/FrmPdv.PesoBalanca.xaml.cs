@@ -5,8 +5,8 @@ using System.Windows.Controls;
 
 namespace Pdv_2._0
 {
-    // Scale helpers called by the weight update in frmPdv.xaml.cs (LerPesoContinuo), following the
-    // older LeituraBalanca.AplicarPeso (FrmPdv.13) and CalcularQuantidadePeloValorDesejado (FrmPdv.8).
+    // Scale helpers called by the weight update in FrmPdv.xaml.cs (LerPesoContinuo), following the
+    // older LeituraBalanca.AplicarPeso (FrmPdv.Dialogos) and CalcularQuantidadePeloValorDesejado (FrmPdv.CartaoPixCliente).
     public partial class FrmPdv : Window
     {
         /// <summary>
@@ -94,7 +94,7 @@ namespace Pdv_2._0
                 lblVisorTotalItem.Text = subtotalCalculadoPorValor.ToString("C2");
         }
 
-        // The fields that the handlers of the older credit quantity dialog (FrmPdv.13) read.
+        // The fields that the handlers of the older credit quantity dialog (FrmPdv.Dialogos) read.
         private sealed partial class DialogoCreditoQuantidade
         {
             public Window janela;
