@@ -4,7 +4,7 @@ namespace Pdv_2._0
 {
     public partial class FrmProduto : System.Windows.Window, System.Windows.Markup.IComponentConnector
     {
-        // FrmProduto.xaml now generates this connector (in FrmProduto.g.cs); this hand-written copy would define it twice.
+        // FrmProduto.xaml generates this connector (in FrmProduto.g.cs); this hand-written copy would define it twice.
 #if FRMPRODUTO_CONNECT_MANUAL
         [System.Diagnostics.DebuggerNonUserCode]
         [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "11.0.0.0")]

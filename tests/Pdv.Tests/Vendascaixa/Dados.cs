@@ -3,7 +3,7 @@ using Pdv_2._0;
 
 namespace Pdv.Tests.Vendascaixa;
 
-/// <summary>Rows the tests of this part insert, and a transaction on the program's connection.</summary>
+/// <summary>Rows the sales and cash tests insert, and a transaction on the program's connection.</summary>
 internal static class Dados
 {
     public static int Inserir(string sql, params (string nome, object? valor)[] parametros)
