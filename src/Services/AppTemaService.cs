@@ -759,7 +759,7 @@ namespace Pdv_2._0.Services
             var bordaSuave = Brush("#46545A");
             var cinzaClaro = Brush("#718085");
             var textoEscuro = Brush("#192226");
-            var textoOlhoCansadoParaFortografiaClara = System.Windows.Media.Brushes.White;
+            var textoClaro = System.Windows.Media.Brushes.White;
             var textoContrasteMaximo = System.Windows.Media.Brushes.White;
             var fronteiraALaranja = Brush("#F18420");
 
@@ -860,7 +860,7 @@ namespace Pdv_2._0.Services
 
                     case ListView lista:
                         lista.Background = fundoPadraoBotaoEscuro;
-                        lista.Foreground = textoOlhoCansadoParaFortografiaClara;
+                        lista.Foreground = textoClaro;
                         lista.BorderBrush = bordaSuave;
                         // HighlightBrushKey is overridden locally so the selected row uses the
                         // petrol highlight instead of the system blue.
@@ -870,7 +870,7 @@ namespace Pdv_2._0.Services
 
                     case ListBox lista:
                         lista.Background = fundoPadraoBotaoEscuro;
-                        lista.Foreground = textoOlhoCansadoParaFortografiaClara;
+                        lista.Foreground = textoClaro;
                         lista.BorderBrush = bordaSuave;
                         lista.Resources[SystemColors.HighlightBrushKey] = Brush("#365F62");
                         lista.Resources[SystemColors.HighlightTextBrushKey] = System.Windows.Media.Brushes.White;
@@ -878,19 +878,19 @@ namespace Pdv_2._0.Services
 
                     case TabControl abas:
                         abas.Background = fundoMuitoEscuro;
-                        abas.Foreground = textoOlhoCansadoParaFortografiaClara;
+                        abas.Foreground = textoClaro;
                         abas.BorderBrush = bordaSuave;
                         break;
 
                     case TabItem abaItem:
                         abaItem.Background = fundoPadraoBotaoEscuro;
-                        abaItem.Foreground = textoOlhoCansadoParaFortografiaClara;
+                        abaItem.Foreground = textoClaro;
                         abaItem.BorderBrush = bordaSuave;
                         break;
 
                     case GroupBox grupo:
                         grupo.Background = borda;
-                        grupo.Foreground = textoOlhoCansadoParaFortografiaClara;
+                        grupo.Foreground = textoClaro;
                         grupo.BorderBrush = Brush("#356064");
                         break;
 
@@ -910,7 +910,7 @@ namespace Pdv_2._0.Services
                         {
                             if (EhTransparente(btn.Background))
                                 btn.Background = corPadraoDaAcao ?? Gradient("#303B40", "#252F34");
-                            btn.Foreground = textoOlhoCansadoParaFortografiaClara;
+                            btn.Foreground = textoClaro;
                             if (btn.BorderThickness == new Thickness(0))
                                 btn.BorderThickness = new Thickness(1);
                             btn.BorderBrush = EscurecerBorda(btn.Background, bordaSuave);
@@ -929,13 +929,13 @@ namespace Pdv_2._0.Services
                             if (EhTransparente(btn.Background))
                             {
                                 btn.Background = corPadraoDaAcao ?? Gradient("#303B40", "#252F34");
-                                btn.Foreground = textoOlhoCansadoParaFortografiaClara;
+                                btn.Foreground = textoClaro;
                                 if (btn.BorderThickness == new Thickness(0))
                                     btn.BorderThickness = new Thickness(1);
                             }
                             else if (!EhClaro(btn.Background))
                             {
-                                btn.Foreground = textoOlhoCansadoParaFortografiaClara;
+                                btn.Foreground = textoClaro;
                             }
                             else if (EhClaro(btn.Background) && EhClaroOuEscuroPadrao(btn.Foreground))
                             {
