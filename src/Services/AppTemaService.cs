@@ -761,7 +761,7 @@ namespace Pdv_2._0.Services
             var textoEscuro = Brush("#192226");
             var textoClaro = System.Windows.Media.Brushes.White;
             var textoContrasteMaximo = System.Windows.Media.Brushes.White;
-            var fronteiraALaranja = Brush("#F18420");
+            var laranjaDestaque = Brush("#F18420");
 
             janela.FontFamily = new System.Windows.Media.FontFamily("./LatoFont/#Lato");
             // A chromeless transparent window keeps a transparent background so its rounded
@@ -805,7 +805,7 @@ namespace Pdv_2._0.Services
                 // accent orange.
                 if (txt.FontSize >= 16 && txt.FontWeight.ToOpenTypeWeight() >= FontWeights.Bold.ToOpenTypeWeight())
                 {
-                    txt.Foreground = fronteiraALaranja;
+                    txt.Foreground = laranjaDestaque;
                     continue;
                 }
 
@@ -829,7 +829,7 @@ namespace Pdv_2._0.Services
                         txt.Foreground = textoEscuro;
                         txt.BorderBrush = cinzaClaro;
                         txt.CaretBrush = textoEscuro;
-                        txt.SelectionBrush = fronteiraALaranja;
+                        txt.SelectionBrush = laranjaDestaque;
                         txt.SelectionTextBrush = System.Windows.Media.Brushes.White;
                         break;
 
@@ -838,7 +838,7 @@ namespace Pdv_2._0.Services
                         txt.Foreground = textoEscuro;
                         txt.BorderBrush = cinzaClaro;
                         txt.CaretBrush = textoEscuro;
-                        txt.SelectionBrush = fronteiraALaranja;
+                        txt.SelectionBrush = laranjaDestaque;
                         txt.SelectionTextBrush = System.Windows.Media.Brushes.White;
                         break;
 
