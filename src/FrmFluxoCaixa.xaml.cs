@@ -720,11 +720,11 @@ ORDER BY Data DESC";
                 }
 
                 decimal valor = Convert.ToDecimal(row["Valor"]);
-                string tipoMoovimiento = row["TipoMovimento"].ToString() ?? "";
+                string tipoMovimento = row["TipoMovimento"].ToString() ?? "";
                 string categoria = row["Categoria"].ToString() ?? "";
                 string formaDetalhada = row["Forma"]?.ToString()?.Trim().ToUpperInvariant() ?? "";
 
-                if (tipoMoovimiento == "ENTRADA")
+                if (tipoMovimento == "ENTRADA")
                 {
                     totalEntradas += valor;
                     if (categoria == "DINHEIRO")
@@ -762,7 +762,7 @@ ORDER BY Data DESC";
                         cartao += valor;
                     }
                 }
-                else if (tipoMoovimiento == "SAIDA")
+                else if (tipoMovimento == "SAIDA")
                 {
                     totalSaidas += valor;
                 }
