@@ -49,7 +49,7 @@ namespace Pdv_2._0
 
                 // GarantirEstrutura's result is passed to every session call below, so the
                 // single-session rules change with whether the structure is active.
-                bool sessoaoUnicaAtiva = ControleSessaoService.GarantirEstrutura(conSecundaria);
+                bool sessaoUnicaAtiva = ControleSessaoService.GarantirEstrutura(conSecundaria);
 
                 // A successful heartbeat means this machine still holds the session, so nothing
                 // else is checked on this tick.
@@ -58,7 +58,7 @@ namespace Pdv_2._0
                     Sessao.IdUsuario,
                     minhaMaquina,
                     Sessao.TokenSessao,
-                    sessoaoUnicaAtiva))
+                    sessaoUnicaAtiva))
                 {
                     return;
                 }
@@ -66,7 +66,7 @@ namespace Pdv_2._0
                 var estadoSessao = ControleSessaoService.LerEstadoSessao(
                     conSecundaria,
                     Sessao.IdUsuario,
-                    sessoaoUnicaAtiva);
+                    sessaoUnicaAtiva);
 
                 // The heartbeat failed but no other machine or token owns the session, so the
                 // login is registered again and the cashier stays signed in.
@@ -74,14 +74,14 @@ namespace Pdv_2._0
                     estadoSessao,
                     minhaMaquina,
                     Sessao.TokenSessao,
-                    sessoaoUnicaAtiva))
+                    sessaoUnicaAtiva))
                 {
                     ControleSessaoService.RegistrarLogin(
                         conSecundaria,
                         Sessao.IdUsuario,
                         minhaMaquina,
                         Sessao.TokenSessao,
-                        sessoaoUnicaAtiva);
+                        sessaoUnicaAtiva);
                     return;
                 }
 
@@ -157,13 +157,13 @@ namespace Pdv_2._0
             {
                 using var conSecundaria = con.CriarConexaoSecundaria();
                 conSecundaria.Open();
-                bool sessoaoUnicaAtiva = ControleSessaoService.GarantirEstrutura(conSecundaria);
+                bool sessaoUnicaAtiva = ControleSessaoService.GarantirEstrutura(conSecundaria);
                 ControleSessaoService.RegistrarLogout(
                     conSecundaria,
                     Sessao.IdUsuario,
                     minhaMaquina,
                     Sessao.TokenSessao,
-                    sessoaoUnicaAtiva);
+                    sessaoUnicaAtiva);
             }
             catch { }
         }
