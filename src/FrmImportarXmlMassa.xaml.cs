@@ -85,9 +85,9 @@ namespace Pdv_2._0
                     lblStatus.Text = "Lendo arquivo: " + Path.GetFileName(arquivo) + "...";
 
                     XDocument doc = XDocument.Load(arquivo);
-                    var productos = doc.Descendants(ns + "det").Select(d => d.Element(ns + "prod")).OfType<XElement>();
+                    var produtos = doc.Descendants(ns + "det").Select(d => d.Element(ns + "prod")).OfType<XElement>();
 
-                    foreach (var prod in productos)
+                    foreach (var prod in produtos)
                     {
                         string ean = ObterEanProduto(prod, ns);
                         string nome = prod.Element(ns + "xProd")?.Value ?? "";
