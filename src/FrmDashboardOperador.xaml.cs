@@ -383,14 +383,14 @@ namespace Pdv_2._0
                 // Monta as linhas da tabela usando DecimalDaLinha para os valores
                 foreach (System.Data.DataRow row in dtAtual.Rows)
                 {
-                    string fechAbertoCaixa = row["data_fechamento"] != System.DBNull.Value ? Convert.ToDateTime(row["data_fechamento"]).ToString("dd/MM/yy HH:mm") : "Aberto";
+                    string dataFechamento = row["data_fechamento"] != System.DBNull.Value ? Convert.ToDateTime(row["data_fechamento"]).ToString("dd/MM/yy HH:mm") : "Aberto";
 
                     linhasTabela += $@"
                         <tr>
                             <td class='text-center'><b>{row["id"]}</b></td>
                             <td>{Html(row["operador"])}</td>
                             <td class='text-center'>{Convert.ToDateTime(row["data_abertura"]):dd/MM/yy HH:mm}</td>
-                            <td class='text-center'>{Html(fechAbertoCaixa)}</td>
+                            <td class='text-center'>{Html(dataFechamento)}</td>
                             <td class='text-right'>{DecimalDaLinha(row, "total_dinheiro"):C2}</td>
                             <td class='text-right'>{DecimalDaLinha(row, "total_cartao"):C2}</td>
                             <td class='text-right'>{DecimalDaLinha(row, "total_pix"):C2}</td>
