@@ -128,9 +128,9 @@ namespace Pdv_2._0
 
         private bool TestarConexao(string ip)
         {
-            string strConnteste = CriarStringTeste(ip, usarRoot: false);
+            string strTeste = CriarStringTeste(ip, usarRoot: false);
 
-            using (MySqlConnection con = new MySqlConnection(strConnteste))
+            using (MySqlConnection con = new MySqlConnection(strTeste))
             {
                 try
                 {
