@@ -142,10 +142,10 @@ namespace Pdv_2._0 {
             // The new connection settings must be reloaded before the structure check, or that
             // check would run against the old server.
             con.RecarregarConfiguracao();
-            if (!App.TentarGarantirEstruturaBanco(out Exception atualizeError1)) {
+            if (!App.TentarGarantirEstruturaBanco(out Exception erroEstrutura)) {
                bancoDisponivel = false;
                AtualizarEstadoConexaoNoLogin();
-               MensagemErroService.Mostrar("FrmLogin.AbrirConfiguracaoRede", atualizeError1 ?? new InvalidOperationException("O servidor informado nao respondeu."), "preparar o banco de dados", "Servidor indisponivel");
+               MensagemErroService.Mostrar("FrmLogin.AbrirConfiguracaoRede", erroEstrutura ?? new InvalidOperationException("O servidor informado nao respondeu."), "preparar o banco de dados", "Servidor indisponivel");
                return false;
             }
             bancoDisponivel = true;
