@@ -609,11 +609,11 @@ namespace Pdv_2._0.Services
                         return false;
                     }
 
-                    retEvento retEventoRapper = retorno.Retorno.retEvento.FirstOrDefault();
+                    retEvento retEventoCancelamento = retorno.Retorno.retEvento.FirstOrDefault();
 
                     // 135 means the cancellation event was registered. A missing retEvento makes
                     // the condition false and the message shows an empty reason.
-                    if (retEventoRapper?.infEvento?.cStat == 135)
+                    if (retEventoCancelamento?.infEvento?.cStat == 135)
                     {
                         // SUCESSO! Salva o Protocolo de Cancelamento como um XML físico oficial
                         try
@@ -649,7 +649,7 @@ namespace Pdv_2._0.Services
                     else
                     {
                         // Se a SEFAZ negar (ex: Já passou do prazo de cancelamento de 30 minutos, ou NFC-e já desempendada/consumida)
-                        mensagemErro = "Rejeição SEFAZ: " + retEventoRapper?.infEvento?.xMotivo;
+                        mensagemErro = "Rejeição SEFAZ: " + retEventoCancelamento?.infEvento?.xMotivo;
                         return false;
                     }
                 }
