@@ -1609,7 +1609,7 @@ namespace Pdv_2._0.Services
             int colunas     = Math.Max(1, larguraCupom - margemEsq * 2);
             // On paper the centred header and text are shifted left by 60 units, and the WhatsApp
             // image keeps them centred.
-            int deslocamentoContentorProduto = imagemWhatsApp ? 0 : -60;
+            int deslocamentoHorizontal = imagemWhatsApp ? 0 : -60;
             int deslocamentoTotal = 0;
             int larguraTotais = Math.Max(1, colunas - 100);
             var rect = new RectangleF(margemEsq, 0, larguraTotais, 18);
@@ -1639,14 +1639,14 @@ namespace Pdv_2._0.Services
             var dhEmi = ide?.dhEmi ?? DateTimeOffset.Now;
             DateTime data = dhEmi.LocalDateTime;
 
-            y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, nome, fonteLoja, y, larguraCupom, alturaLoja, deslocamentoContentorProduto));
-            if (!string.IsNullOrWhiteSpace(cnpj)) y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, "CNPJ: " + cnpj, fonteCorpo, y, larguraCupom, alturaCorpo, deslocamentoContentorProduto));
-            if (!string.IsNullOrWhiteSpace(end)) y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, end, fonteCorpo, y, larguraCupom, alturaCorpo, deslocamentoContentorProduto));
-            if (!string.IsNullOrWhiteSpace(cidEmit)) y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, cidEmit, fonteCorpo, y, larguraCupom, alturaCorpo, deslocamentoContentorProduto));
+            y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, nome, fonteLoja, y, larguraCupom, alturaLoja, deslocamentoHorizontal));
+            if (!string.IsNullOrWhiteSpace(cnpj)) y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, "CNPJ: " + cnpj, fonteCorpo, y, larguraCupom, alturaCorpo, deslocamentoHorizontal));
+            if (!string.IsNullOrWhiteSpace(end)) y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, end, fonteCorpo, y, larguraCupom, alturaCorpo, deslocamentoHorizontal));
+            if (!string.IsNullOrWhiteSpace(cidEmit)) y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, cidEmit, fonteCorpo, y, larguraCupom, alturaCorpo, deslocamentoHorizontal));
             y += 2;
             ThermalPrintHelper.DrawSeparator(g, fonteItem, margemEsq, y, colunas); y += alturaCorpo;
-            y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, "CUPOM FISCAL NFC-E", fonteTitulo, y, larguraCupom, alturaCorpo, deslocamentoContentorProduto));
-            y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, data.ToString("dd/MM/yyyy HH:mm"), fonteCorpo, y, larguraCupom, alturaCorpo, deslocamentoContentorProduto));
+            y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, "CUPOM FISCAL NFC-E", fonteTitulo, y, larguraCupom, alturaCorpo, deslocamentoHorizontal));
+            y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, data.ToString("dd/MM/yyyy HH:mm"), fonteCorpo, y, larguraCupom, alturaCorpo, deslocamentoHorizontal));
             ThermalPrintHelper.DrawSeparator(g, fonteItem, margemEsq, y, colunas); y += alturaCorpo;
 
             decimal total = 0;
@@ -1693,16 +1693,16 @@ namespace Pdv_2._0.Services
             decimal acrescimoFrete = (totalIcmsTot?.vOutro ?? 0m) + (totalIcmsTot?.vFrete ?? 0m);
 
             // Linhas de Subtotal, Desconto (Condicional), Total e Pagamentos, acompanhando a largura disponível do papel.
-            y = (int)Math.Ceiling(ThermalPrintHelper.DrawValueLine(g, "Subtotal", total.ToString("C2"), fonteItem, margemEsq, colunas, y, deslocamentoTotal, deslocamentoContentorProduto, true));
+            y = (int)Math.Ceiling(ThermalPrintHelper.DrawValueLine(g, "Subtotal", total.ToString("C2"), fonteItem, margemEsq, colunas, y, deslocamentoTotal, deslocamentoHorizontal, true));
 
             if (desconto > 0)
             {
-                y = (int)Math.Ceiling(ThermalPrintHelper.DrawValueLine(g, "Desconto", desconto.ToString("C2"), fonteItem, margemEsq, colunas, y, deslocamentoTotal, deslocamentoContentorProduto, true));
+                y = (int)Math.Ceiling(ThermalPrintHelper.DrawValueLine(g, "Desconto", desconto.ToString("C2"), fonteItem, margemEsq, colunas, y, deslocamentoTotal, deslocamentoHorizontal, true));
             }
 
             if (acrescimoFrete > 0)
             {
-                y = (int)Math.Ceiling(ThermalPrintHelper.DrawValueLine(g, "Acrescimo/Frete", acrescimoFrete.ToString("C2"), fonteItem, margemEsq, colunas, y, deslocamentoTotal, deslocamentoContentorProduto, true));
+                y = (int)Math.Ceiling(ThermalPrintHelper.DrawValueLine(g, "Acrescimo/Frete", acrescimoFrete.ToString("C2"), fonteItem, margemEsq, colunas, y, deslocamentoTotal, deslocamentoHorizontal, true));
             }
 
             ThermalPrintHelper.DrawSeparator(g, fonteItem, margemEsq, y, colunas); y += alturaCorpo;
@@ -1731,13 +1731,13 @@ namespace Pdv_2._0.Services
                     foreach (var det in pag.detPag)
                     {
                         string nomePag = ObterDescricaoPagamento57(det.tPag);
-                        y = (int)Math.Ceiling(ThermalPrintHelper.DrawValueLine(g, nomePag, det.vPag.ToString("C2"), fonteItem, margemEsq, colunas, y, deslocamentoTotal, deslocamentoContentorProduto, false));
+                        y = (int)Math.Ceiling(ThermalPrintHelper.DrawValueLine(g, nomePag, det.vPag.ToString("C2"), fonteItem, margemEsq, colunas, y, deslocamentoTotal, deslocamentoHorizontal, false));
                     }
                 }
             }
             if (troco > 0)
             {
-                y = (int)Math.Ceiling(ThermalPrintHelper.DrawValueLine(g, "Troco", troco.ToString("C2"), fonteCorpo, margemEsq, colunas, y, deslocamentoTotal, deslocamentoContentorProduto, true));
+                y = (int)Math.Ceiling(ThermalPrintHelper.DrawValueLine(g, "Troco", troco.ToString("C2"), fonteCorpo, margemEsq, colunas, y, deslocamentoTotal, deslocamentoHorizontal, true));
             }
 
             ThermalPrintHelper.DrawSeparator(g, fonteItem, margemEsq, y, colunas); y += alturaCorpo;
@@ -1781,7 +1781,7 @@ namespace Pdv_2._0.Services
             {
                 foreach (string linha in ThermalPrintHelper.WrapText(g, "AMBIENTE DE HOMOLOGACAO - SEM VALOR FISCAL", fonteCorpo, colunas))
                 {
-                    y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, linha, fonteCorpo, y, larguraCupom, alturaCorpo, deslocamentoContentorProduto));
+                    y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, linha, fonteCorpo, y, larguraCupom, alturaCorpo, deslocamentoHorizontal));
                 }
             }
 
@@ -1790,8 +1790,8 @@ namespace Pdv_2._0.Services
 
             // Rodapé sem emojis (padrão fiscal de mercado)
             int alturaRodapeLocal = imagemWhatsApp ? 18 : 10;
-            y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, "Solucoes em Software - C.SyS Sistemas", fonteRodape, y, larguraCupom, alturaRodapeLocal, deslocamentoContentorProduto));
-            y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, "Contato: (11) 90000-0000", fonteRodape, y, larguraCupom, alturaRodapeLocal, deslocamentoContentorProduto));
+            y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, "Solucoes em Software - C.SyS Sistemas", fonteRodape, y, larguraCupom, alturaRodapeLocal, deslocamentoHorizontal));
+            y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, "Contato: (11) 90000-0000", fonteRodape, y, larguraCupom, alturaRodapeLocal, deslocamentoHorizontal));
             y += imagemWhatsApp ? 8 : 0;
             ThermalPrintHelper.DrawSeparator(g, fonteRodape, margemEsq, y, colunas);
 
