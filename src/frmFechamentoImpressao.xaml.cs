@@ -515,7 +515,7 @@ namespace Pdv_2._0
             // Values are right-aligned inside a box that stops recuoValorDireita pixels before the
             // content edge. That keeps them clear of the printer's unprintable right margin.
             int recuoValorDireita = 65;
-            const int espacoLinhaCabecalho = 0;
+            const int deslocamentoHorizontal = 0;
             int tituloSize = 16;
             int corpoSize = 14;
             int espacoLinhaCorpo = 14;
@@ -541,8 +541,8 @@ namespace Pdv_2._0
 
                 ThermalPrintHelper.DrawSeparator(g, fonteMono, margem, y, larguraConteudo);
                 y += espacoLinhaCorpo;
-                y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, "COMPROVANTE DE FECHAMENTO", fonteCorpo, y, larguraUtil, corpoSize, espacoLinhaCabecalho));
-                y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, lblIdCaixa.Text, fonteCorpo, y, larguraUtil, corpoSize, espacoLinhaCabecalho));
+                y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, "COMPROVANTE DE FECHAMENTO", fonteCorpo, y, larguraUtil, corpoSize, deslocamentoHorizontal));
+                y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, lblIdCaixa.Text, fonteCorpo, y, larguraUtil, corpoSize, deslocamentoHorizontal));
                 ThermalPrintHelper.DrawSeparator(g, fonteMono, margem, y, larguraConteudo);
                 y += espacoLinhaCorpo;
 
@@ -592,7 +592,7 @@ namespace Pdv_2._0
                     ("Acr. a vista", lblAcrescimos.Text, false),
                     ("Total recebido", lblFatLiquido.Text, true));
 
-                y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, "MOVIMENTOS DO TURNO", fonteCorpo, y, larguraUtil, corpoSize, espacoLinhaCabecalho));
+                y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, "MOVIMENTOS DO TURNO", fonteCorpo, y, larguraUtil, corpoSize, deslocamentoHorizontal));
                 g.DrawString(lblCabecalhoMovimentos.Text, fonteMono, System.Drawing.Brushes.Black, margem, y);
                 y += corpoSize;
 
@@ -658,7 +658,7 @@ namespace Pdv_2._0
                 y += 4;
                 ThermalPrintHelper.DrawSeparator(g, fonteMono, margem, y, larguraConteudo);
                 y += espacoLinhaCorpo;
-                y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, "ASSINATURA DO OPERADOR", fonteSecao, y, larguraUtil, corpoSize, espacoLinhaCabecalho));
+                y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, "ASSINATURA DO OPERADOR", fonteSecao, y, larguraUtil, corpoSize, deslocamentoHorizontal));
                 // The returned height becomes the receipt length, with trailing space added so the
                 // signature line clears the paper cutter.
                 return y + espacoSecao * 2;
@@ -677,7 +677,7 @@ namespace Pdv_2._0
             int margem = 15;
             int larguraConteudo = Math.Max(1, larguraUtil - margem * 2);
             int recuoValorDireita = 100;
-            const int espacoLinhaCabecalho = 0;
+            const int deslocamentoHorizontal = 0;
             int espacoLinhaCorpo = 18;
             int espacoLinhaResumo = 18;
             int espacoLinhaMovimentos = 18;
@@ -702,8 +702,8 @@ namespace Pdv_2._0
 
                 ThermalPrintHelper.DrawSeparator(g, fonteMono, margem, y, larguraConteudo);
                 y += espacoLinhaCorpo;
-                y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, "COMPROVANTE DE FECHAMENTO", fonteCorpo, y, larguraUtil, corpoSize, espacoLinhaCabecalho));
-                y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, lblIdCaixa.Text, fonteCorpo, y, larguraUtil, corpoSize, espacoLinhaCabecalho));
+                y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, "COMPROVANTE DE FECHAMENTO", fonteCorpo, y, larguraUtil, corpoSize, deslocamentoHorizontal));
+                y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, lblIdCaixa.Text, fonteCorpo, y, larguraUtil, corpoSize, deslocamentoHorizontal));
 
                 ThermalPrintHelper.DrawSeparator(g, fonteMono, margem, y, larguraConteudo);
                 y += espacoLinhaCorpo;
@@ -754,7 +754,7 @@ namespace Pdv_2._0
                     ("Acr. a vista", lblAcrescimos.Text, false),
                     ("Total recebido", lblFatLiquido.Text, true));
 
-                y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, "MOVIMENTOS DO TURNO", fonteCorpo, y, larguraUtil, 18, espacoLinhaCabecalho));
+                y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, "MOVIMENTOS DO TURNO", fonteCorpo, y, larguraUtil, 18, deslocamentoHorizontal));
                 g.DrawString(lblCabecalhoMovimentos.Text, fonteMono, System.Drawing.Brushes.Black, margem, y);
                 y += 18;
 
@@ -810,7 +810,7 @@ namespace Pdv_2._0
                 y += 10;
                 ThermalPrintHelper.DrawSeparator(g, fonteMono, margem, y, larguraConteudo);
                 y += espacoLinhaCorpo;
-                y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, "ASSINATURA DO OPERADOR", fonteSecao, y, larguraUtil, 18, espacoLinhaCabecalho));
+                y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, "ASSINATURA DO OPERADOR", fonteSecao, y, larguraUtil, 18, deslocamentoHorizontal));
                 return y + espacoSecao * 2;
             }
         }
