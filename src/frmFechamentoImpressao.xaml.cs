@@ -667,7 +667,7 @@ namespace Pdv_2._0
 
         /// <summary>
         /// This is the same layout as the 57 mm routine, with wider margins, larger fonts and an 18
-        /// px line height written in directly.
+        /// px body line height (corpoSize).
         /// </summary>
         private int DesenharFechamento80mm(System.Drawing.Graphics g)
         {
@@ -717,14 +717,14 @@ namespace Pdv_2._0
                     foreach (string parte in ThermalPrintHelper.WrapText(g, linha, fonteSecao, larguraConteudo))
                     {
                         g.DrawString(parte, fonteSecao, System.Drawing.Brushes.Black, margem, y);
-                        y += 18;
+                        y += corpoSize;
                     }
                 }
 
                 ThermalPrintHelper.DrawSeparator(g, fonteMono, margem, y, larguraConteudo);
                 y += espacoLinhaCorpo;
                 y = DesenharSecaoFechamento(g, "VENDAS DO TURNO", y, larguraUtil, larguraConteudo, margem,
-                    fonteCorpo, fonteMono, 18, espacoLinhaResumo, recuoValorDireita,
+                    fonteCorpo, fonteMono, corpoSize, espacoLinhaResumo, recuoValorDireita,
                     ("Dinheiro", lblVendaDinheiro.Text, false),
                     ("Cartao", lblVendaCartao.Text, false),
                     ("Est. cartao (-)", lblEstornosCartao.Text, false),
@@ -738,7 +738,7 @@ namespace Pdv_2._0
                     ("Total vendido turno", lblTotalVendidoTurno.Text, true));
 
                 y = DesenharSecaoFechamento(g, "RECEBIMENTO DE FIADO", y, larguraUtil, larguraConteudo, margem,
-                    fonteCorpo, fonteMono, 18, espacoLinhaResumo, recuoValorDireita,
+                    fonteCorpo, fonteMono, corpoSize, espacoLinhaResumo, recuoValorDireita,
                     ("Dinheiro", lblFiadoDinheiro.Text, false),
                     ("Cartao", lblFiadoCartao.Text, false),
                     ("Pix", lblFiadoPix.Text, false),
@@ -746,7 +746,7 @@ namespace Pdv_2._0
                     ("Total recebido cx", lblTotalRecebidoCaixa.Text, true));
 
                 y = DesenharSecaoFechamento(g, "RESUMO DO TURNO", y, larguraUtil, larguraConteudo, margem,
-                    fonteCorpo, fonteMono, 18, espacoLinhaResumo, recuoValorDireita,
+                    fonteCorpo, fonteMono, corpoSize, espacoLinhaResumo, recuoValorDireita,
                     ("Bruto a vista", lblFatBruto.Text, true),
                     ("Desc. a vista", lblDescontos.Text, false),
                     ("Cred. cliente", lblCreditoClienteUsado.Text, false),
@@ -754,9 +754,9 @@ namespace Pdv_2._0
                     ("Acr. a vista", lblAcrescimos.Text, false),
                     ("Total recebido", lblFatLiquido.Text, true));
 
-                y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, "MOVIMENTOS DO TURNO", fonteCorpo, y, larguraUtil, 18, deslocamentoHorizontal));
+                y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, "MOVIMENTOS DO TURNO", fonteCorpo, y, larguraUtil, corpoSize, deslocamentoHorizontal));
                 g.DrawString(lblCabecalhoMovimentos.Text, fonteMono, System.Drawing.Brushes.Black, margem, y);
-                y += 18;
+                y += corpoSize;
 
                 ThermalPrintHelper.DrawSeparator(g, fonteMono, margem, y, larguraConteudo);
                 y += espacoLinhaCorpo;
@@ -775,7 +775,7 @@ namespace Pdv_2._0
                 y += espacoLinhaCorpo;
 
                 y = DesenharSecaoFechamento(g, "CONFERENCIA DE GAVETA", y, larguraUtil, larguraConteudo, margem,
-                    fonteCorpo, fonteMono, 18, espacoLinhaResumo, recuoValorDireita,
+                    fonteCorpo, fonteMono, corpoSize, espacoLinhaResumo, recuoValorDireita,
                     ("Fundo inicial", lblFundoInicial.Text, false),
                     ("Vendas dinheiro", lblEntradaDinheiroGaveta.Text, false),
                     ("Rec. fiado din.", lblEntradaFiadoDinheiroGaveta.Text, false),
@@ -803,14 +803,14 @@ namespace Pdv_2._0
                     foreach (string parte in ThermalPrintHelper.WrapText(g, lblObsDivergencia.Text, fonteSecao, larguraConteudo))
                     {
                         g.DrawString(parte, fonteSecao, System.Drawing.Brushes.Black, margem, y);
-                        y += 18;
+                        y += corpoSize;
                     }
                 }
 
                 y += 10;
                 ThermalPrintHelper.DrawSeparator(g, fonteMono, margem, y, larguraConteudo);
                 y += espacoLinhaCorpo;
-                y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, "ASSINATURA DO OPERADOR", fonteSecao, y, larguraUtil, 18, deslocamentoHorizontal));
+                y = (int)Math.Ceiling(ThermalPrintHelper.DrawCenteredText(g, "ASSINATURA DO OPERADOR", fonteSecao, y, larguraUtil, corpoSize, deslocamentoHorizontal));
                 return y + espacoSecao * 2;
             }
         }
