@@ -508,7 +508,7 @@ namespace Pdv_2._0
             // Width is taken from the printable clip area, with a minimum of 1 pixel, so a
             // zero-width graphics context does not produce negative widths.
             System.Drawing.RectangleF bounds = g.VisibleClipBounds;
-            int larguraCupom = (int)Math.Round((double)bounds.Width);
+            int larguraCupom = (int)Math.Round(bounds.Width);
             int larguraUtil = Math.Max(1, larguraCupom);
             int margem = 2;
             int larguraConteudo = Math.Max(1, larguraUtil - margem * 2);
@@ -672,7 +672,7 @@ namespace Pdv_2._0
         private int DesenharFechamento80mm(System.Drawing.Graphics g)
         {
             System.Drawing.RectangleF bounds = g.VisibleClipBounds;
-            int larguraCupom = (int)Math.Round((double)bounds.Width);
+            int larguraCupom = (int)Math.Round(bounds.Width);
             int larguraUtil = Math.Max(1, larguraCupom);
             int margem = 15;
             int larguraConteudo = Math.Max(1, larguraUtil - margem * 2);
