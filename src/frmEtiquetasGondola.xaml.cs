@@ -447,8 +447,8 @@ namespace Pdv_2._0
             int moduloBarras = 2;
             // The barcode width is estimated, not measured, and is capped at the label width minus
             // 24 dots of margin.
-            int codigBarrasLargura = Math.Min(largura - 24, codigoSeguro.Length * 18 + 80);
-            int barrasX = origemX + Math.Max(12, (largura - codigBarrasLargura) / 2);
+            int larguraCodigoBarras = Math.Min(largura - 24, codigoSeguro.Length * 18 + 80);
+            int barrasX = origemX + Math.Max(12, (largura - larguraCodigoBarras) / 2);
             int barrasY = Math.Max(108, (int)(altura * 0.46));
             tspl.AppendLine($"BARCODE {barrasX},{barrasY},\"128\",{barrovertical},1,0,{moduloBarras},{moduloBarras},\"{EscaparTspl(codigoSeguro)}\"");
 
