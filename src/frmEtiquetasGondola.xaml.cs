@@ -418,13 +418,13 @@ namespace Pdv_2._0
                 ? $"TEXT {textoX},{precoY},\"3\",0,1,1,\"{EscaparTspl(precoTexto)}\""
                 : $"TEXT {textoX},{precoY},\"4\",0,1,2,\"{EscaparTspl(precoTexto)}\"");
 
-            int barrovertical = compacta ? Math.Max(32, (int)(altura * 0.22)) : Math.Max(48, (int)(altura * 0.19));
+            int alturaBarras = compacta ? Math.Max(32, (int)(altura * 0.22)) : Math.Max(48, (int)(altura * 0.19));
             int barrasY = compacta ? Math.Max(68, (int)(altura * 0.48)) : Math.Max(125, (int)(altura * 0.51));
             int moduloBarras = compacta ? 1 : 2;
-            tspl.AppendLine($"BARCODE {origemX + margem},{barrasY},\"128\",{barrovertical},1,0,{moduloBarras},{moduloBarras},\"{EscaparTspl(codigoSeguro)}\"");
+            tspl.AppendLine($"BARCODE {origemX + margem},{barrasY},\"128\",{alturaBarras},1,0,{moduloBarras},{moduloBarras},\"{EscaparTspl(codigoSeguro)}\"");
             // The footer goes below the barcode with a 24-dot space, or near the bottom edge if
             // that is lower. It is then capped at 14 dots above the edge.
-            int rodapeY = Math.Max(barrasY + barrovertical + 24, altura - (compacta ? 18 : 28));
+            int rodapeY = Math.Max(barrasY + alturaBarras + 24, altura - (compacta ? 18 : 28));
             rodapeY = Math.Min(rodapeY, altura - 14);
             tspl.AppendLine($"TEXT {origemX + margem},{rodapeY},\"1\",0,1,1,\"{EscaparTspl(unidadeSegura)}\"");
         }
@@ -443,18 +443,18 @@ namespace Pdv_2._0
             int precoX = origemX + Math.Max(12, (largura - precoLargura) / 2);
             tspl.AppendLine($"TEXT {precoX},42,\"4\",0,2,2,\"{EscaparTspl(precoTexto)}\"");
 
-            int barrovertical = Math.Max(52, (int)(altura * 0.27));
+            int alturaBarras = Math.Max(52, (int)(altura * 0.27));
             int moduloBarras = 2;
             // The barcode width is estimated, not measured, and is capped at the label width minus
             // 24 dots of margin.
             int larguraCodigoBarras = Math.Min(largura - 24, codigoSeguro.Length * 18 + 80);
             int barrasX = origemX + Math.Max(12, (largura - larguraCodigoBarras) / 2);
             int barrasY = Math.Max(108, (int)(altura * 0.46));
-            tspl.AppendLine($"BARCODE {barrasX},{barrasY},\"128\",{barrovertical},1,0,{moduloBarras},{moduloBarras},\"{EscaparTspl(codigoSeguro)}\"");
+            tspl.AppendLine($"BARCODE {barrasX},{barrasY},\"128\",{alturaBarras},1,0,{moduloBarras},{moduloBarras},\"{EscaparTspl(codigoSeguro)}\"");
 
             // The footer is clamped to 15 dots above the label's bottom edge, so on short labels
             // it can overlap the barcode.
-            int rodapeY = Math.Min(altura - 15, barrasY + barrovertical + 24);
+            int rodapeY = Math.Min(altura - 15, barrasY + alturaBarras + 24);
             tspl.AppendLine($"TEXT {origemX + 12},{rodapeY},\"1\",0,1,1,\"{EscaparTspl(unidadeSegura)}\"");
         }
 
