@@ -11,13 +11,13 @@ public static class FiadoWhatsAppConfigService
 {
     public static bool EnvioAtivo()
     {
-        var dwdb = new Pdv_2._0.Conexao();
+        var conexao = new Pdv_2._0.Conexao();
 
         try
         {
-            dwdb.AbrirConexao();
-            GarantirEstrutura(dwdb.con);
-            return EnvioAtivo(dwdb.con);
+            conexao.AbrirConexao();
+            GarantirEstrutura(conexao.con);
+            return EnvioAtivo(conexao.con);
         }
         catch
         {
@@ -27,7 +27,7 @@ public static class FiadoWhatsAppConfigService
         }
         finally
         {
-            dwdb.FecharConexao();
+            conexao.FecharConexao();
         }
     }
 
@@ -44,22 +44,22 @@ public static class FiadoWhatsAppConfigService
 
     public static bool AlternarEnvio()
     {
-        var dwdb = new Pdv_2._0.Conexao();
+        var conexao = new Pdv_2._0.Conexao();
 
         try
         {
-            dwdb.AbrirConexao();
-            GarantirEstrutura(dwdb.con);
+            conexao.AbrirConexao();
+            GarantirEstrutura(conexao.con);
 
             // The read and the write use the same open connection, but nothing locks the row
             // between them.
-            bool novoEstado = !EnvioAtivo(dwdb.con);
-            DefinirEnvio(dwdb.con, novoEstado);
+            bool novoEstado = !EnvioAtivo(conexao.con);
+            DefinirEnvio(conexao.con, novoEstado);
             return novoEstado;
         }
         finally
         {
-            dwdb.FecharConexao();
+            conexao.FecharConexao();
         }
     }
 
