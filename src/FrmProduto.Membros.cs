@@ -11,7 +11,7 @@ namespace Pdv_2._0
     // INSERT (Salvar_Click) and UPDATE (Editar_Click).
     public partial class FrmProduto
     {
-        private static string zn(string? valor) => NormalizarTexto(valor);
+        private static string NormalizarCampo(string? valor) => NormalizarTexto(valor);
 
         /// <summary>
         /// A product may have no IBS/CBS at all. Once anything is filled, the CST and cClassTrib
