@@ -19,11 +19,9 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using ColorThumb = System.Windows.Media.Color;
 using CompositionTarget = System.Windows.Media.CompositionTarget;
 using Imagem = System.Drawing.Image;
 using MessageBox = System.Windows.MessageBox;
-using PontoCour = System.Windows.Point;
 
 namespace Pdv_2._0
 {

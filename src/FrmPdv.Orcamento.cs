@@ -18,7 +18,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using ColorThumb = System.Windows.Media.Color;
 using Imagem = System.Drawing.Image;
 using MessageBox = System.Windows.MessageBox;
 
