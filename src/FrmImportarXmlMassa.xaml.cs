@@ -112,7 +112,7 @@ namespace Pdv_2._0
 
                             // A false result counts as a failure and the loop goes on; only an
                             // exception stops the run.
-                            bool sucesso = await api.EnsinarSuaApi(produtoNuvem);
+                            bool sucesso = await api.EnviarProdutoParaNuvem(produtoNuvem);
 
                             if (sucesso) produtosEnviados++;
                             else falhasEnvio++;

@@ -41,7 +41,7 @@ namespace Pdv_2._0
                         Ncm = ncm?.Replace(".", "").Trim() ?? string.Empty,
                         Cest = NormalizarCestProduto(cest)
                     };
-                    await apiService.EnsinarSuaApi(dados);
+                    await apiService.EnviarProdutoParaNuvem(dados);
                 }
                 catch { }
             });

@@ -741,7 +741,7 @@ WHERE plu_balanca IS NOT NULL
 
                     // Each product is sent in order and awaited one at a time. A false result
                     // counts as a failure and doesn't stop the loop.
-                    bool enviado = await api.EnsinarSuaApi(p);
+                    bool enviado = await api.EnviarProdutoParaNuvem(p);
                     if (enviado)
                     {
                         totalEnviados++; // Adiciona na contagem real do sucesso

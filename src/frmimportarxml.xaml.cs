@@ -1875,7 +1875,7 @@ namespace Pdv_2._0
                         Ncm = ncm?.Replace(".", "").Trim() ?? string.Empty,
                         Cest = NormalizarCestProduto(cest)
                     };
-                    await api.EnsinarSuaApi(produtoNuvem);
+                    await api.EnviarProdutoParaNuvem(produtoNuvem);
                 }
                 catch { }
             });

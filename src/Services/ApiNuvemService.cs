@@ -41,7 +41,7 @@ namespace Pdv_2._0.Services
             if (produto != null)
             {
                 // Ensina a sua API da Hostinger para ficar mais forte e não precisar buscar lá de novo
-                _ = EnsinarSuaApi(produto);
+                _ = EnviarProdutoParaNuvem(produto);
                 return produto;
             }
 
@@ -119,7 +119,7 @@ namespace Pdv_2._0.Services
             return null;
         }
 
-        public async Task<bool> EnsinarSuaApi(ProdutoNuvem produto)
+        public async Task<bool> EnviarProdutoParaNuvem(ProdutoNuvem produto)
         {
             try
             {
@@ -141,7 +141,7 @@ namespace Pdv_2._0.Services
             }
             catch (Exception ex)
             {
-                ErroTecnicoService.Registrar("ApiNuvemService.EnsinarSuaApi", ex);
+                ErroTecnicoService.Registrar("ApiNuvemService.EnviarProdutoParaNuvem", ex);
             }
 
             return false;
