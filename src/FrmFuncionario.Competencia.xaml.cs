@@ -796,7 +796,7 @@ WHERE id = @id", con.con))
             DateTime vencimentoResolvido = vencimento.Value;
             // Example: a due date of 10/05 prepares from 08/05 onward, and earlier days return
             // without changes.
-            if (hoje < vencimentoResolvido.AddDays(-2))
+            if (hoje < vencimentoResolvido.AddDays(-DiasAntecedenciaPagamento))
                 return;
 
             ResumoCompetencia resumo;
@@ -811,7 +811,7 @@ WHERE id = @id", con.con))
                         ? vencimentoResolvido.AddMonths(1)
                         : vencimentoResolvido.AddDays(7);
                     DateTime? proximo = ObterVencimentoPagamento(referenciaProximo);
-                    if (proximo == null || hoje < proximo.Value.AddDays(-2))
+                    if (proximo == null || hoje < proximo.Value.AddDays(-DiasAntecedenciaPagamento))
                         return;
                     vencimentoResolvido = proximo.Value;
                     resumo = ObterResumoCompetenciaConexao(vencimentoResolvido);
