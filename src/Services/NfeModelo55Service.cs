@@ -477,12 +477,12 @@ LIMIT 1", con.con, tx))
             var serie = Convert.ToInt32(empresa["nfe_serie"]);
             var estado = ObterEstado(Texto(empresa, "uf", ""));
             var certificadoResolvido = FiscalCertificateService.Resolve(empresa);
-            var cfgPreflight = CriarConfiguracao(empresa, ambiente, estado, certificadoResolvido.Configuration);
+            var cfg = CriarConfiguracao(empresa, ambiente, estado, certificadoResolvido.Configuration);
 
             // Must run before ReservarNumeracao. A previous attempt may have been authorized
             // without the response arriving, and issuing again would create a duplicate invoice
             // for the same sale.
-            var pendente = TentarRecuperarPendencia(idVenda, ambiente, cfgPreflight);
+            var pendente = TentarRecuperarPendencia(idVenda, ambiente, cfg);
             if (pendente != null) return pendente;
 
             var reserva = ReservarNumeracao(idVenda, serie, ambiente, opcoes, venda);
@@ -490,7 +490,6 @@ LIMIT 1", con.con, tx))
             var numero = reserva.Numero;
             var nfe = MontarNfe(empresa, venda, itens, idVenda, numero, serie, ambiente, estado, opcoes);
 
-            var cfg = cfgPreflight;
             // Signing produces infNFe.Id, and the access key is derived from it by removing the
             // "NFe" prefix.
             ExtNFe.Assina(nfe, cfg, null);
