@@ -715,11 +715,10 @@ namespace Pdv_2._0 {
             } else {
                MostrarMensagemAtualizacao("A atualização obrigatória foi preparada.\n\nO sistema será fechado agora para concluir a instalação.", "Atualização obrigatória preparada", MessageBoxButton.OK, MessageBoxImage.Asterisk);
             }
-            var atualizacaoPreparada = res;
             // Installation waits until the application has shut down, since the running program
             // cannot replace its own files while it is in use.
             App.AgendarAcaoAposEncerramento(delegate {
-               AtualizadorService.IniciarAtualizacaoPreparada(atualizacaoPreparada);
+               AtualizadorService.IniciarAtualizacaoPreparada(res);
             });
             System.Windows.Application.Current.Shutdown();
             return true;
