@@ -355,9 +355,9 @@ namespace Pdv_2._0
             ' '
         };
         private static readonly global::System.Windows.Media.FontFamily FonteIcones = new global::System.Windows.Media.FontFamily("Segoe MDL2 Assets");
-        internal static global::System.String NormalizarTexto(global::System.String valor)
+        internal static string NormalizarTexto(string valor)
         {
-            return (valor ?? global::System.String.Empty).Trim();
+            return (valor ?? string.Empty).Trim();
         }
         private sealed class SugestaoFiscalProduto
         {
