@@ -835,9 +835,7 @@ WHERE id = @id";
         var totalIbsUf = nfe.infNFe.det.Sum(d => d.imposto.IBSCBS?.gIBSCBS?.gIBSUF?.vIBSUF ?? 0m);
         var totalIbsMunicipio = nfe.infNFe.det.Sum(d => d.imposto.IBSCBS?.gIBSCBS?.gIBSMun?.vIBSMun ?? 0m);
         var totalCbs = nfe.infNFe.det.Sum(d => d.imposto.IBSCBS?.gIBSCBS?.gCBS?.vCBS ?? 0m);
-        // vProd comes from the item subtotals, not from the sale's valor_total, so that it matches
-        // the sum of the products in the items.
-        var valorProdutosTotal = itens.AsEnumerable().Sum(r => r["subtotal"] == DBNull.Value ? 0m : Convert.ToDecimal(r["subtotal"], System.Globalization.CultureInfo.InvariantCulture));
+        // vProd is valorProdutos, the item subtotals' sum, so it matches the products in the items.
 
         nfe.infNFe.total = new total
         {
@@ -852,7 +850,7 @@ WHERE id = @id";
                 vST = totalVSt,
                 vFCPST = 0m,
                 vFCPSTRet = totalFcpSt,
-                vProd = valorProdutosTotal,
+                vProd = valorProdutos,
                 vFrete = opcoes.ValorFrete,
                 vSeg = 0m,
                 vDesc = desconto,
