@@ -380,7 +380,7 @@ namespace Pdv_2._0.Services
                || decimal.TryParse(texto, NumberStyles.Any, CultureInfo.GetCultureInfo("pt-BR"), out valor);
 
         private static bool TentarInteiro(string texto, out int valor)
-            => int.TryParse(texto, NumberStyles.Any, CultureInfo.InvariantCulture, out valor)
+            => int.TryParse(texto, NumberStyles.Float, CultureInfo.InvariantCulture, out valor)
                || int.TryParse(texto, NumberStyles.Any, CultureInfo.GetCultureInfo("pt-BR"), out valor);
 
         private static string SomenteDigitos(string texto)

@@ -61,8 +61,8 @@ public class CadastroProdutosTests
         string arquivo = Path.Combine(Path.GetTempPath(), "pdv-planilha-" + Guid.NewGuid().ToString("N") + ".xlsx");
         EscreverPlanilha(arquivo, "Importação", new[]
         {
-            new[] { "codigo_barras", "descricao", "unidade", "preco_custo", "preco_venda", "estoque", "ncm" },
-            new[] { novo, "Biscoito recheado", "un", "2,10", "4.50", "12", "1905.31.00" },
+            new[] { "codigo_barras", "descricao", "unidade", "preco_custo", "preco_venda", "estoque", "ncm", "estoque_minimo" },
+            new[] { novo, "Biscoito recheado", "un", "2,10", "4.50", "12", "1905.31.00", "10,00" },
             new[] { existente, "Repetido no banco", "UN", "1", "2", "0", "" },
             new[] { "", "Sem codigo", "UN", "1", "2", "0", "" },
             new[] { "78972000000001", "Preco zerado", "UN", "1", "0", "0", "" }
@@ -72,6 +72,7 @@ public class CadastroProdutosTests
             var leitura = ProdutoPlanilhaImportacaoService.Ler(arquivo);
             Assert.Equal(2, leitura.Produtos.Count);
             Assert.Equal(2, leitura.Erros.Count);
+            Assert.Equal(10, leitura.Produtos[0].EstoqueMinimo);
             Assert.Contains(leitura.Erros, e => e.StartsWith("Linha 4:") && e.Contains("código vazio"));
             Assert.Contains(leitura.Erros, e => e.StartsWith("Linha 5:") && e.Contains("preço de venda inválido"));
 
