@@ -95,10 +95,11 @@ namespace Pdv_2._0
             if (carregando || !IsLoaded)
                 return;
 
-            // The automatic refresh skips a cycle while focus is inside the details card, so a
-            // half-typed receiver, courier or reason is not overwritten by ExibirDetalhes. A save
+            // The automatic refresh skips a cycle while focus is inside the details card or a
+            // dialog of this window is open (SalvarStatus asks through them), so a half-typed or
+            // just-given receiver, courier or reason is not overwritten by ExibirDetalhes. A save
             // passes forcar so the list still reloads right after it.
-            if (silencioso && !forcar && CardDetalhes.IsKeyboardFocusWithin)
+            if (silencioso && !forcar && (CardDetalhes.IsKeyboardFocusWithin || OwnedWindows.Count > 0))
                 return;
 
             carregando = true;
