@@ -20,7 +20,7 @@ namespace Pdv_2._0
                 string sql = "INSERT INTO logs_sistema (usuario, acao, detalhes) VALUES (@usu, @acao, @detalhes)";
                 using (MySqlCommand cmd = new MySqlCommand(sql, con.con))
                 {
-                    string usuarioLogado = "ADMIN"; 
+                    string usuarioLogado = Sessao.NomeUsuario;
                     cmd.Parameters.AddWithValue("@usu", usuarioLogado);
                     // Bound as parameters, so quotes in the action or details text cannot alter
                     // the SQL.
